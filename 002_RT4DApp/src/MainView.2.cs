@@ -271,7 +271,7 @@ namespace RT4DApp
             RefreshCables();
             UpdateStatus();
 
-            var models = AnalogRadio.Models.Select(m => m.title)
+            var models = AnalogRadio.Models.Select(m => m.Title)
                 .Append("+Не знаю – определить")
                 .Append("~Сменить код");
             plainButtons = true;
@@ -281,7 +281,7 @@ namespace RT4DApp
                 // The poll runs only while this question is open. The answers "нашлась:…" and
                 // "Проверить рацию" are not among the buttons offered here, so they can only
                 // arrive from outside the dialog.
-                Task poll = PollRadio(stop.Token);
+                Task poll = WatchRadio(stop.Token);
                 var answer = await Ask("Какая у вас рация?",
                     "Выберите модель. Поменять можно и потом – вверху окна."
                     + " Если рация уже подключена и включена – программа определит её сама."
@@ -303,13 +303,13 @@ namespace RT4DApp
                     Journal.Write(0, "", "код доступа", "OK", "сменён пользователем");
                 }
 
-                var found = AnalogRadio.Models.FirstOrDefault(x => x.title == answer);
+                var found = AnalogRadio.Models.FirstOrDefault(x => x.Title == answer);
                 string chosen = answer.StartsWith("нашлась:") ? answer.Substring("нашлась:".Length)
                     : answer == "Проверить рацию" ? kind : null;
                 // The kind is chosen in this order: the detected kind, then the picked model's
                 // type, then the previous kind if one was chosen before, else "rt4d". After
                 // "Сменить код" no model title matches, so the previous kind or "rt4d" is used.
-                SetKind(chosen ?? found.type ?? (kindChosen ? kind : "rt4d"));
+                SetKind(chosen ?? found.Kind ?? (kindChosen ? kind : "rt4d"));
             }
 
             UpdateStatus();

@@ -188,7 +188,7 @@ public sealed partial class MainView : UserControl
         // The poll runs only while the dialog is open. It is cancelled and awaited before the
         // answer is acted on, so it has finished before the next step uses the port.
         using var pollStop = new CancellationTokenSource();
-        var poll = PollRadio(pollStop.Token);
+        var poll = WatchRadio(pollStop.Token);
         string ans = await dialog;
         pollStop.Cancel();
         await poll;

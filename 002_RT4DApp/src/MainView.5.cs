@@ -110,7 +110,7 @@ public sealed partial class MainView : UserControl
             return;
         try
         {
-            await Busy("Загружаю картинку…", TytRadio.Title(model), (p, cancel) => TytDfu.Send(TytDfu.Pic, "picture.bin", p, cancel));
+            await Busy("Загружаю картинку…", TytRadio.Title(model), (p, cancel) => TytRadio.WritePicture(model, px, p));
         }
         catch (Exception ex)
         {

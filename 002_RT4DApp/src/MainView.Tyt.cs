@@ -16,7 +16,7 @@ public sealed partial class MainView
     {
         // When the driver is missing, the flow ends after the install attempt. The radio is read
         // only on a later pass, after the user replugs the cable as the dialog asks.
-        if (await Task.Run(TytRadio.Detect) == TytRadio.Usb.NeedsDriver)
+        if (await Task.Run(TytRadio.Detect) == TytRadio.Usb.NoDriver)
         {
             if (await Ask("Нужен драйвер для TYT", "Рация TYT подключена, но в Windows нет её драйвера (драйвер ST для режима программирования). Программа поставит его из своего комплекта – подтвердите в окне Windows (кнопка «Да»).",
                     "Поставить драйвер", "Назад") != "Поставить драйвер") return;
@@ -204,7 +204,7 @@ public sealed partial class MainView
             (same ? (keys != null ? new[] { "Готово", "Записать всё равно", "Назад", "~Записать ключи" } : new[] { "Готово", "Записать всё равно", "Назад" }) : new[] { "Записать", "Назад" })
                 .Concat(model != "MD9600" ? new[] { "~Своя картинка при загрузке", "~Заводской кодплаг (восстановление)" } : new string[0]).ToArray());
         if (confirm == "Готово" || confirm == "Назад") return;
-        if (confirm == "Своя картинка при загрузке") { await TytPicture(model); return; }
+        if (confirm == "Своя картинка при загрузке") { await CustomPhoto(model); return; }
         if (confirm.StartsWith("Заводской кодплаг")) { await TytFactory(model, img, id, name); return; }
         // "Записать ключи" is offered only when the codeplug matches and keys exist, so a
         // keys-only run always has keys.
@@ -411,7 +411,7 @@ public sealed partial class MainView
         if (!string.IsNullOrEmpty(sha) && sha != fileSha && !offline)
         {
             if (!ServerClient.CodeTypedThisRun && ServerClient.Code != null &&
-                !await ConfirmCode("Чтобы скачать кодплаг для Baofeng DM-32UV, введите ваш код доступа.", cps: false))
+                !await ConfirmCode("Чтобы скачать кодплаг для Baofeng DM-32UV, введите ваш код доступа.", offerNoCode: false))
                 return;
             try
             {
