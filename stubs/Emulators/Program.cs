@@ -1,0 +1,18 @@
+// Stand-in radios for stubs/run: starts the emulated radios named on the command line, each on
+// its own pseudo-terminal, prints "kind port" per radio and keeps them answering until killed.
+// Their memory stays in RADIO_STUB_DIR (default ./state).
+using RadioStubs;
+
+string dir = Environment.GetEnvironmentVariable("RADIO_STUB_DIR") ?? "state";
+var radios = new List<PtyRadio>();
+foreach (string kind in args)
+{
+    PtyRadio r = kind switch
+    {
+        _ => throw new ArgumentException("unknown radio kind: " + kind),
+    };
+    radios.Add(r);
+    Console.WriteLine($"{r.Kind} {r.Start()}");
+}
+Console.Out.Flush();
+Thread.Sleep(Timeout.Infinite);
