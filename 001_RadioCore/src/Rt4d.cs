@@ -12,4 +12,6 @@ public static class Rt4d
     public static string Fingerprint(byte[] codeplug) => throw new NotImplementedException();
     public static bool LooksLikeCodeplug(byte[] data) => throw new NotImplementedException();
     public static string? VersionFromFileName(string? path) => null;
+    // аналоговые каналы кодплага – для аналоговых раций (§5)
+    public static List<AChannel> AnalogChannels(byte[] codeplug) => throw new NotImplementedException();
 }
