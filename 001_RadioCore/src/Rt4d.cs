@@ -37,12 +37,12 @@ public static class Rt4d
 
     public static RadioState Inspect(string port, int attempts, IProgress ui, Func<bool> cancel, bool full = true)
     {
-        ui.Status(full ? "Связываюсь с рацией…" : "Узнаю Radio ID и имя рации…");
         using var sp = Open(port);
         var st = Greet(sp, attempts, cancel)
             ?? throw new FlashException($"рация не ответила на приветствие ({attempts} попыток)");
         if (st.Boot)
             return st;
+        ui.Status(full ? "Читаю рацию…" : "Узнаю Radio ID и имя рации…");
         var head = ReadBlock(sp, 0);
         if (head.AsSpan(0, 6).SequenceEqual(Magic))
         {

@@ -9,6 +9,7 @@ foreach (string kind in args)
 {
     PtyRadio r = kind switch
     {
+        "rt4d" => new Rt4dRadio(dir),
         _ => throw new ArgumentException("unknown radio kind: " + kind),
     };
     radios.Add(r);
