@@ -9,6 +9,8 @@ foreach (string kind in args)
 {
     PtyRadio r = kind switch
     {
+        "t6" => new T6Radio(dir),
+        "uv82" => new Uv82Radio(dir),
         _ => throw new ArgumentException("unknown radio kind: " + kind),
     };
     radios.Add(r);

@@ -1,0 +1,83 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using RadioCore;
+using RadioStubs;
+
+namespace RT4D.Tests;
+
+public class AnalogTests
+{
+    sealed class NoUi : IProgress { public void Status(string t) { } public void Bar(int d, int t) { } }
+
+    static AChannel Ch(string name, double rx, double tx = 0, bool narrow = false) =>
+        new() { Name = name, Rx = rx, Tx = tx == 0 ? rx : tx, Narrow = narrow };
+
+    // частота ложится в 4 байта BCD младшими разрядами вперёд, в единицах 10 Гц, и читается обратно
+    [Theory]
+    [InlineData("t6", 446.00625, new byte[] { 0x25, 0x06, 0x60, 0x44 })]
+    [InlineData("uv82", 145.5125, new byte[] { 0x50, 0x12, 0x55, 0x14 })]
+    [InlineData("uv82", 519.99999, new byte[] { 0x99, 0x99, 0x99, 0x51 })]
+    public void BcdFrequencies(string kind, double mhz, byte[] bcd)
+    {
+        var r = AnalogRadio.ByKind(kind)!;
+        var img = Enumerable.Repeat((byte)0xFF, 0x1000).ToArray();
+        var plan = r.Plan([Ch("A", mhz, narrow: true)], []);
+        var got = r.Apply(img, plan);
+        int o = kind == "t6" ? 16 : 0;
+        Assert.Equal(bcd, got[o..(o + 4)]);
+        var back = Assert.Single(r.Channels(got));
+        Assert.Equal(mhz, back.Rx, 5);
+        Assert.True(back.Narrow);
+    }
+
+    // вне диапазонов – заметка и мимо; лишние сверх ёмкости – заметка и обрезка; имена на экране
+    [Fact]
+    public void Planning()
+    {
+        var all = Enumerable.Range(1, 20).Select(i => Ch("Штаб-" + i, 440 + i * 0.0125))
+            .Append(Ch("Отряд Север", 145.5)).Append(Ch("Сот", 446.1, 851.0)).ToList();
+        var notes = new List<string>();
+        var t6 = new T6().Plan(all, notes);
+        Assert.Equal(16, t6.Count);
+        Assert.All(t6, c => Assert.Equal("", c.Shown));
+        Assert.Equal(["2 канал(ов) вне 400–520 МГц – T6 их не принимает", "каналов 20, вмещает 16 – записаны первые 16"], notes);
+
+        notes.Clear();
+        var uv = new Uv82().Plan(all, notes);
+        Assert.Equal(21, uv.Count);
+        Assert.Equal(["1 канал(ов) вне 136–174 и 400–520 МГц – UV-82 их не принимает"], notes);
+        Assert.Equal("SHTAB-1", uv[0].Shown);
+        Assert.Equal("OTRYAD", uv[20].Shown);
+    }
+
+    // сверка – по хранимым байтам (что T6 не хранит, проверяет запись в UI-тесте); потерянный байт – ошибка
+    [Fact]
+    public void VerifyStoredBytes()
+    {
+        using var box = new Sandbox();
+        using var stub = new T6Radio(box.State);
+        string port = stub.Start();
+        File.WriteAllText(Path.Combine(box.State, "t6.worn"), "");
+        var t6 = new T6();
+        var img = t6.Read(port, new NoUi(), () => false, false);
+        var want = t6.Apply(img, t6.Plan([Ch("1", 433.5), Ch("2", 434.0, narrow: true)], []));
+        Assert.Contains("не сошлась", Assert.Throws<FlashException>(() => t6.WriteAndVerify(port, want, new NoUi(), () => false)).Message);
+    }
+
+    // «Отмена» прерывает чтение и запись между блоками
+    [Fact]
+    public void Cancel()
+    {
+        using var box = new Sandbox();
+        using var stub = new Uv82Radio(box.State);
+        string port = stub.Start();
+        var uv = new Uv82();
+        int n = 0;
+        Assert.Equal("отменено", Assert.Throws<FlashException>(() => uv.Read(port, new NoUi(), () => ++n > 20, false)).Message);
+        var img = uv.Read(port, new NoUi(), () => false, true);
+        n = 0;
+        Assert.Equal("отменено", Assert.Throws<FlashException>(() => uv.WriteAndVerify(port, uv.Apply(img, []), new NoUi(), () => ++n > 20)).Message);
+    }
+}
