@@ -9,6 +9,7 @@ foreach (string kind in args)
 {
     PtyRadio r = kind switch
     {
+        "dm32" => new Dm32Radio(dir),
         _ => throw new ArgumentException("unknown radio kind: " + kind),
     };
     radios.Add(r);
