@@ -11,6 +11,7 @@ foreach (string kind in args)
     {
         "t6" => new T6Radio(dir),
         "uv82" => new Uv82Radio(dir),
+        "dm32" => new Dm32Radio(dir),
         _ => throw new ArgumentException("unknown radio kind: " + kind),
     };
     radios.Add(r);
