@@ -1,0 +1,159 @@
+using System.Runtime.InteropServices;
+using Avalonia.Headless.XUnit;
+using RadioCore;
+
+namespace RT4D.Tests;
+
+/// <summary>A sandbox with the stand-in TYT radio (stubs/tyt) on the bus.</summary>
+public sealed class TytBox : IDisposable
+{
+    // The stand-in library reads RADIO_STUB_DIR with getenv: .NET keeps its own copy of the environment
+    [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
+    [DllImport("libc")] static extern int unsetenv(string name);
+
+    public readonly Sandbox Box = new();
+
+    public TytBox(string model = "MD-UV390", bool boot = false)
+    {
+        setenv("RADIO_STUB_DIR", Box.State, 1);
+        File.WriteAllText(F("tyt.model"), model);
+        Boot(boot);
+    }
+
+    public string F(string name) => Path.Combine(Box.State, name);
+    /// <summary>Person switches the radio on in DFU mode (PTT + top side button) or normally.</summary>
+    public void Boot(bool dfu) { if (dfu) File.WriteAllText(F("tyt.boot"), ""); else File.Delete(F("tyt.boot")); }
+    public void Plug(bool on) { if (on) File.Delete(F("tyt.unplugged")); else File.WriteAllText(F("tyt.unplugged"), ""); }
+
+    /// <summary>The radio's memory file, made by the stand-in on first contact.</summary>
+    public byte[] Memory() { using (LibusbPort.Open(3000)) { } return File.ReadAllBytes(F("tyt.bin")); }
+
+    /// <summary>Reads as the program does; the program's own reader.</summary>
+    public static (string model, string version, byte[] img) Read() => TytRadio.Read(new NoUi(), () => false, 5000);
+
+    public void Dispose() { unsetenv("RADIO_STUB_DIR"); Box.Dispose(); }
+
+    public sealed class NoUi : RadioCore.IProgress { public void Status(string t) { } public void Bar(int d, int t) { } }
+}
+
+public class TytTests
+{
+    static string Backups(TytBox t) => Path.Combine(t.Box.Data, "бэкапы");
+
+    /// <summary>From the start with no server: the first card answers itself, then past «Без кодплага».</summary>
+    static RT4DApp.MainView Start(bool pick = false, string title = "TYT MD-UV390")
+    {
+        var v = Ui.Open();
+        if (pick) v.Answer("Какая у вас рация?", title);
+        v.Answer("Нет связи с сервером", "Без кодплага");
+        return v;
+    }
+
+    [AvaloniaFact]
+    public Task Poll_finds_radio_reads_it_and_keeps_backup_with_calibration()
+    {
+        using var t = new TytBox();
+        var v = Start();                    // the poll answers «Какая у вас рация?» itself
+        v.Answer("обновить прошивку", "Не сейчас");
+        v.Card("TYT MD-UV390");
+        Assert.Contains("прошивка D019.006", v.CardText);
+        var test = Directory.GetFiles(Backups(t), "*-калибровка.test").Single();
+        var cal = File.ReadAllBytes(test);
+        Assert.Equal(0x2000, cal.Length);
+        Assert.Equal(t.Memory().AsSpan(0x300000, 512).ToArray(), cal[..512]);
+        Assert.Equal(TytDfu.Size, new FileInfo(test.Replace("-калибровка.test", ".bin")).Length);
+
+        v.Answer("TYT MD-UV390", "Назад");
+        v.Answer("Подключите TYT MD-UV390", "Проверить рацию");
+        v.Answer("обновить прошивку", "Не сейчас");
+        v.Card("TYT MD-UV390");
+        Assert.Equal(2, Directory.GetFiles(Backups(t), "*.bin").Length);
+        return Task.CompletedTask;
+    }
+
+    [AvaloniaFact]
+    public Task Firmware_update_refused_in_normal_mode_then_flashed_in_DFU_and_reread()
+    {
+        using var t = new TytBox();
+        var v = Start(pick: true);
+        v.Answer("обновить прошивку", "Обновить прошивку");
+        v.Answer("Переключите рацию в режим DFU", "Дальше");
+        v.Card("Рация не в режиме DFU");
+        Assert.Contains("обычном режиме", v.CardText);
+        v.Answer("Рация не в режиме DFU", "Ещё раз");
+        t.Boot(true);
+        v.Answer("Переключите рацию в режим DFU", "Дальше");
+        v.Card("Прошивка обновлена");
+        t.Boot(false);                      // switched on normally
+        v.Press("Дальше");
+        v.Card("TYT MD-UV390");
+        Assert.Contains("прошивка D219.074", v.CardText);
+        var log = File.ReadAllText(Journal.FilePath);
+        Assert.Contains("TYT: прошивка;;ОШИБКА", log);
+        Assert.Contains("D019.006 → TYT-D219.074-rebild-v5.15-10W.bin", log);
+        return Task.CompletedTask;
+    }
+
+    [AvaloniaFact]
+    public Task Radio_stuck_in_DFU_is_rescued_with_bundled_firmware()
+    {
+        using var t = new TytBox(boot: true);
+        var v = Start(pick: true);
+        v.Answer("Рация TYT не отвечает", "Рация в режиме DFU – залить прошивку заново");
+        v.Answer("Какая прошивка была в рации?", "S");
+        v.Answer("Переключите рацию в режим DFU", "Дальше");
+        v.Answer("Прошивка залита", "Понятно");
+        t.Boot(false);
+        v.Answer("Подключите TYT MD-UV390", "Проверить рацию");
+        v.Card("TYT MD-UV390");
+        Assert.Contains("прошивка S219.074", v.CardText);
+        return Task.CompletedTask;
+    }
+
+    [AvaloniaFact]
+    public Task No_code_writes_the_basic_codeplug_keeping_id_and_name()
+    {
+        using var t = new TytBox();
+        var v = Start(pick: true);
+        v.Answer("обновить прошивку", "Не сейчас");
+        v.Answer("TYT MD-UV390", "У меня нет кода");
+        v.Answer("Нет кода доступа", "Записать базовый");
+        v.Card("Базовый кодплаг записан", 60);
+        var img = TytBox.Read().img;
+        var basic = File.ReadAllBytes(Path.Combine(AppPaths.FirmwareDir, "tyt", "MD-UV390-базовый-кодплаг.rdt"));
+        Assert.Equal(1000001, TytDfu.RadioId(img));
+        Assert.Equal("TYT", TytDfu.RadioName(img));
+        var want = TytDfu.Apply(img, basic);
+        TytDfu.SetRadioId(want, 1000001);
+        TytDfu.SetRadioName(want, "TYT");
+        Assert.Null(TytDfu.Diff(want, img));
+        return Task.CompletedTask;
+    }
+
+    [Fact]
+    public void Picture_is_written_and_switched_on_only_for_the_model_plugged_in()
+    {
+        using var t = new TytBox();
+        var px = TytDfu.ToPalette(Enumerable.Range(0, TytDfu.PicW * TytDfu.PicH * 3).Select(i => (byte)(i % 251)).ToArray());
+        var e = Assert.Throws<FlashException>(() => TytRadio.WritePicture("MD9600", px, new TytBox.NoUi()));
+        Assert.Contains("другая рация", e.Message);
+        TytRadio.WritePicture("MD-UV390", px, new TytBox.NoUi());
+        var mem = t.Memory();
+        Assert.Equal(TytDfu.PictureSector(px), mem.AsSpan(TytDfu.PicSector, 0x10000).ToArray());
+        Assert.Equal(0x10, mem[TytDfu.IntroPic] & 0x10);
+    }
+
+    [Fact]
+    public void Unplugged_radio_and_wrong_modes_fail_with_a_reason()
+    {
+        using var t = new TytBox("MD9600");
+        t.Plug(false);
+        Assert.Equal(TytRadio.Usb.None, TytRadio.Detect());
+        Assert.Contains("не найдена", Assert.ThrowsAny<Exception>(() => TytBox.Read()).Message);
+        t.Plug(true);
+        Assert.Equal(TytRadio.Usb.Ready, TytRadio.Detect());
+        var fw = File.ReadAllBytes(TytRadio.FirmwareFile("D")!);
+        t.Boot(true);
+        Assert.Contains("только для MD-UV380/390", Assert.Throws<FlashException>(() => TytRadio.FlashFirmware(fw, new TytBox.NoUi())).Message);
+    }
+}
