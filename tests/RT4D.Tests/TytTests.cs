@@ -31,6 +31,30 @@ public sealed class TytBox : IDisposable
     /// <summary>Reads as the program does; the program's own reader.</summary>
     public static (string model, string version, byte[] img) Read() => TytRadio.Read(new NoUi(), () => false, 5000);
 
+    /// <summary>A file the server stand-in hands out (stubs/files), as if downloaded before.</summary>
+    public void Have(params string[] names)
+    {
+        foreach (var n in names) File.Copy(Stub(n), Path.Combine(Box.Data, n));
+    }
+
+    public static string Stub(string name)
+    {
+        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+            if (File.Exists(Path.Combine(d.FullName, "stubs", "files", name))) return Path.Combine(d.FullName, "stubs", "files", name);
+        throw new FileNotFoundException(name);
+    }
+
+    /// <summary>Changes the radio's memory as the program's image sees it (main region, then option area).</summary>
+    public void Image(Action<byte[]> change)
+    {
+        var m = Memory();
+        var img = m[..0x40000].Concat(m[0x110000..0x1A0000]).ToArray();
+        change(img);
+        img.AsSpan(0, 0x40000).CopyTo(m);
+        img.AsSpan(0x40000).CopyTo(m.AsSpan(0x110000));
+        File.WriteAllBytes(F("tyt.bin"), m);
+    }
+
     public void Dispose() { unsetenv("RADIO_STUB_DIR"); Box.Dispose(); }
 
     public sealed class NoUi : RadioCore.IProgress { public void Status(string t) { } public void Bar(int d, int t) { } }
@@ -155,5 +179,82 @@ public class TytTests
         var fw = File.ReadAllBytes(TytRadio.FirmwareFile("D")!);
         t.Boot(true);
         Assert.Contains("только для MD-UV380/390", Assert.Throws<FlashException>(() => TytRadio.FlashFirmware(fw, new TytBox.NoUi())).Message);
+    }
+
+    [AvaloniaFact]
+    public Task Radio_without_id_refuses_a_bad_number_then_gets_the_factory_codeplug()
+    {
+        using var t = new TytBox();
+        t.Have("tyt390lat.rdt");
+        t.Image(img => TytDfu.SetRadioId(img, 0xFFFFFF));      // never programmed
+        var v = Start(pick: true);
+        v.Answer("обновить прошивку", "Не сейчас");
+        foreach (var bad in new[] { "16776416", "0", "12a" })
+        {
+            v.Card("Нужен Radio ID");
+            v.TypeInto(0, bad);
+            v.Press("Дальше");
+            v.Card("Нужен Radio ID");
+            Assert.Contains("Radio ID – число от 1 до 16776415.", v.CardText);
+        }
+        v.TypeInto(0, "2501234");
+        v.Press("Дальше");
+        v.Card("записать кодплаг");
+        Assert.Contains("Radio ID 2501234", v.CardText);
+        v.Press("Заводской кодплаг (восстановление)");
+        v.Answer("Заводской кодплаг", "Записать заводской");
+        v.Card("Готово");
+        Assert.Contains("Заводской кодплаг записан и проверен", v.CardText);
+        var img = TytBox.Read().img;
+        Assert.Equal(2501234, TytDfu.RadioId(img));
+        var rdt = File.ReadAllBytes(Path.Combine(AppPaths.FirmwareDir, "tyt", "MD-UV390-заводской-кодплаг.rdt"));
+        Assert.Equal(rdt.AsSpan(0x40235, 0x1000).ToArray(), img.AsSpan(TytDfu.LangSector, 0x1000).ToArray());
+        return Task.CompletedTask;
+    }
+
+    [AvaloniaFact]
+    public Task Codeplug_already_in_radio_writes_only_the_keys()
+    {
+        using var t = new TytBox();
+        t.Have("tyt390lat.rdt", "tytkeys.bin");
+        var rdt = File.ReadAllBytes(TytBox.Stub("tyt390lat.rdt"));
+        t.Image(img =>
+        {
+            TytDfu.Apply(img, rdt).CopyTo(img, 0);
+            TytDfu.SetRadioId(img, 1000001);
+            TytDfu.SetRadioName(img, "TYT");
+        });
+        var v = Start(pick: true);
+        v.Answer("обновить прошивку", "Не сейчас");
+        v.Card("уже в рации");
+        v.Press("Записать ключи");
+        v.Answer("Готово", "Следующая рация");
+        Assert.Equal(File.ReadAllBytes(TytBox.Stub("tytkeys.bin")), t.Memory().AsSpan(0x300200, 20480).ToArray());
+        Assert.Contains("TYT: ключи;TYT;OK", File.ReadAllText(Journal.FilePath));
+        v.Answer("Подключите TYT MD-UV390", "Проверить рацию");  // the next radio: the same one, still current
+        v.Answer("обновить прошивку", "Не сейчас");
+        v.Card("уже в рации");
+        return Task.CompletedTask;
+    }
+
+    [AvaloniaFact]
+    public Task Md9600_is_read_and_gets_its_codeplug_without_keys_or_firmware()
+    {
+        using var t = new TytBox("MD9600");
+        t.Have("tyt9600.rdt", "tytkeys.bin");
+        var v = Start(pick: true, title: "TYT MD-9600");
+        v.Card("TYT MD-9600: записать кодплаг");
+        Assert.Contains("Radio ID 1000001, имя «TYT»", v.CardText);
+        Assert.DoesNotContain("ключи", v.CardText);
+        Assert.DoesNotContain("Своя картинка при загрузке", v.ButtonLabels);
+        v.Press("Записать");
+        v.Card("Готово", 60);
+        var img = TytBox.Read().img;
+        var want = TytDfu.Apply(img, File.ReadAllBytes(TytBox.Stub("tyt9600.rdt")));
+        TytDfu.SetRadioId(want, 1000001);
+        TytDfu.SetRadioName(want, "TYT");
+        Assert.Null(TytDfu.Diff(want, img));
+        Assert.All(t.Memory().AsSpan(0x300200, 20480).ToArray(), b => Assert.Equal(0xFF, b));
+        return Task.CompletedTask;
     }
 }
