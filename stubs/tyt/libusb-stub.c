@@ -20,7 +20,11 @@
  * firmware letter in normal mode, 'B' in DFU mode), 21 <addr32> set address, 41 <addr32> erase
  * (SPI: 64 KiB; MCU: 16/64/128 KiB sectors), DA 02 then 20 blocks of keys. Blocks >= 2 read or
  * write address + (block-2)*1024 (flash: writing only clears bits). A zero-length download ends a
- * write: the radio saves and reboots. A reboot takes the radio off the bus for a second. */
+ * write: the radio saves and reboots. A reboot takes the radio off the bus for a second.
+ * Stand-in files for it: stubs/firmware/tyt/TYT-<L>219.074-rebild-v5.15-10W.bin (firmware:
+ * "OutSecurityBin" header, one 4 KiB segment at 0x0800C000 carrying version <L>219.074 at +0x10),
+ * stubs/firmware/tyt/*.rdt and stubs/files/tyt*.rdt (saved codeplugs: "DfuSe" at 0, model at 293,
+ * radio 0x2000.. at 0x2225, radio 0x110000.. at 0x40235), stubs/files/tytkeys.bin (keys). */
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
