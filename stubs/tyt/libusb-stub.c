@@ -23,7 +23,7 @@
  * write: the radio saves and reboots. A reboot takes the radio off the bus for a second.
  * Stand-in files for it: stubs/firmware/tyt/TYT-<L>219.074-rebild-v5.15-10W.bin (firmware:
  * "OutSecurityBin" header, one 4 KiB segment at 0x0800C000 carrying version <L>219.074 at +0x10),
- * stubs/firmware/tyt/*.rdt and stubs/files/tyt*.rdt (saved codeplugs: "DfuSe" at 0, model at 293,
+ * stubs/firmware/tyt/MD-UV390-*-кодплаг.rdt and stubs/files/tyt{390,390lat,9600}.rdt (saved codeplugs: "DfuSe" at 0, model at 293,
  * radio 0x2000.. at 0x2225, radio 0x110000.. at 0x40235), stubs/files/tytkeys.bin (keys). */
 #include <pthread.h>
 #include <stdint.h>
