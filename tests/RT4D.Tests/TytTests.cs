@@ -11,10 +11,11 @@ public sealed class TytBox : IDisposable
     [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
     [DllImport("libc")] static extern int unsetenv(string name);
 
-    public readonly Sandbox Box = new();
+    public readonly Sandbox Box;
 
-    public TytBox(string model = "MD-UV390", bool boot = false)
+    public TytBox(string model = "MD-UV390", bool boot = false, string? server = null)
     {
+        Box = new Sandbox(server);
         setenv("RADIO_STUB_DIR", Box.State, 1);
         File.WriteAllText(F("tyt.model"), model);
         Boot(boot);
