@@ -65,12 +65,14 @@ public class TytTests
 {
     static string Backups(TytBox t) => Path.Combine(t.Box.Data, "бэкапы");
 
-    /// <summary>From the start with no server: the first card answers itself, then past «Без кодплага».</summary>
+    /// <summary>From the start with no server: the first card (or the poll answers it), then on without the server.</summary>
     static RT4DApp.MainView Start(bool pick = false, string title = "TYT MD-UV390")
     {
         var v = Ui.Open();
         if (pick) v.Answer("Какая у вас рация?", title);
-        v.Answer("Нет связи с сервером", "Без кодплага");
+        // no server: «Нет связи с сервером» (or, with no code stored, the code card) – go on without it
+        Ui.WaitFor(() => v.Waiting && (v.CardTitle == "Нет связи с сервером" || v.CardTitle == "Нужен код доступа"));
+        v.Press(v.CardTitle == "Нет связи с сервером" ? "Без кодплага" : "Без сервера");
         return v;
     }
 
