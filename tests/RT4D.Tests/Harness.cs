@@ -48,9 +48,16 @@ public static class Ui
 {
     public static MainView Open()
     {
-        var w = new MainWindow();
-        w.Show();
-        return w.View;
+        // the window's flow is an endless async void: under xunit's context the test would wait for it
+        var keep = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new AvaloniaSynchronizationContext());
+        try
+        {
+            var w = new MainWindow();
+            w.Show();
+            return w.View;
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(keep); }
     }
 
     public static void WaitFor(Func<bool> cond, int seconds = 30, Func<string>? what = null)
