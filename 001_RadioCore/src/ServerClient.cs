@@ -105,11 +105,7 @@ public static class ServerClient
                 Code = (string)r["code"]!;
                 RequestToken = null;
             }
-            if (Code == null)
-            {
-                s.State = "nocode";
-                return s;
-            }
+            // без кода сервер ответит nocode – так заодно видно, есть ли связь
             var j = GetJson("api/status?" + Query)!;
             s.State = (string)j["state"]!;
             if (s.State == "revoked")

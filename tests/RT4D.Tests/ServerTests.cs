@@ -258,6 +258,24 @@ public class ServerTests
         Assert.False(File.Exists(Path.Combine(t.Box.Data, "update.json")));
     }
 
+    [AvaloniaFact]
+    public void CodeplugOfferedConfirmedDownloadedAndShown()
+    {
+        var d = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(d!.FullName, "stubs/files/codeplug.bin"))) d = d.Parent;
+        using var t = new Stand(File.ReadAllBytes(Path.Combine(d.FullName, "stubs/files/codeplug.bin")));
+        ServerClient.Code = t.S.FirstCode;
+        var v = t.Open();
+        v.Answer("Доступен кодплаг «Игра»", "Скачать");
+        Type(v, "Введите код доступа", "nope");
+        v.Card("Введите код доступа");
+        Assert.Contains("Код не совпал", v.CardText);
+        Type(v, "Введите код доступа", t.S.FirstCode.ToLowerInvariant());
+        v.Card("Подключите рацию");
+        Assert.Contains("Кодплаг: «Игра» от 2025-06-01", Status(v));
+        Assert.False(string.IsNullOrEmpty(ServerClient.Local!.Fingerprint));
+    }
+
     [Theory]
     [InlineData("авсен-кмртх", "ABCEHKMPTX")]
     [InlineData(" узз 12-ab ", "Y3312AB")]
