@@ -1,9 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using RadioCore;
 using RadioStubs;
+using RT4DApp;
 
 namespace RT4D.Tests;
 
@@ -79,5 +81,103 @@ public class AnalogTests
         var img = uv.Read(port, new NoUi(), () => false, true);
         n = 0;
         Assert.Equal("отменено", Assert.Throws<FlashException>(() => uv.WriteAndVerify(port, uv.Apply(img, []), new NoUi(), () => ++n > 20)).Message);
+    }
+}
+
+public class AnalogUiTests
+{
+    static readonly string Root = Up(AppContext.BaseDirectory);
+    static string Up(string d) => Directory.Exists(Path.Combine(d, "stubs")) ? d : Up(Path.GetDirectoryName(d)!);
+
+    // рация на кабеле (эмулятор), кодплаг-образец из stubs/files – программа работает без сервера
+    static MainView Open(Sandbox box, PtyRadio stub)
+    {
+        File.Copy(Path.Combine(Root, "stubs", "files", "codeplug.bin"), Path.Combine(box.Data, "master.bin"));
+        File.AppendAllText(Path.Combine(box.Data, "settings.ini"), "codeplug=master.bin\n");
+        Environment.SetEnvironmentVariable("RADIO_PORT", stub.Start());
+        // поток окна – async void: под контекстом xunit тест ждал бы его конца вечно
+        var keep = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new AvaloniaSynchronizationContext());
+        try { return Ui.Open(); }
+        finally { SynchronizationContext.SetSynchronizationContext(keep); }
+    }
+
+    static IEnumerable<string> Texts(MainView v) => v.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text ?? "");
+
+    static string Journal(Sandbox box) => File.ReadAllText(Path.Combine(box.Data, "журнал.csv"));
+
+    [AvaloniaFact]
+    public void T6ReadPlanWriteVerify()
+    {
+        using var box = new Sandbox();
+        using var stub = new T6Radio(box.State);
+        var v = Open(box, stub);
+        v.Card("Какая у вас рация?");
+        var titles = AnalogRadio.Models.Select(m => m.Title).ToArray();
+        Assert.Subset(v.ButtonLabels.ToHashSet(), titles.ToHashSet());
+        Assert.Contains(v.GetVisualDescendants().OfType<ComboBox>(), c => c.Items.Cast<string>().SequenceEqual(titles));
+        v.Press("Turbosky T6");
+        v.Card("Turbosky T6: записать каналы", 60);
+        Assert.Contains("radio=t6", File.ReadAllText(Path.Combine(box.Data, "settings.ini")));
+        Assert.Contains("4 канал(ов) вне 400–520 МГц", v.CardText);
+        Assert.Contains("каналов 18, вмещает 16", v.CardText);
+        Assert.Contains("446.00625", Texts(v));
+        v.Answer("Turbosky T6: записать", "Записать");
+        v.Card("Готово", 90);
+        Assert.Contains("Turbosky T6: каналы;;OK", Journal(box));
+        Assert.Equal(16, new T6().Channels(File.ReadAllBytes(Path.Combine(box.State, "t6.bin"))).Count);
+        v.Answer("Готово", "Следующая рация");
+        v.Card("Подключите Turbosky T6");
+    }
+
+    [AvaloniaFact]
+    public void Uv82WithSettings()
+    {
+        using var box = new Sandbox();
+        using var stub = new Uv82Radio(box.State);
+        var v = Open(box, stub);
+        bool closed = false;
+        v.CloseRequested += () => closed = true;
+        v.Answer("Какая у вас рация?", "Baofeng UV-82");
+        v.Card("Baofeng UV-82: записать каналы", 60);
+        Assert.Contains("SVYAZ-1", Texts(v));
+        Assert.DoesNotContain("Шумоподавление (SQL)", Texts(v));
+        var show = v.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Показать настройки UV-82");
+        show.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Contains("Шумоподавление (SQL)", Texts(v));
+        v.Answer("Baofeng UV-82: записать", "Записать");
+        v.Card("Готово", 90);
+        var mem = File.ReadAllBytes(Path.Combine(box.State, "uv82.bin"));
+        Assert.Equal(22, new Uv82().Channels(mem).Count);
+        Assert.All(Uv82.Settings, s => Assert.Equal(s.Value, mem[s.Addr]));
+        Assert.Contains("Baofeng UV-82: каналы;;OK", Journal(box));
+        v.Answer("Готово", "Готово");
+        Assert.True(closed);
+    }
+
+    // выбрана UV-82, на кабеле T6: программа предлагает переключиться и продолжает с ней
+    [AvaloniaFact]
+    public void OtherModelOnCable()
+    {
+        using var box = new Sandbox();
+        using var stub = new T6Radio(box.State);
+        var v = Open(box, stub);
+        v.Answer("Какая у вас рация?", "Baofeng UV-82");
+        v.Answer("Подключена Turbosky T6, а выбрана Baofeng UV-82", "Переключить", 90);
+        v.Card("Turbosky T6: записать каналы", 60);
+        Assert.Contains("radio=t6", File.ReadAllText(Path.Combine(box.Data, "settings.ini")));
+    }
+
+    [AvaloniaFact]
+    public void NotAnswering()
+    {
+        using var box = new Sandbox();
+        using var stub = new T6Radio(box.State);
+        File.WriteAllText(Path.Combine(box.State, "t6.unplugged"), "");
+        var v = Open(box, stub);
+        v.Answer("Какая у вас рация?", "Turbosky T6");
+        v.Answer("Подключите Turbosky T6", "Проверить рацию", 90);
+        v.Card("Turbosky T6 не отвечает", 90);
+        Assert.Contains("не ответила на вход в режим программирования", v.CardText);
     }
 }
