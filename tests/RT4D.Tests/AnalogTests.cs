@@ -95,11 +95,7 @@ public class AnalogUiTests
         File.Copy(Path.Combine(Root, "stubs", "files", "codeplug.bin"), Path.Combine(box.Data, "master.bin"));
         File.AppendAllText(Path.Combine(box.Data, "settings.ini"), "codeplug=master.bin\n");
         Environment.SetEnvironmentVariable("RADIO_PORT", stub.Start());
-        // поток окна – async void: под контекстом xunit тест ждал бы его конца вечно
-        var keep = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new AvaloniaSynchronizationContext());
-        try { return Ui.Open(); }
-        finally { SynchronizationContext.SetSynchronizationContext(keep); }
+        return Ui.Open();
     }
 
     static IEnumerable<string> Texts(MainView v) => v.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text ?? "");

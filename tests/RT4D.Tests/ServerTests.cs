@@ -43,19 +43,9 @@ public sealed class Stand : IDisposable
     // The program from its start: the radio card, then the server step
     public MainView Open()
     {
-        var v = Window();
+        var v = Ui.Open();
         v.Answer("Какая у вас рация?", "Radtel RT-4D");
         return v;
-    }
-
-    // Ui.Open outside xunit's sync context: the view's endless async-void flow would otherwise
-    // keep the test from ever ending
-    public static MainView Window()
-    {
-        var prev = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new Avalonia.Threading.AvaloniaSynchronizationContext());
-        try { return Ui.Open(); }
-        finally { SynchronizationContext.SetSynchronizationContext(prev); }
     }
 
     public void Dispose()
@@ -136,7 +126,7 @@ public class ServerTests
         ServerClient.Code = t.S.FirstCode;
         File.WriteAllBytes(ServerClient.CodeplugFile, new byte[16]);
         File.WriteAllText(Path.Combine(t.Box.Data, "codeplug.json"), "{\"Version\":1,\"Name\":\"Игра\",\"Fingerprint\":\"x\"}");
-        var v = Stand.Window();
+        var v = Ui.Open();
         v.Answer("Какая у вас рация?", "Сменить код");
         v.Answer("Сменить код доступа?", "Сменить");
         v.Card("Нужен код доступа");
@@ -227,7 +217,7 @@ public class ServerTests
         Assert.False(File.Exists(Path.Combine(t.State, "update.drop")));
 
         // this process stays at its version: the next start says the update did not take
-        var again = Stand.Window();
+        var again = Ui.Open();
         again.Card("Обновить не удалось");
         Assert.Contains("99.1.0", again.CardText);
         Assert.Null(ServerClient.TakeUpdateResult());
