@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
-using Avalonia.Threading;
 using RadioCore;
 using RadioStubs;
 using RT4DApp;
@@ -10,14 +9,10 @@ namespace RT4D.Tests;
 
 public class Dm32UiTests
 {
-    // Окно открывается вне контекста xunit: иначе тест ждёт конца бесконечного async-потока программы
-    static MainView Open(Sandbox box, Dm32Radio radio)
+    static MainView Open(Dm32Radio radio)
     {
         Environment.SetEnvironmentVariable("RADIO_PORT", radio.Start());
-        var old = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new AvaloniaSynchronizationContext());
-        try { return Ui.Open(); }
-        finally { SynchronizationContext.SetSynchronizationContext(old); }
+        return Stand.Window();
     }
 
     static Dictionary<byte, byte[]> Memory(Sandbox box) =>
@@ -47,18 +42,20 @@ public class Dm32UiTests
     }
 
     [AvaloniaFact]
-    public void Check_downloads_writes_verifies_and_then_finds_codeplug_in_radio()
+    public void Check_downloads_after_code_confirmed_writes_verifies_then_finds_it_in_radio()
     {
-        using var box = new Sandbox();
-        using var server = RadioServer.ServerStub.Start("http://127.0.0.1:0", Path.Combine(box.State, "server"), Stub(""));
-        File.WriteAllText(Path.Combine(box.Data, "settings.ini"), "server=" + server.Url + "\n");
-        using var radio = new Dm32Radio(box.State);
-        var v = Open(box, radio);
+        using var st = new Stand();
+        foreach (var f in Directory.GetFiles(Stub("")))   // файлы сервера-заглушки
+            File.Copy(f, Path.Combine(st.Files, Path.GetFileName(f)));
+        ServerClient.Code = st.S.FirstCode;   // код с прошлого запуска
+        using var radio = new Dm32Radio(st.Box.State);
+        var v = Open(radio);
         v.Answer("Какая у вас рация?", "Baofeng DM-32UV");
-        v.Card("Нужен код доступа");
-        v.TypeInto(0, server.FirstCode);
+        v.Answer("Доступен кодплаг", "Не сейчас");   // кодплаг RT-4D
+        v.Card("Введите код доступа", 60);
+        v.TypeInto(0, st.S.FirstCode);
         v.Press("Продолжить");
-        Write(v, box, radio, File.ReadAllText(Stub("dm32.name")).Trim());
+        Write(v, st.Box, radio, File.ReadAllText(Stub("dm32.name")).Trim());
     }
 
     [AvaloniaFact]
@@ -66,9 +63,9 @@ public class Dm32UiTests
     {
         using var box = new Sandbox();
         using var radio = new Dm32Radio(box.State);
-        var v = Open(box, radio);
+        var v = Open(radio);
         v.Answer("Какая у вас рация?", "Turbosky T6");
-        v.Answer("Нет связи с сервером", "Без кодплага");
+        v.Answer("Нужен код доступа", "Без сервера");
         v.Answer("Подключена Baofeng DM-32UV, а выбрана Turbosky T6", "Переключить", 90);
         Ui.WaitFor(() => v.CardText.Contains("кодплага для неё в программе нет"), 60, () => v.CardText);
         Assert.Contains("прошивка V1.08", v.CardText);
