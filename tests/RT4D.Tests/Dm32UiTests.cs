@@ -12,7 +12,7 @@ public class Dm32UiTests
     static MainView Open(Dm32Radio radio)
     {
         Environment.SetEnvironmentVariable("RADIO_PORT", radio.Start());
-        return Stand.Window();
+        return Ui.Open();
     }
 
     static Dictionary<byte, byte[]> Memory(Sandbox box) =>
