@@ -260,4 +260,35 @@ public class TytTests
         Assert.All(t.Memory().AsSpan(0x300200, 20480).ToArray(), b => Assert.Equal(0xFF, b));
         return Task.CompletedTask;
     }
+
+    [AvaloniaFact]
+    public Task Codeplug_is_downloaded_after_the_code_is_confirmed_then_written_with_keys_and_language()
+    {
+        string state = Path.Combine(Path.GetTempPath(), "rt4d-tyt-srv-" + Guid.NewGuid().ToString("N")[..8]);
+        using var s = RadioServer.ServerStub.Start("http://127.0.0.1:0", state, Path.GetDirectoryName(TytBox.Stub("tytkeys.bin"))!);
+        using var t = new TytBox(server: s.Url);
+        ServerClient.Code = s.FirstCode;                   // kept from an earlier run
+        ServerClient.CodeTypedThisRun = false;
+        var v = Ui.Open();
+        v.Answer("Какая у вас рация?", "TYT MD-UV390");
+        v.Answer("Доступен кодплаг", "Не сейчас");
+        v.Answer("обновить прошивку", "Не сейчас");
+        v.Card("Введите код доступа");
+        v.TypeInto(0, s.FirstCode);
+        v.Press("Продолжить");
+        v.Card("записать кодплаг");
+        Assert.Contains("Radio ID 1000001, имя «Первый»", v.CardText);
+        Assert.Contains("ключи шифрования", v.CardText);
+        v.Press("Записать");
+        v.Answer("Посмотрите на экран рации", "Нет", 60);    // Chinese menu: set to English
+        v.Card("Готово", 60);
+        var m = t.Memory();
+        Assert.Equal(0, m[TytDfu.LangSector + TytDfu.LangOffset]);
+        Assert.Equal(File.ReadAllBytes(TytBox.Stub("tytkeys.bin")), m.AsSpan(0x300200, 20480).ToArray());
+        Assert.Equal(1000001, TytDfu.RadioId(m));
+        Assert.Equal("Первый", TytDfu.RadioName(m));
+        Assert.Contains("TYT: кодплаг;Первый;OK", File.ReadAllText(Journal.FilePath));
+        try { Directory.Delete(state, true); } catch { }
+        return Task.CompletedTask;
+    }
 }
