@@ -65,7 +65,7 @@ public class Dm32UiTests
         using var radio = new Dm32Radio(box.State);
         var v = Open(radio);
         v.Answer("Какая у вас рация?", "Turbosky T6");
-        v.Answer("Нужен код доступа", "Без сервера");
+        v.Answer("Нет связи с сервером", "Без кодплага");
         v.Answer("Подключена Baofeng DM-32UV, а выбрана Turbosky T6", "Переключить", 90);
         Ui.WaitFor(() => v.CardText.Contains("кодплага для неё в программе нет"), 60, () => v.CardText);
         Assert.Contains("прошивка V1.08", v.CardText);
