@@ -10,6 +10,9 @@ foreach (string kind in args)
     PtyRadio r = kind switch
     {
         "rt4d" => new Rt4dRadio(dir),
+        "t6" => new T6Radio(dir),
+        "uv82" => new Uv82Radio(dir),
+        "dm32" => new Dm32Radio(dir),
         _ => throw new ArgumentException("unknown radio kind: " + kind),
     };
     radios.Add(r);
