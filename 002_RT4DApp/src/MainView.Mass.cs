@@ -31,12 +31,14 @@ public sealed partial class MainView : UserControl
         var start = new TextBox { Watermark = "например 2501001", Width = 220, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };
         var fw = new CheckBox { Content = "Сначала обновить прошивку RT-4D, если она другая", IsChecked = mcuPath != null, IsEnabled = mcuPath != null };
         Inputs(one, seq, start, fw);
+        string err = null;
         while (true)
         {
             if (await Ask("Массовая запись",
                     (job.Master != null && port != null ? $"RT-4D на кабеле: кодплаг «{job.Title}». " : "")
                     + (job.Tyt.Count > 0 ? $"TYT по USB: кодплаги {string.Join(", ", job.Tyt.Keys)}. " : "")
-                    + "\n\nПодключайте рации по одной: программа сама прочитает, запишет и проверит каждую. Отключили – подключайте следующую.",
+                    + "\n\nПодключайте рации по одной: программа сама прочитает, запишет и проверит каждую. Отключили – подключайте следующую."
+                    + (err != null ? "\n\n" + err : ""),
                     "Начать", "Назад") != "Начать")
             {
                 Inputs();
@@ -45,9 +47,8 @@ public sealed partial class MainView : UserControl
             job.Seq = seq.IsChecked == true;
             if (!job.Seq) break;
             if (int.TryParse(start.Text?.Trim(), out job.FixedId) && job.FixedId > 0 && job.FixedId < 16776416) break;
-            Error("Radio ID – число от 1 до 16776415.");
+            err = "Radio ID – число от 1 до 16776415.";
         }
-        Error(null);
         if (!job.Seq) job.FixedId = job.ServerId;
         job.Fw = fw.IsChecked == true;
         if (job.Master == null) port = null;
@@ -93,16 +94,16 @@ public sealed partial class MainView : UserControl
         try
         {
             var st = Rt4d.Inspect(port, 4, ui, cancel);
-            if (job.Fw && !st.Boot && st.Version != bundledVersion)
+            if (job.Fw && (st.Boot || st.Version != bundledVersion))
             {
-                ui.Status($"прошивка {st.Version} – выключите рацию и включите в режиме обновления прошивки…");
-                st = Rt4d.UpdateFirmware(port, mcuPath, dmrPath, uniPath, ui, cancel);
+                if (!st.Boot) ui.Status($"прошивка {st.Version} – выключите рацию и включите в режиме обновления прошивки…");
+                Rt4d.UpdateFirmware(port, mcuPath, dmrPath, uniPath, ui, cancel);
                 st = Rt4d.Inspect(port, 4, ui, cancel);
             }
             if (st.Boot) throw new FlashException("рация в режиме обновления прошивки – включите её обычно");
             if (id <= 0) id = st.RadioId;
             if (string.IsNullOrEmpty(name)) name = st.Name;
-            bool same = st.Fingerprint == Rt4d.Fingerprint(Rt4d.WithId(job.Master, id, name));
+            bool same = st.Fingerprint == Rt4d.Fingerprint(job.Master) && st.RadioId == id && st.Name == name;
             if (!same) Rt4d.WriteCodeplug(port, job.Master, id, name, ui, cancel);
             Journal.Write(id, name, "массовая запись RT-4D", "OK", same ? "кодплаг уже был" : $"кодплаг «{job.Title}»");
             job.Done(same ? 0 : 1, $"RT-4D, Radio ID {id}: " + (same ? "уже была актуальна" : "записана"));
