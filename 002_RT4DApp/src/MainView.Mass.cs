@@ -96,7 +96,13 @@ public sealed partial class MainView : UserControl
             var st = Rt4d.Inspect(port, 4, ui, cancel);
             if (job.Fw && (st.Boot || st.Version != bundledVersion))
             {
-                if (!st.Boot) ui.Status($"прошивка {st.Version} – выключите рацию и включите в режиме обновления прошивки…");
+                // ждём, пока человек включит рацию в режиме обновления (или отключит её)
+                for (string ask = $"прошивка {st.Version} – выключите рацию и включите в режиме обновления прошивки…"; !st.Boot;)
+                {
+                    ui.Status(ask);
+                    Thread.Sleep(500);
+                    st = Rt4d.Inspect(port, 4, ui, cancel, false);
+                }
                 Rt4d.UpdateFirmware(port, mcuPath, dmrPath, uniPath, ui, cancel);
                 st = Rt4d.Inspect(port, 4, ui, cancel);
             }

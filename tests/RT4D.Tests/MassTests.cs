@@ -51,11 +51,13 @@ public class MassTests
         var st = Task.Run(() => Rt4d.Inspect(r.PortName, 3, new TytBox.NoUi(), () => false)).Result;
         Assert.Equal(("3.12", 2501001), (st.Version, st.RadioId));
 
-        // следующая рация не переведена в режим обновления – ошибка, номер остаётся за следующей
+        // следующую отключили, не дождавшись прошивки – ошибка, номер остаётся за следующей
         File.WriteAllText(F("rt4d.unplugged"), "");
         Ui.WaitFor(() => Rows(v).Contains("жду рацию"), 30);
         File.Delete(F("rt4d.bin"));
         File.Delete(F("rt4d.unplugged"));
+        Ui.WaitFor(() => Rows(v).Contains("режиме обновления"), 60);
+        File.WriteAllText(F("rt4d.unplugged"), "");
         Ui.WaitFor(() => v.ProgressText.Contains("ошибок: 1"), 90);
         Assert.Contains("получит Radio ID 2501002", v.ProgressText);
         Stop(v, "Раций: 2. Записано: 1, уже были актуальны: 0, ошибок: 1.", "Подключите рацию");
