@@ -88,7 +88,7 @@ public static class Rt4d
         return m.Success ? m.Groups[1].Value : null;
     }
 
-    // аналоговые каналы кодплага – для аналоговых раций (§5)
+    // аналоговые каналы кодплага – для аналоговых раций
     public static List<AChannel> AnalogChannels(byte[] codeplug)
     {
         var list = new List<AChannel>();
@@ -121,6 +121,9 @@ public static class Rt4d
         Array.Copy(n, 0, c, NameAt, len);
         return c;
     }
+
+    /// <summary>Имя так, как его хранит рация: 16 байт UTF-8.</summary>
+    public static string StoredName(string name) => Text(WithId(new byte[NameAt + NameLen], 0, name), NameAt, NameLen);
 
     /// <summary>Записывает кодплаг с Radio ID и именем, читает обратно и сверяет.</summary>
     public static void WriteCodeplug(string port, byte[] codeplug, int id, string name, IProgress ui, Func<bool> cancel)

@@ -103,6 +103,7 @@ public static class ServerClient
                     return s;
                 // одобрен: код и Radio ID приходят сами
                 Code = (string)r["code"]!;
+                CodeTypedThisRun = true;     // код пришёл одобрением в этом запуске – он считается данным
                 RequestToken = null;
             }
             // без кода сервер ответит nocode – так заодно видно, есть ли связь
@@ -190,7 +191,7 @@ public static class ServerClient
     {
         var data = UpdateDownload.Fetch(updates,
             () => new HttpRequestMessage(HttpMethod.Get, Url("api/update/" + Uri.EscapeDataString(update.File))), update.Size, ui, cancel);
-        if (Convert.ToHexStringLower(SHA256.HashData(data)) != update.Sha256.ToLowerInvariant())
+        if (Sha(data) != update.Sha256.ToLowerInvariant())
             throw new FlashException("Обновление скачалось с ошибкой: контрольная сумма не совпала. Нажмите «Повторить».");
         Directory.CreateDirectory(UpdateDir);
         string path = Path.Combine(UpdateDir, Path.GetFileName(update.File));

@@ -21,18 +21,26 @@ public sealed partial class MainView : UserControl
         List<AChannel> all;
         try { all = Rt4d.AnalogChannels(ReadMaster(master)); }
         catch (Exception e) { await Ask("Кодплаг не читается", Explain(e), "Назад"); return; }
-        var title = master == ServerClient.CodeplugFile && ServerClient.Local != null ? ServerClient.Local.Title : Path.GetFileName(master);
+        var title = MasterTitle(master);
 
         var notes = new List<string>();
         var plan = radio.Plan(all, notes);
         var want = radio.Apply(img, plan);
-        Inputs(ChannelTable(plan, ServerClient.Descriptions, plan.Any(c => c.Shown != "")));
+        var now = radio.Channels(img);   // что в рации сейчас – это будет заменено
+        Inputs(ChannelTable(plan, ServerClient.Descriptions, plan.Any(c => c.Shown != "")),
+            new TextBlock { Text = now.Count > 0 ? "Сейчас в рации:" : "Сейчас в рации каналов нет." },
+            ChannelTable(now, ServerClient.Descriptions, now.Any(c => c.Shown != "")));
         var r = await Ask(radio.Model + ": записать каналы кодплага «" + title + "»",
             $"В рацию будут записаны {plan.Count} аналоговых каналов из {all.Count}" + (radio.Kind == "uv82" ? " и настройки UV-82" : "") + ". Остальные каналы рации будут стёрты." +
             (notes.Count > 0 ? "\n\n• " + string.Join("\n• ", notes) : "") + "\n\nПосле записи программа прочитает рацию и сверит.",
             "Записать", "Назад");
         Inputs();
         if (r != "Записать") return;
+
+        // копия прочитанной памяти – в «бэкапы», до записи
+        string dir = Path.Combine(AppPaths.DataDir, "бэкапы");
+        Directory.CreateDirectory(dir);
+        File.WriteAllBytes(Path.Combine(dir, $"{radio.Kind.ToUpperInvariant()}-{DateTime.Now:yyyyMMdd-HHmmss}.bin"), img);
 
         var t0 = DateTime.Now;
         string fail = null;
@@ -48,7 +56,7 @@ public sealed partial class MainView : UserControl
         Journal.Write(0, "", radio.Model + ": каналы", fail == null ? "OK" : "ОШИБКА", fail ?? $"{secs} с; {plan.Count} каналов; «{title}»");
         if (fail != null)
         {
-            await Ask("Не получилось записать", fail + "\n\nВыключите и включите рацию и нажмите «Проверить рацию» снова.", "Назад");
+            await Ask("Не получилось записать", fail + "\n\nВыключите и включите рацию и нажмите «Проверить рацию» снова. Копия прежней памяти рации – в папке «бэкапы».", "Назад");
             return;
         }
 

@@ -12,7 +12,7 @@ public sealed partial class MainView : UserControl
         var job = new MassJob
         {
             Master = master != null ? ReadMaster(master) : null,
-            Title = master == null ? null : master == ServerClient.CodeplugFile ? ServerClient.Local?.Title : Path.GetFileName(master),
+            Title = master == null ? null : MasterTitle(master),
             Tyt = new Dictionary<string, byte[]>(),
             ServerId = server?.RadioId ?? 0,
             ServerName = server?.RadioName ?? "",
@@ -94,6 +94,7 @@ public sealed partial class MainView : UserControl
         try
         {
             var st = Rt4d.Inspect(port, 4, ui, cancel);
+            var was = st;
             if (job.Fw && (st.Boot || st.Version != bundledVersion))
             {
                 // ждём, пока человек включит рацию в режиме обновления (или отключит её)
@@ -103,13 +104,17 @@ public sealed partial class MainView : UserControl
                     Thread.Sleep(500);
                     st = Rt4d.Inspect(port, 4, ui, cancel, false);
                 }
-                Rt4d.UpdateFirmware(port, mcuPath, dmrPath, uniPath, ui, cancel);
+                var t0 = DateTime.Now;
+                var after = Rt4d.UpdateFirmware(port, mcuPath, dmrPath, uniPath, ui, cancel);
+                Journal.Write(was.RadioId, was.Name ?? "", "RT-4D: прошивка", "OK",
+                    $"{(int)(DateTime.Now - t0).TotalSeconds} с; V{was.Version ?? "?"} → V{after.Version}");
                 st = Rt4d.Inspect(port, 4, ui, cancel);
             }
             if (st.Boot) throw new FlashException("рация в режиме обновления прошивки – включите её обычно");
             if (id <= 0) id = st.RadioId;
+            if (id <= 0 || id >= 16776416) throw new FlashException("в рации нет Radio ID (1–16776415) – запишите её отдельно");
             if (string.IsNullOrEmpty(name)) name = st.Name;
-            bool same = st.Fingerprint == Rt4d.Fingerprint(job.Master) && st.RadioId == id && st.Name == name;
+            bool same = st.Fingerprint == Rt4d.Fingerprint(job.Master) && st.RadioId == id && st.Name == Rt4d.StoredName(name);
             if (!same) Rt4d.WriteCodeplug(port, job.Master, id, name, ui, cancel);
             Journal.Write(id, name, "массовая запись RT-4D", "OK", same ? "кодплаг уже был" : $"кодплаг «{job.Title}»");
             job.Done(same ? 0 : 1, $"RT-4D, Radio ID {id}: " + (same ? "уже была актуальна" : "записана"));

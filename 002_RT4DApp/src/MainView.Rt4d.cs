@@ -89,19 +89,22 @@ public sealed partial class MainView : UserControl
             }
             int id = server?.RadioId > 0 ? server.RadioId : cur.RadioId;
             string name = !string.IsNullOrEmpty(server?.RadioName) ? server.RadioName : cur.Name ?? "";
-            if (id <= 0 || id >= 16777215)
+            if (id <= 0 || id >= 16776416)
             {
                 var idBox = new TextBox { Watermark = "например 2501001", Width = 220 };
                 Inputs(new TextBlock { Text = "Radio ID этой рации:" }, idBox);
+                string bad = null;
                 while (true)
                 {
-                    if (await Ask("Нужен Radio ID", "В рации нет Radio ID, и администратор его не выдал. Введите номер (1–16776415).", "Дальше", "Назад") == "Назад")
+                    var asked = Ask("Нужен Radio ID", "В рации нет Radio ID, и администратор его не выдал. Введите номер (1–16776415).", "Дальше", "Назад");
+                    Error(bad);     // Ask прячет ошибку – она показывается на новой карточке
+                    if (await asked == "Назад")
                     {
                         Inputs();
                         return;
                     }
                     if (int.TryParse(idBox.Text?.Trim(), out id) && id > 0 && id < 16776416) break;
-                    Error("Radio ID – число от 1 до 16776415.");
+                    bad = "Radio ID – число от 1 до 16776415.";
                 }
                 Error(null);
                 Inputs();

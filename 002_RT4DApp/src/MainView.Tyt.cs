@@ -224,7 +224,7 @@ public sealed partial class MainView
             {
                 if (!keysOnly) TytRadio.WriteAndVerify(model, want, ui);
                 if (keys != null) TytRadio.WriteKeys(model, keys, ui);
-                if (rebuild && !keysOnly) TytRadio.SetLanguage(model, 1, ui);
+                if (rebuild && !keysOnly) TytRadio.SetLanguage(model, 1, ui, rebuild);
             });
         }
         catch (System.Exception e) { fail = Explain(e); }
@@ -306,7 +306,7 @@ public sealed partial class MainView
             await Busy("Записываю базовый кодплаг…", "Не отключайте рацию.", (ui, c) =>
             {
                 TytRadio.WriteAndVerify(model, want, ui);
-                if (rebuild) TytRadio.SetLanguage(model, 1, ui);
+                if (rebuild) TytRadio.SetLanguage(model, 1, ui, rebuild);
             });
         }
         catch (System.Exception e) { await Ask("Не получилось записать", Explain(e), "Назад"); return; }

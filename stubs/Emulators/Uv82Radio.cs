@@ -1,7 +1,8 @@
 // Stand-in: a Baofeng UV-82 on its programming cable, speaking what RadioCore/Uv82.cs speaks:
 // "PROGUV82" → 0x06 opens the session; "I" → "UV-82 01"; "R a a 16" → "D a a 16" + 16 bytes +
 // their sum; "W a a 16" + 16 bytes + sum → 0x06 (0x15 for a bad sum or the factory area 0xC40–0xC7F).
-// A second of silence or an unknown byte ends the session. Memory (0xC80 bytes) in uv82.bin.
+// A second of silence or an unknown byte ends the session. Memory (0xC80 bytes) in uv82.bin,
+// read at each greeting (no file – a factory radio).
 using System.Text;
 
 namespace RadioStubs;
@@ -10,16 +11,13 @@ public sealed class Uv82Radio : PtyRadio
 {
     const int Size = 0xC80, Factory = 0xC40;
     static readonly byte[] Greeting = Encoding.ASCII.GetBytes("PROGUV82");
-    readonly byte[] mem;
+    byte[] mem = [];
     readonly List<byte> heard = [];
     bool session;
 
     public override string Kind => "uv82";
 
-    public Uv82Radio(string dir) : base(dir)
-    {
-        mem = File.Exists(MemoryFile) ? File.ReadAllBytes(MemoryFile) : New();
-    }
+    public Uv82Radio(string dir) : base(dir) { }
 
     static byte[] New()
     {
@@ -67,6 +65,12 @@ public sealed class Uv82Radio : PtyRadio
         }
         heard.Add((byte)b);
         if (heard.Count > Greeting.Length) heard.RemoveAt(0);
-        if (heard.SequenceEqual(Greeting)) { heard.Clear(); Send(0x06); session = true; }
+        if (heard.SequenceEqual(Greeting))
+        {
+            heard.Clear();
+            mem = File.Exists(MemoryFile) ? File.ReadAllBytes(MemoryFile) : New();
+            Send(0x06);
+            session = true;
+        }
     }
 }

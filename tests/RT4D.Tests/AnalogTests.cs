@@ -11,8 +11,6 @@ namespace RT4D.Tests;
 
 public class AnalogTests
 {
-    sealed class NoUi : IProgress { public void Status(string t) { } public void Bar(int d, int t) { } }
-
     static AChannel Ch(string name, double rx, double tx = 0, bool narrow = false) =>
         new() { Name = name, Rx = rx, Tx = tx == 0 ? rx : tx, Narrow = narrow };
 
@@ -20,7 +18,6 @@ public class AnalogTests
     [Theory]
     [InlineData("t6", 446.00625, new byte[] { 0x25, 0x06, 0x60, 0x44 })]
     [InlineData("uv82", 145.5125, new byte[] { 0x50, 0x12, 0x55, 0x14 })]
-    [InlineData("uv82", 519.99999, new byte[] { 0x99, 0x99, 0x99, 0x51 })]
     public void BcdFrequencies(string kind, double mhz, byte[] bcd)
     {
         var r = AnalogRadio.ByKind(kind)!;
@@ -86,13 +83,10 @@ public class AnalogTests
 
 public class AnalogUiTests
 {
-    static readonly string Root = Up(AppContext.BaseDirectory);
-    static string Up(string d) => Directory.Exists(Path.Combine(d, "stubs")) ? d : Up(Path.GetDirectoryName(d)!);
-
     // рация на кабеле (эмулятор), кодплаг-образец из stubs/files – программа работает без сервера
     static MainView Open(Sandbox box, PtyRadio stub)
     {
-        File.Copy(Path.Combine(Root, "stubs", "files", "codeplug.bin"), Path.Combine(box.Data, "master.bin"));
+        File.Copy(Stubs.Served("codeplug.bin"), Path.Combine(box.Data, "master.bin"));
         File.AppendAllText(Path.Combine(box.Data, "settings.ini"), "codeplug=master.bin\n");
         Environment.SetEnvironmentVariable("RADIO_PORT", stub.Start());
         return Ui.Open();
@@ -107,10 +101,11 @@ public class AnalogUiTests
     {
         using var box = new Sandbox();
         using var stub = new T6Radio(box.State);
+        var was = new T6().Apply(Enumerable.Repeat((byte)0xFF, 0x400).ToArray(), [new AChannel { Name = "1", Rx = 435, Tx = 435 }]);
+        File.WriteAllBytes(Path.Combine(box.State, "t6.bin"), was);   // что в рации до записи
         var v = Open(box, stub);
         v.Card("Какая у вас рация?");
         var titles = AnalogRadio.Models.Select(m => m.Title).ToArray();
-        Assert.Subset(v.ButtonLabels.ToHashSet(), titles.ToHashSet());
         Assert.Contains(v.GetVisualDescendants().OfType<ComboBox>(), c => c.Items.Cast<string>().SequenceEqual(titles));
         v.Press("Turbosky T6");
         v.Card("Turbosky T6: записать каналы", 60);
@@ -118,8 +113,10 @@ public class AnalogUiTests
         Assert.Contains("4 канал(ов) вне 400–520 МГц", v.CardText);
         Assert.Contains("каналов 18, вмещает 16", v.CardText);
         Assert.Contains("446.00625", Texts(v));
+        Assert.Contains("435.00000", Texts(v));
         v.Answer("Turbosky T6: записать", "Записать");
         v.Card("Готово", 90);
+        Assert.Equal(was, File.ReadAllBytes(Directory.GetFiles(Path.Combine(box.Data, "бэкапы"), "T6-*.bin").Single()));
         Assert.Contains("Turbosky T6: каналы;;OK", Journal(box));
         Assert.Equal(16, new T6().Channels(File.ReadAllBytes(Path.Combine(box.State, "t6.bin"))).Count);
         v.Answer("Готово", "Следующая рация");

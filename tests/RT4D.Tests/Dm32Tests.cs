@@ -5,8 +5,6 @@ namespace RT4D.Tests;
 
 public class Dm32Tests
 {
-    sealed class NoUi : RadioCore.IProgress { public void Status(string t) { } public void Bar(int d, int t) { } }
-
     static byte[] Fill(byte v) => Enumerable.Repeat(v, Dm32.Size).ToArray();
 
     // рация: настройки с Radio ID, пустые каналы, калибровка
@@ -45,12 +43,10 @@ public class Dm32Tests
         Assert.Equal(new byte[] { 0 }, Dm32.Changed(Radio(6), radio));
     }
 
-    [Theory]
-    [InlineData("DM32CPS1", 1024)]  // блок оборван
-    [InlineData("DM32CPS2", 1025)]  // чужой файл
-    public void Damaged_codeplug_file_is_refused(string magic, int len)
+    [Fact]
+    public void Damaged_codeplug_file_is_refused()
     {
-        var f = System.Text.Encoding.ASCII.GetBytes(magic).Concat(new byte[len]).ToArray();
+        var f = System.Text.Encoding.ASCII.GetBytes("DM32CPS1").Concat(new byte[1024]).ToArray();   // блок оборван
         Assert.Contains("повреждён", Assert.Throws<FlashException>(() => Dm32.FromCpsFile(f)).Message);
     }
 

@@ -18,8 +18,6 @@ public class Dm32UiTests
     static Dictionary<byte, byte[]> Memory(Sandbox box) =>
         Dm32.FromCpsFile(File.ReadAllBytes(Path.Combine(box.State, "dm32.bin")));
 
-    static string Stub(string name) => Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/files", name);
-
     // Пишет кодплаг, ждёт «Готово», проверяет бэкап, журнал и нетронутую калибровку
     static void Write(MainView v, Sandbox box, Dm32Radio radio, string title)
     {
@@ -45,7 +43,7 @@ public class Dm32UiTests
     public void Check_downloads_after_code_confirmed_writes_verifies_then_finds_it_in_radio()
     {
         using var st = new Stand();
-        foreach (var f in Directory.GetFiles(Stub("")))   // файлы сервера-заглушки
+        foreach (var f in Directory.GetFiles(Path.Combine(Stubs.Dir, "files")))   // файлы сервера-заглушки
             File.Copy(f, Path.Combine(st.Files, Path.GetFileName(f)));
         ServerClient.Code = st.S.FirstCode;   // код с прошлого запуска
         using var radio = new Dm32Radio(st.Box.State);
@@ -55,7 +53,7 @@ public class Dm32UiTests
         v.Card("Введите код доступа", 60);
         v.TypeInto(0, st.S.FirstCode);
         v.Press("Продолжить");
-        Write(v, st.Box, radio, File.ReadAllText(Stub("dm32.name")).Trim());
+        Write(v, st.Box, radio, File.ReadAllText(Stubs.Served("dm32.name")).Trim());
     }
 
     [AvaloniaFact]

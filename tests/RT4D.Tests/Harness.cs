@@ -86,3 +86,16 @@ public static class Ui
         Dispatcher.UIThread.RunJobs();
     }
 }
+
+/// <summary>Progress that nobody looks at.</summary>
+public sealed class NoUi : RadioCore.IProgress { public void Status(string t) { } public void Bar(int d, int t) { } }
+
+/// <summary>The repository's stubs folder, found upward from the test output.</summary>
+public static class Stubs
+{
+    public static readonly string Dir = Up(AppContext.BaseDirectory);
+    static string Up(string d) => Directory.Exists(Path.Combine(d, "stubs")) ? Path.Combine(d, "stubs") : Up(Path.GetDirectoryName(d)!);
+
+    /// <summary>A file the server stand-in hands out (stubs/files).</summary>
+    public static string Served(string name) => Path.Combine(Dir, "files", name);
+}

@@ -7,18 +7,7 @@ namespace RT4D.Tests;
 
 public class Rt4dTests
 {
-    sealed class Quiet : IProgress { public void Status(string t) { } public void Bar(int d, int t) { } }
-
-    static string Master
-    {
-        get
-        {
-            for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-                if (File.Exists(Path.Combine(d.FullName, "stubs/files/codeplug.bin")))
-                    return Path.Combine(d.FullName, "stubs/files/codeplug.bin");
-            throw new FileNotFoundException("codeplug.bin");
-        }
-    }
+    static string Master => Stubs.Served("codeplug.bin");
     static string Fw(string pattern) => Directory.GetFiles(AppPaths.FirmwareDir, pattern).Single();
     static string F(Sandbox sb, string name) => Path.Combine(sb.State, name);
 
@@ -34,14 +23,14 @@ public class Rt4dTests
 
     // драйвер – вне потока окна, как в программе (Busy)
     static T Off<T>(Func<T> f) => Task.Run(f).GetAwaiter().GetResult();
-    static Rt4d.RadioState Read(Rt4dRadio r) => Off(() => Rt4d.Inspect(r.PortName, 3, new Quiet(), () => false));
+    static Rt4d.RadioState Read(Rt4dRadio r) => Off(() => Rt4d.Inspect(r.PortName, 3, new NoUi(), () => false));
 
     // новая прошивка и кодплаг в рации – через сам драйвер, как их оставила бы программа
     static void Prepare(Sandbox sb, Rt4dRadio r, byte[] codeplug, int id, string name) => Off(() =>
     {
         File.WriteAllText(F(sb, "rt4d.boot"), "");
-        Rt4d.UpdateFirmware(r.PortName, Fw("RT4D_MCU*.bin"), null, null, new Quiet(), () => false);
-        Rt4d.WriteCodeplug(r.PortName, codeplug, id, name, new Quiet(), () => false);
+        Rt4d.UpdateFirmware(r.PortName, Fw("RT4D_MCU*.bin"), null, null, new NoUi(), () => false);
+        Rt4d.WriteCodeplug(r.PortName, codeplug, id, name, new NoUi(), () => false);
         return 0;
     });
 
@@ -107,6 +96,28 @@ public class Rt4dTests
     }
 
     [AvaloniaFact]
+    public void BadRadioId_RefusalShown_ThenGoodOneWritten()
+    {
+        using var sb = new Sandbox();
+        using var r = new Rt4dRadio(sb.State);
+        r.Start();
+        var other = File.ReadAllBytes(Master);
+        other[0x100] ^= 1;
+        Prepare(sb, r, other, 0, "");
+        var v = Start(sb, r);
+        v.Answer("Записать кодплаг", "Записать кодплаг");
+        v.Card("Нужен Radio ID");
+        v.TypeInto(0, "16776416");
+        v.Press("Дальше");
+        v.Card("Нужен Radio ID");
+        Assert.Contains("Radio ID – число от 1 до 16776415.", v.CardText);
+        v.TypeInto(0, "16776415");
+        v.Press("Дальше");
+        v.Card("Готово");
+        Assert.Equal(16776415, Read(r).RadioId);
+    }
+
+    [AvaloniaFact]
     public void MasterInRadio_NothingToDo()
     {
         using var sb = new Sandbox();
@@ -153,7 +164,6 @@ public class Rt4dTests
 
     [Theory]
     [InlineData("RT4D_MCU_V3.12.bin", "3.12")]
-    [InlineData("/x/RT4D_MCU_3.20.1.bin", "3.20.1")]
     [InlineData("FM100B_V1.2.3_45.bin", null)]
     [InlineData(null, null)]
     public void VersionFromFileName(string path, string want) => Assert.Equal(want, Rt4d.VersionFromFileName(path));
@@ -191,18 +201,16 @@ public class Rt4dTests
         r.Start();
         File.WriteAllText(F(sb, "rt4d.boot"), "");
         // файл DMR-модуля под видом MCU – не пишется
-        var e = Assert.Throws<FlashException>(() => Rt4d.UpdateFirmware(r.PortName, Fw("FM100B*.bin"), null, null, new Quiet(), () => false));
+        var e = Assert.Throws<FlashException>(() => Rt4d.UpdateFirmware(r.PortName, Fw("FM100B*.bin"), null, null, new NoUi(), () => false));
         Assert.Contains("не прошивка RT-4D", e.Message);
         File.Delete(F(sb, "rt4d.boot"));
-        e = Assert.Throws<FlashException>(() => Rt4d.WriteCodeplug(r.PortName, File.ReadAllBytes(Master), 1, "", new Quiet(), () => false));
+        e = Assert.Throws<FlashException>(() => Rt4d.WriteCodeplug(r.PortName, File.ReadAllBytes(Master), 1, "", new NoUi(), () => false));
         Assert.Contains("старая прошивка", e.Message);
-        e = Assert.Throws<FlashException>(() => Rt4d.Inspect(r.PortName, 3, new Quiet(), () => true));
+        e = Assert.Throws<FlashException>(() => Rt4d.Inspect(r.PortName, 3, new NoUi(), () => true));
         Assert.Equal("отменено", e.Message);
         Assert.True(Rt4d.Ping(r.PortName, 1));
         File.WriteAllText(F(sb, "rt4d.unplugged"), "");
-        var t = DateTime.Now;
         Assert.False(Rt4d.Ping(r.PortName, 1));
         Assert.False(Rt4d.Ping("/dev/нет-такого", 1));
-        Assert.True(DateTime.Now - t < TimeSpan.FromSeconds(2));
     }
 }

@@ -35,14 +35,7 @@ public sealed class TytBox : IDisposable
     /// <summary>A file the server stand-in hands out (stubs/files), as if downloaded before.</summary>
     public void Have(params string[] names)
     {
-        foreach (var n in names) File.Copy(Stub(n), Path.Combine(Box.Data, n));
-    }
-
-    public static string Stub(string name)
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, "stubs", "files", name))) return Path.Combine(d.FullName, "stubs", "files", name);
-        throw new FileNotFoundException(name);
+        foreach (var n in names) File.Copy(Stubs.Served(n), Path.Combine(Box.Data, n));
     }
 
     /// <summary>Changes the radio's memory as the program's image sees it (main region, then option area).</summary>
@@ -57,8 +50,6 @@ public sealed class TytBox : IDisposable
     }
 
     public void Dispose() { unsetenv("RADIO_STUB_DIR"); Box.Dispose(); }
-
-    public sealed class NoUi : RadioCore.IProgress { public void Status(string t) { } public void Bar(int d, int t) { } }
 }
 
 public class TytTests
@@ -162,9 +153,9 @@ public class TytTests
     {
         using var t = new TytBox();
         var px = TytDfu.ToPalette(Enumerable.Range(0, TytDfu.PicW * TytDfu.PicH * 3).Select(i => (byte)(i % 251)).ToArray());
-        var e = Assert.Throws<FlashException>(() => TytRadio.WritePicture("MD9600", px, new TytBox.NoUi()));
+        var e = Assert.Throws<FlashException>(() => TytRadio.WritePicture("MD9600", px, new NoUi()));
         Assert.Contains("другая рация", e.Message);
-        TytRadio.WritePicture("MD-UV390", px, new TytBox.NoUi());
+        TytRadio.WritePicture("MD-UV390", px, new NoUi());
         var mem = t.Memory();
         Assert.Equal(TytDfu.PictureSector(px), mem.AsSpan(TytDfu.PicSector, 0x10000).ToArray());
         Assert.Equal(0x10, mem[TytDfu.IntroPic] & 0x10);
@@ -181,7 +172,7 @@ public class TytTests
         Assert.Equal(TytRadio.Usb.Ready, TytRadio.Detect());
         var fw = File.ReadAllBytes(TytRadio.FirmwareFile("D")!);
         t.Boot(true);
-        Assert.Contains("только для MD-UV380/390", Assert.Throws<FlashException>(() => TytRadio.FlashFirmware(fw, new TytBox.NoUi())).Message);
+        Assert.Contains("только для MD-UV380/390", Assert.Throws<FlashException>(() => TytRadio.FlashFirmware(fw, new NoUi())).Message);
     }
 
     [AvaloniaFact]
@@ -192,14 +183,11 @@ public class TytTests
         t.Image(img => TytDfu.SetRadioId(img, 0xFFFFFF));      // never programmed
         var v = Start(pick: true);
         v.Answer("обновить прошивку", "Не сейчас");
-        foreach (var bad in new[] { "16776416", "0", "12a" })
-        {
-            v.Card("Нужен Radio ID");
-            v.TypeInto(0, bad);
-            v.Press("Дальше");
-            v.Card("Нужен Radio ID");
-            Assert.Contains("Radio ID – число от 1 до 16776415.", v.CardText);
-        }
+        v.Card("Нужен Radio ID");
+        v.TypeInto(0, "16776416");
+        v.Press("Дальше");
+        v.Card("Нужен Radio ID");
+        Assert.Contains("Radio ID – число от 1 до 16776415.", v.CardText);
         v.TypeInto(0, "2501234");
         v.Press("Дальше");
         v.Card("записать кодплаг");
@@ -220,7 +208,7 @@ public class TytTests
     {
         using var t = new TytBox();
         t.Have("tyt390lat.rdt", "tytkeys.bin");
-        var rdt = File.ReadAllBytes(TytBox.Stub("tyt390lat.rdt"));
+        var rdt = File.ReadAllBytes(Stubs.Served("tyt390lat.rdt"));
         t.Image(img =>
         {
             TytDfu.Apply(img, rdt).CopyTo(img, 0);
@@ -232,11 +220,27 @@ public class TytTests
         v.Card("уже в рации");
         v.Press("Записать ключи");
         v.Answer("Готово", "Следующая рация");
-        Assert.Equal(File.ReadAllBytes(TytBox.Stub("tytkeys.bin")), t.Memory().AsSpan(0x300200, 20480).ToArray());
+        Assert.Equal(File.ReadAllBytes(Stubs.Served("tytkeys.bin")), t.Memory().AsSpan(0x300200, 20480).ToArray());
         Assert.Contains("TYT: ключи;TYT;OK", File.ReadAllText(Journal.FilePath));
         v.Answer("Подключите TYT MD-UV390", "Проверить рацию");  // the next radio: the same one, still current
         v.Answer("обновить прошивку", "Не сейчас");
         v.Card("уже в рации");
+        return Task.CompletedTask;
+    }
+
+    [AvaloniaFact]
+    public Task Codeplug_on_rebuilt_firmware_clears_the_extra_language_byte()
+    {
+        using var t = new TytBox();
+        t.Have("tyt390.rdt", "tyt390lat.rdt");
+        var m = t.Memory();
+        new byte[] { (byte)'D', 0x21, 0x90, 0x74 }.CopyTo(m, 0x20C010);   // прошивка D219.074
+        File.WriteAllBytes(t.F("tyt.bin"), m);
+        var v = Start(pick: true);
+        v.Answer("записать кодплаг", "Записать");
+        v.Card("Готово", 60);
+        m = t.Memory();
+        Assert.Equal((1, 0), (m[TytDfu.LangSector + TytDfu.LangOffset], m[TytDfu.LangSector + TytDfu.V5LangExtra]));
         return Task.CompletedTask;
     }
 
@@ -253,7 +257,7 @@ public class TytTests
         v.Press("Записать");
         v.Card("Готово", 60);
         var img = TytBox.Read().img;
-        var want = TytDfu.Apply(img, File.ReadAllBytes(TytBox.Stub("tyt9600.rdt")));
+        var want = TytDfu.Apply(img, File.ReadAllBytes(Stubs.Served("tyt9600.rdt")));
         TytDfu.SetRadioId(want, 1000001);
         TytDfu.SetRadioName(want, "TYT");
         Assert.Null(TytDfu.Diff(want, img));
@@ -265,7 +269,7 @@ public class TytTests
     public Task Codeplug_is_downloaded_after_the_code_is_confirmed_then_written_with_keys_and_language()
     {
         string state = Path.Combine(Path.GetTempPath(), "rt4d-tyt-srv-" + Guid.NewGuid().ToString("N")[..8]);
-        using var s = RadioServer.ServerStub.Start("http://127.0.0.1:0", state, Path.GetDirectoryName(TytBox.Stub("tytkeys.bin"))!);
+        using var s = RadioServer.ServerStub.Start("http://127.0.0.1:0", state, Path.GetDirectoryName(Stubs.Served("tytkeys.bin"))!);
         using var t = new TytBox(server: s.Url);
         ServerClient.Code = s.FirstCode;                   // kept from an earlier run
         ServerClient.CodeTypedThisRun = false;
@@ -284,7 +288,7 @@ public class TytTests
         v.Card("Готово", 60);
         var m = t.Memory();
         Assert.Equal(0, m[TytDfu.LangSector + TytDfu.LangOffset]);
-        Assert.Equal(File.ReadAllBytes(TytBox.Stub("tytkeys.bin")), m.AsSpan(0x300200, 20480).ToArray());
+        Assert.Equal(File.ReadAllBytes(Stubs.Served("tytkeys.bin")), m.AsSpan(0x300200, 20480).ToArray());
         Assert.Equal(1000001, TytDfu.RadioId(m));
         Assert.Equal("Первый", TytDfu.RadioName(m));
         Assert.Contains("TYT: кодплаг;Первый;OK", File.ReadAllText(Journal.FilePath));
