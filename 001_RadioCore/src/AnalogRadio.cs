@@ -194,6 +194,19 @@ public abstract class AnalogRadio
         return b == 0x06;
     }
 
+    /// <summary>Приветствие режима программирования до 0x06: одна попытка с quick, иначе четыре.</summary>
+    protected bool Greet(Link l, byte[] greeting, bool quick)
+    {
+        bool ok = false;
+        for (int i = 0; i < (quick ? 1 : 4) && !ok && !Stop(); i++)
+        {
+            l.Drain();
+            SendSlow(l, greeting);
+            ok = WaitAck(l, greeting, 400);
+        }
+        return ok;
+    }
+
     protected static void Check(Func<bool> cancel)
     {
         if (cancel()) throw new FlashException("отменено");

@@ -35,14 +35,7 @@ public sealed class T6 : AnalogRadio
 
     protected override bool Enter(Link l, bool quick)
     {
-        bool ok = false;
-        for (int i = 0; i < (quick ? 1 : 4) && !ok && !Stop(); i++)
-        {
-            l.Drain();
-            SendSlow(l, Greeting);
-            ok = WaitAck(l, Greeting, 400);
-        }
-        if (!ok)
+        if (!Greet(l, Greeting, quick))
             return false;
         SendSlow(l, [0x02]);
         if (l.ReadExact(8, 800) == null)

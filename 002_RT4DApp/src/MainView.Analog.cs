@@ -60,11 +60,7 @@ public sealed partial class MainView : UserControl
             return;
         }
 
-        Inputs(new TextBlock
-        {
-            Text = "✓ Можно отключать рацию", FontSize = 26, FontWeight = FontWeight.Bold,
-            TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Color.Parse(Green))
-        });
+        Inputs(CanUnplug());
         var fin = await Ask("Готово", $"{radio.Model}: {plan.Count} каналов кодплага «{title}» записаны за {secs} с – проверено.", "Готово", "Следующая рация");
         Inputs();
         if (fin == "Готово") Close();

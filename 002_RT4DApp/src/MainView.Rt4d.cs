@@ -91,23 +91,8 @@ public sealed partial class MainView : UserControl
             string name = !string.IsNullOrEmpty(server?.RadioName) ? server.RadioName : cur.Name ?? "";
             if (id <= 0 || id >= 16776416)
             {
-                var idBox = new TextBox { Watermark = "например 2501001", Width = 220 };
-                Inputs(new TextBlock { Text = "Radio ID этой рации:" }, idBox);
-                string bad = null;
-                while (true)
-                {
-                    var asked = Ask("Нужен Radio ID", "В рации нет Radio ID, и администратор его не выдал. Введите номер (1–16776415).", "Дальше", "Назад");
-                    Error(bad);     // Ask прячет ошибку – она показывается на новой карточке
-                    if (await asked == "Назад")
-                    {
-                        Inputs();
-                        return;
-                    }
-                    if (int.TryParse(idBox.Text?.Trim(), out id) && id > 0 && id < 16776416) break;
-                    bad = "Radio ID – число от 1 до 16776415.";
-                }
-                Error(null);
-                Inputs();
+                id = await AskRadioId();
+                if (id == 0) return;
             }
             t0 = DateTime.Now;
             cableTimer.Stop();
@@ -128,14 +113,7 @@ public sealed partial class MainView : UserControl
             done += (done != "" ? "\n" : "") + $"Radio ID {id}" + (name != "" ? $", имя «{name}»" : "") + $", кодплаг «{MasterTitle(master)}» записан за {secs} с – проверено.";
         }
 
-        Inputs(new TextBlock
-        {
-            Text = "✓ Можно отключать рацию",
-            FontSize = 26,
-            FontWeight = Avalonia.Media.FontWeight.Bold,
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-            Foreground = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse(Green))
-        });
+        Inputs(CanUnplug());
         var fin = await Ask("Готово", done, "Готово", "Следующая рация");
         Inputs();
         if (fin == "Готово") Close();

@@ -167,26 +167,11 @@ public sealed partial class MainView
         var id = server?.RadioId > 0 ? server.RadioId : TytDfu.RadioId(img);
         var name = !string.IsNullOrEmpty(server?.RadioName) ? server.RadioName : TytDfu.RadioName(img);
         // An id outside 1..16777214 triggers the prompt, but a typed value is accepted only in
-        // 1..16776415. The loop repeats until a valid value is entered or the user picks "Назад".
+        // 1..16776415; "Назад" in the prompt ends this flow.
         if (id <= 0 || id >= 16777215)
         {
-            var idBox = new TextBox { Watermark = "например 2501001", Width = 220 };
-            Inputs(new TextBlock { Text = "Radio ID этой рации:" }, idBox);
-            string bad = null;
-            while (true)
-            {
-                var asked = Ask("Нужен Radio ID", "В рации нет Radio ID, и администратор его не выдал. Введите номер (1–16776415).", "Дальше", "Назад");
-                Error(bad);     // Ask прячет ошибку – она показывается на новой карточке
-                if (await asked == "Назад")
-                {
-                    Inputs();
-                    return;
-                }
-                if (int.TryParse(idBox.Text?.Trim(), out id) && id > 0 && id < 16776416) break;
-                bad = "Radio ID – число от 1 до 16776415.";
-            }
-            Error(null);
-            Inputs();
+            id = await AskRadioId();
+            if (id == 0) return;
         }
 
         // The target image is built from the current image and the codeplug, and then the id and
@@ -254,14 +239,7 @@ public sealed partial class MainView
             catch (System.Exception e) { await Ask("Язык не поменялся", Explain(e), "Назад"); return; }
         }
 
-        Inputs(new TextBlock
-        {
-            Text = "✓ Можно отключать рацию",
-            FontSize = 26,
-            FontWeight = Avalonia.Media.FontWeight.Bold,
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-            Foreground = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse(Green))
-        });
+        Inputs(CanUnplug());
 
         var fin = await Ask("Готово", keysOnly
             ? $"{TytRadio.Title(model)}: ключи шифрования записаны за {secs} с, рация перезапущена."
@@ -467,17 +445,44 @@ public sealed partial class MainView
             return;
         }
 
-        Inputs(new TextBlock
-        {
-            Text = "✓ Можно отключать рацию",
-            FontSize = 26,
-            FontWeight = Avalonia.Media.FontWeight.Bold,
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-            Foreground = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse(Green))
-        });
+        Inputs(CanUnplug());
         var fin = await Ask("Готово", $"{RadioCore.Dm32.Title}: Radio ID {id}, кодплаг «{title}» записан за {secs} с – проверено.",
             "Готово", "Следующая рация");
         Inputs();
         if (fin == "Готово") Close();
+    }
+
+    // Крупная зелёная строка на карточке «Готово»
+    static TextBlock CanUnplug() => new TextBlock
+    {
+        Text = "✓ Можно отключать рацию",
+        FontSize = 26,
+        FontWeight = Avalonia.Media.FontWeight.Bold,
+        TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+        Foreground = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse(Green))
+    };
+
+    // «Нужен Radio ID»: номер 1–16776415 или 0, если человек нажал «Назад»
+    async Task<int> AskRadioId()
+    {
+        var idBox = new TextBox { Watermark = "например 2501001", Width = 220 };
+        Inputs(new TextBlock { Text = "Radio ID этой рации:" }, idBox);
+        string bad = null;
+        int id;
+        while (true)
+        {
+            var asked = Ask("Нужен Radio ID", "В рации нет Radio ID, и администратор его не выдал. Введите номер (1–16776415).", "Дальше", "Назад");
+            Error(bad);     // Ask прячет ошибку – она показывается на новой карточке
+            if (await asked == "Назад")
+            {
+                Inputs();
+                return 0;
+            }
+            if (int.TryParse(idBox.Text?.Trim(), out id) && id > 0 && id < 16776416) break;
+            bad = "Radio ID – число от 1 до 16776415.";
+        }
+        Error(null);
+        Inputs();
+        return id;
     }
 }
