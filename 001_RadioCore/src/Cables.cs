@@ -188,8 +188,11 @@ public static class Cables
 
         {
             using var p = Process.Start(psi)!;
-            p.WaitForExit(120_000);
-            return (true, "драйвер установлен");
+            if (!p.WaitForExit(120_000))
+                return (false, "установка драйвера не закончилась за 2 минуты");
+            // 259 – подходящего устройства сейчас нет (драйвер добавлен), 3010 – нужна перезагрузка
+            return p.ExitCode is 0 or 259 or 3010 ? (true, "драйвер установлен")
+                : (false, $"драйвер не установлен (pnputil: код {p.ExitCode})");
         }
         catch (Win32Exception)
         {
@@ -262,7 +265,10 @@ public static class Cables
             string? vid = null, pid = null;
             try
             {
-                var dev = new DirectoryInfo(Path.GetFullPath(Path.Combine("/sys/class/tty", Path.GetFileName(p), "device")));
+                // обе ссылки (класс tty и device) раскрываем, иначе родители – не те, что у устройства
+                var tty = new DirectoryInfo(Path.Combine("/sys/class/tty", Path.GetFileName(p)));
+                var link = new DirectoryInfo(Path.Combine(tty.ResolveLinkTarget(true)?.FullName ?? tty.FullName, "device"));
+                var dev = link.ResolveLinkTarget(true) as DirectoryInfo ?? link;
                 while (dev != null && vid == null)
                 {
                     if (File.Exists(Path.Combine(dev.FullName, "idVendor")))

@@ -27,7 +27,7 @@ public static class Journal
             using var w = new StreamWriter(FilePath, true, new UTF8Encoding(true));   // BOM – чтобы Excel понимал кодировку
             if (first)
                 w.WriteLine("Время;RadioID;Что делали;Имя;Итог;Подробности;Компьютер");
-            w.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss};{(id > 0 ? id.ToString() : "")};{C(what)};{C(name)};{result};{C(details)};{Environment.MachineName}");
+            w.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss};{(id > 0 ? id.ToString() : "")};{C(what)};{C(name)};{C(result)};{C(details)};{Environment.MachineName}");
         }
         catch { /* журнал – не помеха работе */ }
 

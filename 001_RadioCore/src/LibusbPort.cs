@@ -129,10 +129,11 @@ public sealed partial class LibusbPort : IDfuPort, IDisposable
     public byte[] Upload(ushort block, int len, Action? after)
     {
         var buf = new byte[len];
-        if (Ctl(0xA1, 2, block, buf, len) == int.MinValue)
+        int n = Ctl(0xA1, 2, block, buf, len);
+        if (n == int.MinValue)
             throw new DfuException("рация отключилась от USB");
         after?.Invoke();
-        return buf;
+        return n < len ? buf[..n] : buf;   // короткий ответ – столько, сколько рация прислала
     }
 
     public byte[]? Status()
