@@ -17,7 +17,6 @@ public sealed class Dm32Radio(string stateDir) : PtyRadio(stateDir)
     public override string Kind => "dm32";
     public string CalibrationLog => Path.Combine(StateDir, "dm32.calibration-writes");
 
-    readonly byte[] window = new byte[Greeting.Length];
     SortedDictionary<byte, byte[]>? mem;
     bool wrote;
 
@@ -28,9 +27,7 @@ public sealed class Dm32Radio(string stateDir) : PtyRadio(stateDir)
         if (mem != null && Command(b)) return;
         // вне сеанса (или чужой байт) – ждём приветствия, чужие байты пропускаем
         mem = null;
-        Array.Copy(window, 1, window, 0, window.Length - 1);
-        window[^1] = (byte)b;
-        if (window.AsSpan().SequenceEqual(Greeting))
+        if (Greeted(b, Greeting))
         {
             mem = Load();
             wrote = false;

@@ -33,6 +33,17 @@ public abstract class PtyRadio : IDisposable
     /// <summary>File that keeps the radio's memory across runs.</summary>
     protected string MemoryFile => Path.Combine(StateDir, Kind + ".bin");
     public bool Plugged => !File.Exists(Path.Combine(StateDir, Kind + ".unplugged"));
+    readonly List<byte> heard = [];
+
+    /// <summary>Keeps the last bytes heard outside a session; true once they are the greeting.</summary>
+    protected bool Greeted(int b, byte[] greeting)
+    {
+        heard.Add((byte)b);
+        if (heard.Count > greeting.Length) heard.RemoveAt(0);
+        if (!heard.SequenceEqual(greeting)) return false;
+        heard.Clear();
+        return true;
+    }
 
     protected PtyRadio(string stateDir)
     {

@@ -12,7 +12,6 @@ public sealed class Uv82Radio : PtyRadio
     const int Size = 0xC80, Factory = 0xC40;
     static readonly byte[] Greeting = Encoding.ASCII.GetBytes("PROGUV82");
     byte[] mem = [];
-    readonly List<byte> heard = [];
     bool session;
 
     public override string Kind => "uv82";
@@ -63,11 +62,8 @@ public sealed class Uv82Radio : PtyRadio
             }
             session = false;
         }
-        heard.Add((byte)b);
-        if (heard.Count > Greeting.Length) heard.RemoveAt(0);
-        if (heard.SequenceEqual(Greeting))
+        if (Greeted(b, Greeting))
         {
-            heard.Clear();
             mem = File.Exists(MemoryFile) ? File.ReadAllBytes(MemoryFile) : New();
             Send(0x06);
             session = true;
