@@ -1,5 +1,5 @@
 // Stand-in: a Baofeng DM-32UV on its programming cable, speaking the protocol of
-// 001_RadioCore/src/Dm32.cs. Memory: 1024-byte blocks kept in <state>/dm32.bin in the codeplug
+// RadioCore/src/Dm32.cs. Memory: 1024-byte blocks kept in <state>/dm32.bin in the codeplug
 // file format ("DM32CPS1", then id + 1024 bytes per block). Blocks 0xC0–0xFF are calibration:
 // a write to them is refused and recorded in <state>/dm32.calibration-writes.
 using System.Text;

@@ -1,5 +1,5 @@
 // Stand-in: a Radtel RT-4D on its programming cable, speaking the protocol of
-// 001_RadioCore/src/Rt4d.cs. Memory (rt4d.bin in the state dir): 64 bytes of firmware info
+// RadioCore/src/Rt4d.cs. Memory (rt4d.bin in the state dir): 64 bytes of firmware info
 // (MCU version, codeplug layout, DMR version, font loaded) and the 4352-byte codeplug, read at
 // each greeting, so a radio swapped while unplugged is another radio. No memory file: a factory
 // radio with old firmware 2.05 (layout 1) and no codeplug. rt4d.boot in the state dir: the

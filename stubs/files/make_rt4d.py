@@ -1,6 +1,6 @@
 # Stand-ins for the Radtel RT-4D files, made by this script:
 # - stubs/files/codeplug.bin: the master codeplug the server hands out. Format as in
-#   001_RadioCore/src/Rt4d.cs: "RT4DCP", layout 2, Radio ID 0 and no name (the program writes
+#   RadioCore/src/Rt4d.cs: "RT4DCP", layout 2, Radio ID 0 and no name (the program writes
 #   each radio's own), 128 channels of 32 bytes from 0x100.
 # - stubs/firmware/RT4D_MCU_V3.12.bin, FM100B_V1.2.3_45.bin, rt4d_unicode.bin: the bundled
 #   firmware (MCU, DMR module, font). Header "R4FW", part (M/D/U), codeplug layout, version
