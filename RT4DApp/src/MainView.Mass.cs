@@ -18,7 +18,7 @@ public sealed partial class MainView : UserControl
             ServerName = server?.RadioName ?? "",
         };
         foreach (var k in new[] { "tyt390", "tyt390lat", "tyt9600" })
-            if (ServerClient.TytLocal(k).data is { } rdt) job.Tyt[k] = rdt;
+            if (ServerClient.LocalFile(k).data is { } rdt) job.Tyt[k] = rdt;
         string port = SelectedPort;
         if ((job.Master == null || port == null) && job.Tyt.Count == 0)
         {

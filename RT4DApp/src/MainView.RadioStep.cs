@@ -315,7 +315,7 @@ public sealed partial class MainView : UserControl
         {
             if (kind == "dm32")
             {
-                (string hw, string fw, Dictionary<byte, byte[]> blocks) r = default;
+                (string fw, string date, Dictionary<byte, byte[]> blocks) r = default;
                 polledAnalog = false;
                 try
                 {
@@ -333,7 +333,7 @@ public sealed partial class MainView : UserControl
                     // Restarted before the flow so the timer runs during it. The finally block
                     // starts it again on every other exit.
                     cableTimer.Start();
-                    await Dm32Flow(r.hw, r.fw, r.blocks, port);
+                    await Dm32Flow(r.fw, r.date, r.blocks, port);
                     return (true, null);
                 }
             }

@@ -51,7 +51,7 @@ namespace RT4DApp
                     dm32Firmware == null
                         ? "Прошивка DM-32UV: видна после чтения рации"
                         : "Прошивка DM-32UV: " + dm32Firmware + (string.IsNullOrEmpty(dm32Date) ? "" : " (дата сборки " + dm32Date + ")"));
-                bool have = ServerClient.TytHave("dm32");
+                bool have = ServerClient.HaveFile("dm32");
                 // Green means the file is already local. Yellow means the server lists a hash, so
                 // the file will download on connect. Red means neither.
                 StatusRow(have ? Green : !string.IsNullOrEmpty(server?.Dm32Sha) ? Yellow : Red,
@@ -87,8 +87,8 @@ namespace RT4DApp
                 // A 390 counts as having a codeplug when either the tyt390 or the tyt390lat file
                 // is present.
                 bool have = u9600
-                    ? ServerClient.TytHave("tyt9600")
-                    : ServerClient.TytHave("tyt390") || ServerClient.TytHave("tyt390lat");
+                    ? ServerClient.HaveFile("tyt9600")
+                    : ServerClient.HaveFile("tyt390") || ServerClient.HaveFile("tyt390lat");
                 bool get = !string.IsNullOrEmpty(u9600 ? server?.Tyt9600Sha : server?.Tyt390Sha);
                 if (have)
                 {
@@ -504,7 +504,7 @@ namespace RT4DApp
 
             // Reached only when the server state is "ok".
             UpdateStatus();
-            if (server.AppSignatureBad)
+            if (server.AppUpdateBad)
             {
                 await Ask("Обновление не прошло проверку",
                     "Пакет программы на сервере не прошёл проверку подписи – обновление пропущено. Сообщите администратору.",
@@ -535,8 +535,8 @@ namespace RT4DApp
                                 "При обрыве связи попробую продолжить скачивание. Можно отменить и остаться на текущей версии.",
                                 (ui, cancel) =>
                                 {
-                                    string file = ServerClient.ApplyUpdate(update, ui, cancel);
-                                    // The cancel flag is checked after ApplyUpdate returns, so
+                                    string file = ServerClient.DownloadUpdate(update, ui, cancel);
+                                    // The cancel flag is checked after DownloadUpdate returns, so
                                     // path stays null for a cancelled download and Restart is
                                     // never reached.
                                     if (cancel())

@@ -107,7 +107,7 @@ public sealed partial class MainView
 
         var kindFile = TytRadio.KindOf(model, ver);
         var sha = TytRadio.ShaOf(kindFile, server);
-        var (rdt, fileSha) = ServerClient.TytLocal(kindFile);
+        var (rdt, fileSha) = ServerClient.LocalFile(kindFile);
         // Downloading happens only when the server names a hash, the local copy differs and the
         // app is online. Otherwise the local file is used as is, and it may be null.
         if (!string.IsNullOrEmpty(sha) && sha != fileSha && !offline)
@@ -125,7 +125,7 @@ public sealed partial class MainView
 
             try
             {
-                await Busy("Скачиваю кодплаг TYT…", TytRadio.Title(model), (_, _) => rdt = ServerClient.DownloadTyt(kindFile, sha));
+                await Busy("Скачиваю кодплаг TYT…", TytRadio.Title(model), (_, _) => rdt = ServerClient.DownloadFile(kindFile, sha));
             }
             catch (System.Exception e)
             {
@@ -150,12 +150,12 @@ public sealed partial class MainView
         {
             // Keys apply only to non-MD9600 models. A failed key download is not fatal: kd keeps
             // the local copy, which may be null, and the codeplug is then written without keys.
-            var (kd, kdSha) = ServerClient.TytLocal("tytkeys");
+            var (kd, kdSha) = ServerClient.LocalFile("tytkeys");
             if (!string.IsNullOrEmpty(server?.TytKeysSha) && server.TytKeysSha != kdSha && !offline)
             {
                 try
                 {
-                    await Busy("Скачиваю ключи шифрования TYT…", TytRadio.Title(model), (_, _) => kd = ServerClient.DownloadTyt("tytkeys", server.TytKeysSha));
+                    await Busy("Скачиваю ключи шифрования TYT…", TytRadio.Title(model), (_, _) => kd = ServerClient.DownloadFile("tytkeys", server.TytKeysSha));
                 }
                 catch (System.Exception e) { await Ask("Ключи шифрования не скачались", e.Message + "\n\nКодплаг запишу без ключей.", "Продолжить"); }
             }
@@ -388,7 +388,7 @@ public sealed partial class MainView
         RadioCore.Dm32.Backup(img);
 
         var sha = server?.Dm32Sha;
-        var (file, fileSha) = ServerClient.TytLocal("dm32");
+        var (file, fileSha) = ServerClient.LocalFile("dm32");
         if (!string.IsNullOrEmpty(sha) && sha != fileSha && !offline)
         {
             if (!ServerClient.CodeTypedThisRun && ServerClient.Code != null &&
@@ -396,7 +396,7 @@ public sealed partial class MainView
                 return;
             try
             {
-                await Busy("Скачиваю кодплаг DM-32UV…", ServerClient.Dm32Name, (_, _) => file = ServerClient.DownloadTyt("dm32", sha));
+                await Busy("Скачиваю кодплаг DM-32UV…", ServerClient.Dm32Name, (_, _) => file = ServerClient.DownloadFile("dm32", sha));
             }
             catch (System.Exception e) { await Ask("Не удалось скачать кодплаг", e.Message, "Назад"); return; }
             UpdateStatus();

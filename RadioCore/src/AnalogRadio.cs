@@ -106,8 +106,8 @@ public abstract class AnalogRadio
     public abstract int Capacity { get; }
     /// <summary>Хранит ли рация байт по этому адресу (остальные читаются как придётся и не сверяются).</summary>
     protected virtual bool Stored(int addr) => true;
-    /// <summary>Состояния линий кабеля (second – DTR, cmd – RTS), пробуются по очереди при входе в программирование.</summary>
-    protected abstract (bool second, bool cmd)[] Lines { get; }
+    /// <summary>Состояния линий кабеля (dtr, rts), пробуются по очереди при входе в программирование.</summary>
+    protected abstract (bool dtr, bool rts)[] Lines { get; }
     /// <summary>Диапазоны адресов [от, до), которые программа записывает.</summary>
     public abstract (int, int)[] Written { get; }
     /// <summary>Диапазоны, сверяемые после записи (только хранимые байты).</summary>
@@ -155,10 +155,10 @@ public abstract class AnalogRadio
         try
         {
             using var l = new Link(port);
-            foreach (var (second, cmd) in Lines)
+            foreach (var (dtr, rts) in Lines)
             {
                 Check(cancel);
-                l.Lines(second, cmd);
+                l.Lines(dtr, rts);
                 if (Enter(l, quick))
                     return work(l);
             }

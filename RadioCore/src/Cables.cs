@@ -91,7 +91,7 @@ public static class Cables
             foreach (ManagementObject m in s.Get())
             {
                 string id = (string)(m["PNPDeviceID"] ?? ""), name = (string)(m["Name"] ?? "");
-                int problem = Convert.ToInt32(m["ConfigManagerErrorCode"] ?? 0);
+                int errorCode = Convert.ToInt32(m["ConfigManagerErrorCode"] ?? 0);
                 var hw = Regex.Match(id, @"VID_([0-9A-F]{4})[&+]PID_([0-9A-F]{4})", RegexOptions.IgnoreCase);
                 if (!hw.Success)
                     continue;
@@ -101,7 +101,7 @@ public static class Cables
                     continue;
                 if (port.Success && !seen.Add(port.Groups[1].Value))
                     continue;
-                if (chip == "FTDI" && !port.Success && problem == 0)
+                if (chip == "FTDI" && !port.Success && errorCode == 0)
                     continue;   // FTDI без порта и без ошибки – не отдельный кабель
                 var c = new Cable
                 {
@@ -109,23 +109,23 @@ public static class Cables
                     Chip = chip ?? "USB-serial", Vid = hw.Groups[1].Value.ToUpperInvariant(),
                     Pid = hw.Groups[2].Value.ToUpperInvariant(), Description = name
                 };
-                if (problem == 28 || problem == 1 || (chip != null && c.Port == null && problem != 0))
+                if (errorCode == 28 || errorCode == 1 || (chip != null && c.Port == null && errorCode != 0))
                 {
                     c.Problem = $"для кабеля {c.Chip} не установлен драйвер";
                     c.NeedsDriver = folder != null;
                 }
-                else if (problem == 10 && chip == "PL2303")
+                else if (errorCode == 10 && chip == "PL2303")
                 {
                     c.Problem =
                         "кабель на поддельном или устаревшем чипе PL2303 – Windows его не запускает. " +
                         "Возьмите другой кабель (лучше на CH340 или CP2102)";
                 }
-                else if (problem is 10 or 31 or 39)
+                else if (errorCode is 10 or 31 or 39)
                 {
-                    c.Problem = $"драйвер кабеля {c.Chip} не запустился (код {problem})";
+                    c.Problem = $"драйвер кабеля {c.Chip} не запустился (код {errorCode})";
                     c.NeedsDriver = folder != null;
                 }
-                else if (problem == 22)
+                else if (errorCode == 22)
                     c.Problem = "кабель отключён в Диспетчере устройств";
                 result.Add(c);
             }
@@ -179,9 +179,9 @@ public static class Cables
         var list = folders.Where(d => d != null && !d.Contains('"') && !d.Contains('%')).Distinct().ToList();
         if (list.Count == 0)
             return (false, "в комплекте нет подходящего драйвера");
-        bool xp = Environment.OSVersion.Version.Major < 10;
+        bool oldWindows = Environment.OSVersion.Version.Major < 10;
         string cmd = string.Join(" & ", list.Select(d =>
-            xp ? $"pnputil -i -a \"{d}\\*.inf\"" : $"pnputil /add-driver \"{d}\\*.inf\" /subdirs /install"));
+            oldWindows ? $"pnputil -i -a \"{d}\\*.inf\"" : $"pnputil /add-driver \"{d}\\*.inf\" /subdirs /install"));
         var psi = new ProcessStartInfo("cmd.exe", "/c " + cmd)
         { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden };
         try

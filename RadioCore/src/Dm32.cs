@@ -19,7 +19,7 @@ namespace RadioCore;
 public static class Dm32
 {
     public const string Title = "Baofeng DM-32UV";
-    public const int Size = 1024;
+    public const int BlockSize = 1024;
     const byte Ack = 0x06, Nak = 0x15;
     static readonly byte[] Greeting = Encoding.ASCII.GetBytes("\x02DM32UV");
     static readonly byte[] Magic = Encoding.ASCII.GetBytes("DM32CPS1");
@@ -27,7 +27,7 @@ public static class Dm32
 
     public static bool Calibration(byte id) => id >= 0xC0;
 
-    public static (string hw, string fw, Dictionary<byte, byte[]> blocks) ReadRadio(string port, IProgress ui, Func<bool> cancel)
+    public static (string fw, string date, Dictionary<byte, byte[]> blocks) ReadRadio(string port, IProgress ui, Func<bool> cancel)
     {
         ui.Status($"Подключаюсь к {Title}…");
         var sp = Connect(port, 4);
@@ -93,11 +93,11 @@ public static class Dm32
     public static Dictionary<byte, byte[]> FromCpsFile(byte[] file)
     {
         if (file.Length <= Magic.Length || !file.AsSpan(0, Magic.Length).SequenceEqual(Magic)
-            || (file.Length - Magic.Length) % (Size + 1) != 0)
+            || (file.Length - Magic.Length) % (BlockSize + 1) != 0)
             throw new FlashException("файл кодплага DM-32UV повреждён – скачайте его заново");
         var r = new Dictionary<byte, byte[]>();
-        for (int o = Magic.Length; o < file.Length; o += Size + 1)
-            r[file[o]] = file[(o + 1)..(o + 1 + Size)];
+        for (int o = Magic.Length; o < file.Length; o += BlockSize + 1)
+            r[file[o]] = file[(o + 1)..(o + 1 + BlockSize)];
         return r;
     }
 
@@ -125,7 +125,7 @@ public static class Dm32
     {
         var list = new List<(string name, double rx)>();
         foreach (var (_, b) in cps.Where(c => c.Key is >= 0x10 and <= 0x1F).OrderBy(c => c.Key))
-            for (int o = 0; o < Size; o += 32)
+            for (int o = 0; o < BlockSize; o += 32)
             {
                 uint rx = BinaryPrimitives.ReadUInt32LittleEndian(b.AsSpan(o + 16));
                 if (rx == 0xFFFFFFFF) continue;
@@ -212,7 +212,7 @@ public static class Dm32
         {
             sp.DiscardInBuffer();
             sp.Write([(byte)'R', id], 0, 2);
-            var r = ReadExact(sp, Size + 3, 2000);
+            var r = ReadExact(sp, BlockSize + 3, 2000);
             if (r != null && r[0] == 'D' && r[1] == id && Sum(r[2..^1]) == r[^1])
                 return r[2..^1];
         }

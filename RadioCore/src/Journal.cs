@@ -20,14 +20,14 @@ public static class Journal
 
     private static void WriteLocked(int id, string name, string what, string result, string details)
     {
-        string C(string s) => (s ?? "").Replace(';', ',').Replace('\n', ' ').Replace('\r', ' ');
+        string Clean(string s) => (s ?? "").Replace(';', ',').Replace('\n', ' ').Replace('\r', ' ');
         try
         {
             bool first = !File.Exists(FilePath);
             using var w = new StreamWriter(FilePath, true, new UTF8Encoding(true));   // BOM – чтобы Excel понимал кодировку
             if (first)
                 w.WriteLine("Время;RadioID;Что делали;Имя;Итог;Подробности;Компьютер");
-            w.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss};{(id > 0 ? id.ToString() : "")};{C(what)};{C(name)};{C(result)};{C(details)};{Environment.MachineName}");
+            w.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss};{(id > 0 ? id.ToString() : "")};{Clean(what)};{Clean(name)};{Clean(result)};{Clean(details)};{Environment.MachineName}");
         }
         catch { /* журнал – не помеха работе */ }
 

@@ -44,7 +44,7 @@ public static class Rt4d
             return st;
         ui.Status(full ? "Читаю рацию…" : "Узнаю Radio ID и имя рации…");
         var head = ReadBlock(sp, 0);
-        if (head.AsSpan(0, 6).SequenceEqual(Magic))
+        if (head.AsSpan(0, Magic.Length).SequenceEqual(Magic))
         {
             st.RadioId = BitConverter.ToInt32(head, IdAt);
             st.Name = Text(head, NameAt, NameLen);
@@ -78,7 +78,7 @@ public static class Rt4d
     }
 
     public static bool LooksLikeCodeplug(byte[] data) =>
-        data.Length == Size && data.AsSpan(0, 6).SequenceEqual(Magic) && data[6] == Layout;
+        data.Length == Size && data.AsSpan(0, Magic.Length).SequenceEqual(Magic) && data[6] == Layout;
 
     // «RT4D_MCU_V3.12.bin» → «3.12»
     public static string? VersionFromFileName(string? path)

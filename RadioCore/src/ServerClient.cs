@@ -19,7 +19,7 @@ public static class ServerClient
     static readonly HttpClient updates = new() { Timeout = Timeout.InfiniteTimeSpan };   // сроки ведёт UpdateDownload
     static readonly JsonSerializerOptions opt = new() { IncludeFields = true, PropertyNameCaseInsensitive = true, WriteIndented = true };
     static ServerStatus? last;       // последний ответ сервера
-    static AppUpdate? applied;       // скачанное обновление, которое запустит Restart
+    static AppUpdate? downloaded;       // скачанное обновление, которое запустит Restart
 
     public static string AppVersionText =>
         (Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(1, 0, 0)).ToString(3);
@@ -138,9 +138,9 @@ public static class ServerClient
                     Size = (long?)a["size"] ?? 0,
                     Mandatory = (bool?)a["mandatory"] ?? false,
                 };
-                // Вёрстка без номера версии, имени файла или настоящего sha256 – не предлагаем
+                // Описание обновления без номера версии, имени файла или настоящего sha256 – не предлагаем
                 if (u.Version == null || u.File == "" || u.Size <= 0 || u.Sha256.Length != 64 || !u.Sha256.All(Uri.IsHexDigit))
-                    s.AppSignatureBad = true;
+                    s.AppUpdateBad = true;
                 else
                     s.App = u;
             }
@@ -187,7 +187,7 @@ public static class ServerClient
     static string UpdateDir => Path.Combine(AppPaths.DataDir, "обновление");
     static string UpdateMarker => Path.Combine(AppPaths.DataDir, "update.json");
 
-    public static string ApplyUpdate(AppUpdate update, IProgress ui, Func<bool> cancel)
+    public static string DownloadUpdate(AppUpdate update, IProgress ui, Func<bool> cancel)
     {
         var data = UpdateDownload.Fetch(updates,
             () => new HttpRequestMessage(HttpMethod.Get, Url("api/update/" + Uri.EscapeDataString(update.File))), update.Size, ui, cancel);
@@ -196,7 +196,7 @@ public static class ServerClient
         Directory.CreateDirectory(UpdateDir);
         string path = Path.Combine(UpdateDir, Path.GetFileName(update.File));
         File.WriteAllBytes(path, data);
-        applied = update;
+        downloaded = update;
         return path;
     }
 
@@ -209,7 +209,7 @@ public static class ServerClient
             File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         File.WriteAllText(UpdateMarker, new JsonObject
         {
-            ["target"] = applied?.Version?.ToString(3) ?? "",
+            ["target"] = downloaded?.Version?.ToString(3) ?? "",
             ["from"] = AppVersionText,
         }.ToJsonString());
         try
@@ -337,29 +337,29 @@ public static class ServerClient
     }
 
     // ---- файлы TYT и DM-32UV ----
-    static string TytFile(string kind) => Path.Combine(AppPaths.DataDir, kind switch
+    static string FilePath(string kind) => Path.Combine(AppPaths.DataDir, kind switch
     {
         "tytkeys" => "tytkeys.bin",
         "dm32" => "dm32.bin",
         _ => kind + ".rdt",
     });
 
-    public static bool TytHave(string kind) => File.Exists(TytFile(kind));
+    public static bool HaveFile(string kind) => File.Exists(FilePath(kind));
 
-    public static (byte[]? data, string? sha) TytLocal(string kind)
+    public static (byte[]? data, string? sha) LocalFile(string kind)
     {
-        if (!TytHave(kind))
+        if (!HaveFile(kind))
             return (null, null);
-        var data = File.ReadAllBytes(TytFile(kind));
+        var data = File.ReadAllBytes(FilePath(kind));
         return (data, Sha(data));
     }
 
-    public static byte[] DownloadTyt(string kind, string sha)
+    public static byte[] DownloadFile(string kind, string sha)
     {
         var data = Fetch("api/file/" + kind + "?" + Query);
         if (Sha(data) != sha.ToLowerInvariant())
             throw new FlashException("Файл скачался с ошибкой: контрольная сумма не совпала. Попробуйте ещё раз.");
-        File.WriteAllBytes(TytFile(kind), data);
+        File.WriteAllBytes(FilePath(kind), data);
         if (kind == "dm32" && !string.IsNullOrEmpty(last?.Dm32Name))
             File.WriteAllText(Dm32NameFile, last.Dm32Name);
         return data;

@@ -10,7 +10,7 @@ namespace RadioCore;
  */
 public sealed class T6 : AnalogRadio
 {
-    private const int Size = 0x400, ChBase = 16;
+    private const int Size = 0x400, ChBase = 16, ChLen = 16;
     private static readonly byte[] Greeting = Encoding.ASCII.GetBytes("\x02T3OGR8M");
     private static readonly byte[] Empty =
         [0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF,
@@ -21,11 +21,11 @@ public sealed class T6 : AnalogRadio
 
     public override string Model => "Turbosky T6";
     public override string Kind => "t6";
-    public override int Capacity => ChBase;
+    public override int Capacity => 16;
 
     // в каждых 16 байтах хранятся первые 13
     protected override bool Stored(int addr) => (addr & 15) < 13;
-    protected override (bool second, bool cmd)[] Lines =>
+    protected override (bool dtr, bool rts)[] Lines =>
         [(true, true), (true, false)];
 
     public override (int, int)[] Written => [(0, Size)];
@@ -136,12 +136,12 @@ public sealed class T6 : AnalogRadio
         // шаблон записи – первый занятый канал в памяти рации или стандартный
         byte[]? template = null;
         for (int s = 0; s < Capacity && template == null; s++)
-            if (img[ChBase + s * ChBase] != 0xFF)
-                template = img.Skip(ChBase + s * ChBase).Take(ChBase).ToArray();
+            if (img[ChBase + s * ChLen] != 0xFF)
+                template = img.Skip(ChBase + s * ChLen).Take(ChLen).ToArray();
         template ??= [0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFC, 0x00, 0x05, 0xFF];
         for (int i = 0; i < Capacity; i++)
         {
-            int o = ChBase + i * ChBase;
+            int o = ChBase + i * ChLen;
             if (i >= plan.Count)
             {
                 Empty.CopyTo(output, o);
@@ -163,7 +163,7 @@ public sealed class T6 : AnalogRadio
         var list = new List<AChannel>();
         for (int i = 0; i < Capacity; i++)
         {
-            int o = ChBase + i * ChBase;
+            int o = ChBase + i * ChLen;
             if (!(img[o] == 0xFF && img[o + 1] == 0xFF))
                 list.Add(new AChannel
                 {

@@ -35,7 +35,7 @@ public sealed class Uv82 : AnalogRadio
     public override string Model => "Baofeng UV-82";
     public override string Kind => "uv82";
     public override int Capacity => 128;
-    protected override (bool second, bool cmd)[] Lines => [(true, false), (false, false)];
+    protected override (bool dtr, bool rts)[] Lines => [(true, false), (false, false)];
     public override (int, int)[] Written => [(0, Setup + 64)];
     public override (int, int)[] Verified => [(0, Setup + 64)];
 

@@ -8,7 +8,7 @@ namespace RadioStubs;
 
 public sealed class Dm32Radio(string stateDir) : PtyRadio(stateDir)
 {
-    const int Size = 1024;
+    const int BlockSize = 1024;
     static readonly byte[] Greeting = Encoding.ASCII.GetBytes("\x02DM32UV");
     static readonly byte[] Ident = Encoding.ASCII.GetBytes("DM-32UV|V1.08|2024-03-18");
     // настройки, каналы, контакты, зоны, ключи, калибровка
@@ -53,7 +53,7 @@ public sealed class Dm32Radio(string stateDir) : PtyRadio(stateDir)
             }
             case 'W':
             {
-                var p = Read(Size + 2, 500);
+                var p = Read(BlockSize + 2, 500);
                 if (p == null) return true;
                 byte id = p[0];
                 var d = p[1..^1];
@@ -84,14 +84,14 @@ public sealed class Dm32Radio(string stateDir) : PtyRadio(stateDir)
         if (File.Exists(MemoryFile))
         {
             var f = File.ReadAllBytes(MemoryFile);
-            for (int o = 8; o + Size < f.Length; o += Size + 1) m[f[o]] = f[(o + 1)..(o + 1 + Size)];
+            for (int o = 8; o + BlockSize < f.Length; o += BlockSize + 1) m[f[o]] = f[(o + 1)..(o + 1 + BlockSize)];
             return m;
         }
         // заводская рация: пустая память, Radio ID 0, калибровка своя у каждой рации
         var rnd = new Random();
         foreach (byte id in Ids)
         {
-            var d = new byte[Size];
+            var d = new byte[BlockSize];
             if (id >= 0xC0) rnd.NextBytes(d);
             else if (id != 0) Array.Fill(d, (byte)0xFF);
             m[id] = d;

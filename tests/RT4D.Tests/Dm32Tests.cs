@@ -5,12 +5,12 @@ namespace RT4D.Tests;
 
 public class Dm32Tests
 {
-    static byte[] Fill(byte v) => Enumerable.Repeat(v, Dm32.Size).ToArray();
+    static byte[] Fill(byte v) => Enumerable.Repeat(v, Dm32.BlockSize).ToArray();
 
     // рация: настройки с Radio ID, пустые каналы, калибровка
     static Dictionary<byte, byte[]> Radio(int id)
     {
-        var s = new byte[Dm32.Size];
+        var s = new byte[Dm32.BlockSize];
         BitConverter.GetBytes(id).CopyTo(s, 0);
         return new() { [0] = s, [0x10] = Fill(0xFF), [0xC0] = Fill(0x5A) };
     }
@@ -46,7 +46,7 @@ public class Dm32Tests
     [Fact]
     public void Damaged_codeplug_file_is_refused()
     {
-        var f = System.Text.Encoding.ASCII.GetBytes("DM32CPS1").Concat(new byte[1024]).ToArray();   // блок оборван
+        var f = System.Text.Encoding.ASCII.GetBytes("DM32CPS1").Concat(new byte[Dm32.BlockSize]).ToArray();   // блок оборван
         Assert.Contains("повреждён", Assert.Throws<FlashException>(() => Dm32.FromCpsFile(f)).Message);
     }
 

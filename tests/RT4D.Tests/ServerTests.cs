@@ -283,9 +283,9 @@ public class ServerTests
         Assert.Equal(("fp3", 1), (ServerClient.Local!.Fingerprint, ServerClient.Local.Version));
         Assert.True(ServerClient.IsCurrent(s.Codeplug));
 
-        Assert.Throws<FlashException>(() => ServerClient.DownloadTyt("dm32", s.Tyt390Sha + "0"));
-        Assert.False(ServerClient.TytHave("dm32"));
-        ServerClient.DownloadTyt("dm32", s.Dm32Sha);
-        Assert.Equal(s.Dm32Sha, ServerClient.TytLocal("dm32").sha);
+        Assert.Throws<FlashException>(() => ServerClient.DownloadFile("dm32", s.Tyt390Sha + "0"));
+        Assert.False(ServerClient.HaveFile("dm32"));
+        ServerClient.DownloadFile("dm32", s.Dm32Sha);
+        Assert.Equal(s.Dm32Sha, ServerClient.LocalFile("dm32").sha);
     }
 }

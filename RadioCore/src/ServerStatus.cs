@@ -8,7 +8,7 @@ namespace RadioCore
     {
         public Version Version;      // полный номер актуальной версии
         public string Notes;         // notes актуальной версии
-        public string File;          // имя файла установщика из вёрстки
+        public string File;          // имя файла установщика из описания обновления
         public string Sha256;        // sha256 установщика (эталон проверки)
         public long Size;            // размер установщика, байты
         public bool Mandatory;       // версия старше min (или --force) — без «отложить»
@@ -21,14 +21,14 @@ namespace RadioCore
         /// <summary>
         /// Has no initializer, unlike RadioName and CodeplugState, so it stays null until set.
         /// </summary>
-        public string State; // READY, CONNECTED, NO_DEVICE-SPORT, NO_DEVICE-RF-вариант, FROZEN, UPDATE_STALE, UPDATE_ERROR, BUSY, ERR, ERR-грязный, OFFLINE, empty
+        public string State; // ok, nocode, unknown, revoked, limit, ratelimit, error; у запроса доступа – pending, approved, rejected
         public string Error;
         public string User;
         /// <summary>
         /// Null when there is no update to offer; check before reading its fields.
         /// </summary>
         public AppUpdate App;       // обновление приложения, если есть более новое
-        public bool AppSignatureBad; // вёрстка содержит установщик, но подпись не сошлась — не качать
+        public bool AppUpdateBad;    // в описании обновления нет версии, файла или настоящего sha256 — не качать
         public CodeplugInfo Codeplug; // текущий кодплаг в радио (проверка, dir/codeplug.json)
         public int RadioId;         // device_id активной рации (0, если не опознана)
         public string CodeplugLatest;
@@ -38,10 +38,10 @@ namespace RadioCore
         /// </summary>
         public List<CodeplugInfo> History = new List<CodeplugInfo>();
         public string RadioName = "";  // имя активной рации (name_current первой из active)
-        // Состояние второй очереди (пункт 4 ТЗ): актуальность кодплага. Пусто = не можем ответить
+        // Актуальность кодплага. Пусто = не можем ответить
         // (нет свежего stats) → нейтрально. Связь идёт, пока ответ /status втягивает, так что
         // устаревший свежим не назовём: свежесть — отдельный бит.
-        public string CodeplugState = ""; // PENDING | CHECKING | ACTUAL
+        public string CodeplugState = ""; // ok | old | none
         /// <summary>
         /// Checksum fields start as empty strings rather than null, so they can be compared before
         /// the server fills them.
