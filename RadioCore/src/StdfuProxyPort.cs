@@ -80,7 +80,7 @@ public sealed class StdfuProxyPort : IDfuPort, IDisposable
     public byte[]? Status()
     {
         var r = Call("S");
-        // "gone" becomes null, which TytDfu.St turns into an error.
+        // "gone" becomes null, which TytDfu.StatusOrThrow turns into an error.
         return r == "gone" ? null : Convert.FromHexString(r);
     }
 

@@ -37,7 +37,7 @@ public sealed class TytDfu(IDfuPort port, Action<string, int, int>? progress = n
     public const int PicSector = 0x00100000;
     public const int PicW = 160, PicH = 128;
     public const int RdtSize = 852533;
-    private const int Gen = 0x2000;
+    private const int SettingsStart = 0x2000;
     // Sectors to erase, then write, in order.
     private static readonly int[] Sectors =
         [0x00000000, 0x00010000, 0x00020000, 0x00030000, 0x00110000,
@@ -62,24 +62,24 @@ public sealed class TytDfu(IDfuPort port, Action<string, int, int>? progress = n
     public static readonly string[] Models = ["MD-UV380", "MD-UV390", "MD9600"];
     public bool Supported => Models.Contains(Model);
 
-    private static byte[] St(IDfuPort d) =>
+    private static byte[] StatusOrThrow(IDfuPort d) =>
         d.Status() ?? throw new DfuException("рация отключилась от USB");
 
     /// <summary>Bring the device back to idle state; used after every command.</summary>
     private void Recover()
     {
-        // St throws when the radio is gone, so every Recover also checks that it is still
-        // attached.
-        St(port);
+        // StatusOrThrow throws when the radio is gone, so every Recover also checks that it is
+        // still attached.
+        StatusOrThrow(port);
         port.ClrStatus();
-        St(port);
+        StatusOrThrow(port);
         port.ClrStatus();
-        St(port);
+        StatusOrThrow(port);
     }
 
-    private void Cmd(byte sel, byte x)
+    private void Cmd(byte cmd, byte arg)
     {
-        port.Dnload(0, [sel, x], null);
+        port.Dnload(0, [cmd, arg], null);
         Recover();
     }
 
@@ -96,7 +96,7 @@ public sealed class TytDfu(IDfuPort port, Action<string, int, int>? progress = n
         var sw = Stopwatch.StartNew();
         while (sw.ElapsedMilliseconds < timeoutMs)
         {
-            var s = St(port);
+            var s = StatusOrThrow(port);
             // Byte 0 is the DFU status and byte 4 the state. Success needs status 0 and one of the
             // states the caller accepts.
             if (s[0] == 0 && ok.Contains(s[4])) return;
@@ -128,7 +128,7 @@ public sealed class TytDfu(IDfuPort port, Action<string, int, int>? progress = n
     private void ToIdle()
     {
         port.Abort();
-        var s = St(port);
+        var s = StatusOrThrow(port);
         if (s[0] != 0 || s[4] != 2) throw new DfuException("рация не вернулась в ожидание");
     }
 
@@ -142,16 +142,16 @@ public sealed class TytDfu(IDfuPort port, Action<string, int, int>? progress = n
         var b = Pass(stage, 2, cancel);
         Reread = 0;
         // 832 blocks of 1024 bytes cover Size (0xD0000) exactly.
-        for (int i = 0; i < 832; i++)
+        for (int i = 0; i < Size / 1024; i++)
         {
             int o = i * 1024;
             if (Same(a, b, o)) continue;
             // This is the inverse of ImgOff: image offset 0x40000 is radio address 0x110000.
-            int addr = o < LangSector ? o : 0x110000 + o - LangSector;
+            int addr = o < Lens[0] ? o : Starts[1] + o - Lens[0];
             byte[]? good = null;
             for (int t = 0; t < 8 && good is null; t++)
             {
-                var x = One(addr);
+                var x = ReadBlock(addr);
                 // A reading that matches neither pass is copied into b, so the next attempt is
                 // also accepted if it repeats that reading. After 8 attempts with no match the
                 // read fails.
@@ -191,7 +191,7 @@ public sealed class TytDfu(IDfuPort port, Action<string, int, int>? progress = n
                 // Block 2 is the first 1024 bytes after SetAddress. The callback waits for state 2
                 // or 9 before the data are fetched.
                 Buffer.BlockCopy(port.Upload((ushort)(i / 1024 + 2), 1024, () => Wait("чтение", 10000, 2, 9)),
-                                 0, img, (r == 0 ? 0 : LangSector) + i, 1024);
+                                 0, img, (r == 0 ? 0 : Lens[0]) + i, 1024);
                 progress?.Invoke(stage + n, ++done, total);
             }
         }
@@ -200,7 +200,7 @@ public sealed class TytDfu(IDfuPort port, Action<string, int, int>? progress = n
     }
 
     /// <summary>Single 1024-byte block; radio returns to idle afterwards.</summary>
-    private byte[] One(int addr)
+    private byte[] ReadBlock(int addr)
     {
         SetAddress(addr);
         Recover();
@@ -229,7 +229,7 @@ public sealed class TytDfu(IDfuPort port, Action<string, int, int>? progress = n
             SetAddress(Sectors[i], () => Wait("адрес записи", 30000, 2, 5));
             // Maps a sector address to its image offset, so 0x120000 is image 0x50000. Thirteen
             // sectors of 64 blocks give 832 blocks, the whole image.
-            int off = Sectors[i] < LangSector ? Sectors[i] : LangSector + Sectors[i] - 0x110000;
+            int off = Sectors[i] < Lens[0] ? Sectors[i] : Lens[0] + Sectors[i] - Starts[1];
             for (int k = 0; k < 64; k++)
             {
                 var buf = new byte[1024];
@@ -340,7 +340,7 @@ public sealed class TytDfu(IDfuPort port, Action<string, int, int>? progress = n
     }
 
     /// <summary>256-colour RGB palette from the embedded resource.</summary>
-    public static byte[] Palette => Res("tyt-palette.act");
+    public static byte[] Palette => Resource("tyt-palette.act");
 
     /// <summary>Write the picture sector built by PictureSector.</summary>
     public void WritePicture(byte[] pixels) => WriteSector(PicSector, PictureSector(pixels));
@@ -351,7 +351,7 @@ public sealed class TytDfu(IDfuPort port, Action<string, int, int>? progress = n
     {
         if (pixels.Length != PicW * PicH) throw new DfuException("картинка – не 160×128");
         var data = Enumerable.Repeat((byte)0xFF, 0x10000).ToArray();
-        Res("tyt-picture-header.bin").CopyTo(data, 0);
+        Resource("tyt-picture-header.bin").CopyTo(data, 0);
         // Pixel indices fill offsets 768 to 21247 (768 + 20480), and everything after them stays
         // 0xFF.
         pixels.CopyTo(data, 768);
@@ -420,11 +420,11 @@ public sealed class TytDfu(IDfuPort port, Action<string, int, int>? progress = n
         return o;
     }
 
-    private static byte[] Res(string n)
+    private static byte[] Resource(string name)
     {
-        using var s = typeof(TytDfu).Assembly.GetManifestResourceStream(n)!;
+        using var s = typeof(TytDfu).Assembly.GetManifestResourceStream(name)!;
         var b = new byte[s.Length];
-        Compat.ReadExactly(s, b);
+        s.ReadExactly(b);
         return b;
     }
 
@@ -517,14 +517,14 @@ public sealed class TytDfu(IDfuPort port, Action<string, int, int>? progress = n
         for (int g = 0; g < seg.Length; g++)
         {
             var (b, s) = seg[g];
-            var secs = FirmwareSectors(b);
-            for (int i = 0; i < secs.Length; i++)
+            var units = FirmwareSectors(b);
+            for (int i = 0; i < units.Length; i++)
             {
-                port.Dnload(0, Addr(0x41, secs[i].Start), () => Wait("стирание", 30000, 2, 5));
+                port.Dnload(0, Addr(0x41, units[i].Start), () => Wait("стирание", 30000, 2, 5));
                 // Erase progress restarts for each segment.
-                progress?.Invoke("fwerase", i + 1, secs.Length);
+                progress?.Invoke("fwerase", i + 1, units.Length);
             }
-            foreach (var (pos, len) in secs)
+            foreach (var (pos, len) in units)
             {
                 // Only the part of each unit inside the segment is written, and the first unit
                 // past the segment end stops the loop. Block numbers restart at 2 after each
@@ -567,7 +567,7 @@ public sealed class TytDfu(IDfuPort port, Action<string, int, int>? progress = n
         var sw = Stopwatch.StartNew();
         for (int t = 0; t < 50 && sw.ElapsedMilliseconds < 15000; t++)
         {
-            var s = St(port);
+            var s = StatusOrThrow(port);
             // This sleeps twice the poll timeout before checking the state. Status 14 is not an
             // error; it is cleared and polled again, for at most 50 polls or 15 s.
             int wait = (s[1] | s[2] << 8 | s[3] << 16) * 2;
@@ -601,13 +601,13 @@ public sealed class TytDfu(IDfuPort port, Action<string, int, int>? progress = n
     }
 
     /// <summary>
-    /// Maps a radio address to its offset in a saved file. Below LangSector the offset is 0x2225 +
+    /// Maps a radio address to its offset in a saved file. Below 0x40000 the offset is 0x2225 +
     /// addr - 0x2000, so radio 0x2000 is file 0x2225. In the option region radio 0x110000 is file
     /// 0x40235, and 0x40235 + 0x90000 = 852533 = RdtSize, so that region runs to the end of the
     /// file.
     /// </summary>
     private static int RdtOff(int addr) =>
-        addr >= LangSector ? 0x40235 + addr - 0x110000 : 0x2225 + addr - Gen;
+        addr >= Lens[0] ? 0x40235 + addr - Starts[1] : 0x2225 + addr - SettingsStart;
 
     /// <summary>
     /// Maps a radio address to an image offset. The main region keeps its address, and the option
@@ -615,7 +615,7 @@ public sealed class TytDfu(IDfuPort port, Action<string, int, int>? progress = n
     /// in must be below 0x40000 or at least 0x110000.
     /// </summary>
     private static int ImgOff(int addr) =>
-        addr >= LangSector ? LangSector + addr - 0x110000 : addr;
+        addr >= Lens[0] ? Lens[0] + addr - Starts[1] : addr;
 
     public static bool LooksLikeRdt(byte[] rdt) =>
         rdt is not null && rdt.Length == RdtSize && rdt[0] == 'D' && rdt[1] == 'f' && rdt[2] == 'u';
@@ -629,9 +629,9 @@ public sealed class TytDfu(IDfuPort port, Action<string, int, int>? progress = n
     {
         var img = (byte[])radio.Clone();
         // The first 0x2000 bytes keep the radio's contents. The 0x3E000 bytes run from radio
-        // 0x2000 up to LangSector.
-        Buffer.BlockCopy(rdt, RdtOff(Gen), img, ImgOff(Gen), 0x3E000);
-        Buffer.BlockCopy(rdt, RdtOff(0x110000), img, ImgOff(0x110000), 0x90000);
+        // 0x2000 up to 0x40000.
+        Buffer.BlockCopy(rdt, RdtOff(SettingsStart), img, ImgOff(SettingsStart), 0x3E000);
+        Buffer.BlockCopy(rdt, RdtOff(Starts[1]), img, ImgOff(Starts[1]), Lens[1]);
         // & binds tighter than |, so every bit except 0x10 comes from the file and bit 0x10 comes
         // from the radio.
         img[ImgOff(IntroPic)] = (byte)(img[ImgOff(IntroPic)] & ~0x10 | radio[ImgOff(IntroPic)] & 0x10);
@@ -677,14 +677,14 @@ public sealed class TytDfu(IDfuPort port, Action<string, int, int>? progress = n
     /// <summary>Radio address of the first differing byte, or null when the images match.</summary>
     public static string? Diff(byte[] want, byte[] got)
     {
-        for (int i = Gen; i < Size; i++)
+        for (int i = SettingsStart; i < Size; i++)
         {
             // Image offsets 0x2F000–0x2FFFF are skipped, as are the first 0x2000 bytes that Apply
             // does not copy.
             if (i >= 0x2F000 && i < 0x30000) continue;
             if (want[i] != got[i])
             {
-                int addr = i < LangSector ? i : 0x110000 + i - LangSector;
+                int addr = i < Lens[0] ? i : Starts[1] + i - Lens[0];
                 return $"0x{addr:X6}";
             }
         }

@@ -220,12 +220,12 @@ public static class TytRadio
     public static byte[]? LastTestData;
 
     // Файл CPS «.test» – 8 КБ (0x2000), заполненные 0xFF, калибровка с нулевого смещения
-    public static byte[] CpsTest(byte[] td)
+    public static byte[] CpsTest(byte[] testData)
     {
         // Shorter calibration leaves the tail as 0xFF. For example, 0x1800 bytes leaves
         // 0x1800..0x1FFF untouched. Data longer than 0x2000 makes CopyTo throw.
         byte[] test = Enumerable.Repeat((byte)0xFF, 0x2000).ToArray();
-        td.CopyTo(test, 0);
+        testData.CopyTo(test, 0);
         return test;
     }
 
@@ -243,7 +243,7 @@ public static class TytRadio
         // Only versions starting with D, S, V or P have a file. Null or empty gives null.
         if (string.IsNullOrEmpty(version) || "DSVP".IndexOf(version[0]) < 0) return null;
         string path = Path.Combine(AppPaths.FirmwareDir, "tyt",
-            $"TYT-{version[0]}219.074-rebild-v5.15-10W.bin");
+            $"TYT-{version[0]}{FirmwareTarget}-rebild-v5.15-10W.bin");
         // Null when the file is not on disk.
         return File.Exists(path) ? path : null;
     }
@@ -425,10 +425,10 @@ internal static class UpdateDownload
                         rq.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(data.Length, null);
                         if (etag != null) rq.Headers.TryAddWithoutValidation("If-Range", etag);
                     }
-                    using var headers = CancellationTokenSource.CreateLinkedTokenSource(token);
-                    headers.CancelAfter(idleMs);
+                    using var headerTimeout = CancellationTokenSource.CreateLinkedTokenSource(token);
+                    headerTimeout.CancelAfter(idleMs);
                     using var response = await client.SendAsync(rq,
-                        System.Net.Http.HttpCompletionOption.ResponseHeadersRead, headers.Token).ConfigureAwait(false);
+                        System.Net.Http.HttpCompletionOption.ResponseHeadersRead, headerTimeout.Token).ConfigureAwait(false);
                     int code = (int)response.StatusCode;
                     // 408, 429 and 5xx throw IOException, which the retry filter accepts. Other
                     // non-success codes throw InvalidDataException, which is never retried.
