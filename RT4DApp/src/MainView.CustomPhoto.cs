@@ -38,20 +38,20 @@ public sealed partial class MainView : UserControl
             double width = source.PixelSize.Width;
             double height = source.PixelSize.Height;
             // середина картинки в пропорциях экрана рации 160×128
-            var scale = Math.Min(width / 160, height / 128);
-            var crop = new Rect((width - 160 * scale) / 2, (height - 128 * scale) / 2, 160 * scale, 128 * scale);
-            using var target = new RenderTargetBitmap(new PixelSize(160, 128));
+            var scale = Math.Min(width / TytDfu.PicW, height / TytDfu.PicH);
+            var crop = new Rect((width - TytDfu.PicW * scale) / 2, (height - TytDfu.PicH * scale) / 2, TytDfu.PicW * scale, TytDfu.PicH * scale);
+            using var target = new RenderTargetBitmap(new PixelSize(TytDfu.PicW, TytDfu.PicH));
             using (var dc = target.CreateDrawingContext())
             {
-                dc.DrawImage(source, crop, new Rect(0, 0, 160, 128));
+                dc.DrawImage(source, crop, new Rect(0, 0, TytDfu.PicW, TytDfu.PicH));
             }
-            var raw = new byte[160 * 128 * 4];
+            var raw = new byte[TytDfu.PicW * TytDfu.PicH * 4];
             // The array is pinned so the address handed to CopyPixels stays fixed. The handle is
             // always freed.
             var handle = GCHandle.Alloc(raw, GCHandleType.Pinned);
             try
             {
-                target.CopyPixels(new PixelRect(0, 0, 160, 128), handle.AddrOfPinnedObject(), raw.Length, 160 * 4);
+                target.CopyPixels(new PixelRect(0, 0, TytDfu.PicW, TytDfu.PicH), handle.AddrOfPinnedObject(), raw.Length, TytDfu.PicW * 4);
             }
             finally
             {
@@ -60,8 +60,8 @@ public sealed partial class MainView : UserControl
             // The render target may be RGBA or BGRA, so the red and blue indexes swap to match.
             // Alpha is dropped.
             var rgba = target.Format.HasValue && target.Format.Value.Equals(PixelFormats.Rgba8888);
-            var rgb = new byte[160 * 128 * 3];
-            for (var i = 0; i < 160 * 128; i++)
+            var rgb = new byte[TytDfu.PicW * TytDfu.PicH * 3];
+            for (var i = 0; i < TytDfu.PicW * TytDfu.PicH; i++)
             {
                 rgb[i * 3] = raw[i * 4 + (rgba ? 0 : 2)];
                 rgb[i * 3 + 1] = raw[i * 4 + 1];
@@ -73,15 +73,15 @@ public sealed partial class MainView : UserControl
             var palette = TytDfu.Palette;
 
             // так картинка будет выглядеть после перевода в палитру рации
-            preview = new WriteableBitmap(new PixelSize(160, 128), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Opaque);
+            preview = new WriteableBitmap(new PixelSize(TytDfu.PicW, TytDfu.PicH), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Opaque);
             // The lock is released at the end of the try block, before the preview is shown.
             using var frame = preview.Lock();
-            var line = new byte[160 * 4];
-            for (var y = 0; y < 128; y++)
+            var line = new byte[TytDfu.PicW * 4];
+            for (var y = 0; y < TytDfu.PicH; y++)
             {
-                for (var x = 0; x < 160; x++)
+                for (var x = 0; x < TytDfu.PicW; x++)
                 {
-                    int color = px[y * 160 + x];
+                    int color = px[y * TytDfu.PicW + x];
                     // The preview is BGRA, so blue comes from the third palette byte.
                     line[x * 4] = palette[color * 3 + 2];
                     line[x * 4 + 1] = palette[color * 3 + 1];

@@ -46,10 +46,10 @@ public sealed partial class MainView : UserControl
             }
             job.Seq = seq.IsChecked == true;
             if (!job.Seq) break;
-            if (int.TryParse(start.Text?.Trim(), out job.FixedId) && job.FixedId > 0 && job.FixedId < 16776416) break;
+            if (int.TryParse(start.Text?.Trim(), out job.NextId) && job.NextId > 0 && job.NextId < 16776416) break;
             err = "Radio ID – число от 1 до 16776415.";
         }
-        if (!job.Seq) job.FixedId = job.ServerId;
+        if (!job.Seq) job.NextId = job.ServerId;
         job.Fw = fw.IsChecked == true;
         if (job.Master == null) port = null;
 
@@ -89,7 +89,7 @@ public sealed partial class MainView : UserControl
     // одна RT-4D: прошивка при надобности, кодплаг с Radio ID, проверка; потом ждём, пока её отключат
     void MassRt4d(MassJob job, string port, IProgress ui, Func<bool> cancel)
     {
-        int id = job.FixedId;
+        int id = job.NextId;
         string name = job.ServerName;
         try
         {
@@ -132,7 +132,7 @@ public sealed partial class MainView : UserControl
     // одна TYT: чтение, кодплаг её вида с Radio ID, запись и проверка; потом ждём, пока её отключат
     void MassTyt(MassJob job, IProgress ui, Func<bool> cancel)
     {
-        int id = job.FixedId;
+        int id = job.NextId;
         string name = job.ServerName, model = "TYT";
         try
         {

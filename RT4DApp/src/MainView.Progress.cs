@@ -13,17 +13,17 @@ public sealed partial class MainView : UserControl
 {
     private sealed class UiProgress : IProgress
     {
-        private readonly MainView w;
-        public UiProgress(MainView w) => this.w = w;
+        private readonly MainView view;
+        public UiProgress(MainView view) => this.view = view;
         public void Status(string text) =>
-            Dispatcher.UIThread.Post(new Action(() => w.progressText.Text = text));
+            Dispatcher.UIThread.Post(() => view.progressText.Text = text);
         public void Bar(int done, int total) =>
-            Dispatcher.UIThread.Post(new Action(() =>
+            Dispatcher.UIThread.Post(() =>
             {
-                w.progress.IsIndeterminate = false;
+                view.progress.IsIndeterminate = false;
                 // A zero total shows 0; 3 of 8 gives 37.5.
-                w.progress.Value = total > 0 ? done * 100.0 / total : 0;
-            }));
+                view.progress.Value = total > 0 ? done * 100.0 / total : 0;
+            });
     }
 
     private sealed class PrefixProgress : IProgress
@@ -44,7 +44,7 @@ public sealed partial class MainView : UserControl
         public string Last = "";
         public byte[] Master;
         public string Title;
-        public int FixedId;
+        public int NextId;
         public bool Seq;
         public bool Fw;
         public Dictionary<string, byte[]> Tyt;
@@ -53,15 +53,15 @@ public sealed partial class MainView : UserControl
         public int N, Written, Same, Failed;
         public Action OnChange;
 
-        public void Done(int how, string text, bool idUsed = true)
+        public void Done(int result, string text, bool idUsed = true)
         {
             lock (gate)
             {
                 N++;
-                if (how > 0) Written++; else if (how == 0) Same++; else Failed++;
+                if (result > 0) Written++; else if (result == 0) Same++; else Failed++;
                 // In sequential mode only written or already-current radios use up an ID, so after
                 // a failure the next radio gets the same ID.
-                if (Seq && how >= 0 && idUsed) FixedId++;
+                if (Seq && result >= 0 && idUsed) NextId++;
                 Last = text;
             }
             // Called outside the lock so a handler that reads Counters() cannot deadlock.
@@ -71,7 +71,7 @@ public sealed partial class MainView : UserControl
         public string Counters()
         {
             lock (gate)
-                return $"Рация №{N + 1}" + (Seq ? $" получит Radio ID {FixedId}" : "") +
+                return $"Рация №{N + 1}" + (Seq ? $" получит Radio ID {NextId}" : "") +
                        $".  Записано: {Written}, уже были актуальны: {Same}, ошибок: {Failed}." +
                        (Last != "" ? "\nПредыдущая: " + Last : "");
         }
@@ -83,13 +83,13 @@ public sealed partial class MainView : UserControl
 
     private sealed class RowProgress : IProgress
     {
-        private readonly TextBlock t;
+        private readonly TextBlock row;
         private string status = "";
-        public RowProgress(TextBlock t) => this.t = t;
+        public RowProgress(TextBlock row) => this.row = row;
         public void Status(string text)
         {
             status = text;
-            Dispatcher.UIThread.Post(new Action(() => t.Text = status));
+            Dispatcher.UIThread.Post(() => row.Text = status);
         }
         public void Bar(int done, int total)
         {
@@ -97,7 +97,7 @@ public sealed partial class MainView : UserControl
             if (total <= 0) return;
             // Integer percent: 3 of 8 shows 37%.
             string s = $"{status}  {done * 100 / total}%";
-            Dispatcher.UIThread.Post(new Action(() => t.Text = s));
+            Dispatcher.UIThread.Post(() => row.Text = s);
         }
     }
 
@@ -124,7 +124,7 @@ public sealed partial class MainView : UserControl
                 if (port == null) continue;
                 // Candidates are the current model first, then every other model once; the current
                 // one is not repeated.
-                foreach (string k in new[] { kind }.Concat(AnalogRadio.Models.Select(m => m.Item1).Where(x => x != kind)))
+                foreach (string k in new[] { kind }.Concat(AnalogRadio.Models.Select(m => m.Kind).Where(x => x != kind)))
                 {
                     if (stop.IsCancellationRequested) return;
                     // TYT models are detected over USB above, not by pinging the port.

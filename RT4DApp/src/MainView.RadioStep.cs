@@ -33,23 +33,23 @@ public sealed partial class MainView : UserControl
                 new TextBlock { Text = "Команда:" }, teamBox,
                 new TextBlock { Text = "Рота:" }, unitBox,
             });
-            var d = Ask("Запрос доступа", "Администратор увидит позывной, команду и роту, выдаст код и Radio ID. Программа получит их сама." + (err != null ? "\n\n" + err : ""), new[] { "Отправить", "Назад" });
+            var asked = Ask("Запрос доступа", "Администратор увидит позывной, команду и роту, выдаст код и Radio ID. Программа получит их сама." + (err != null ? "\n\n" + err : ""), new[] { "Отправить", "Назад" });
             nameBox.AttachedToVisualTree += (_, _) => nameBox.Focus();
-            string answer = await d;
+            string answer = await asked;
             Inputs();
             if (answer != "Отправить") return null;
             // Callsign and team are required, the company is optional.
             if (string.IsNullOrWhiteSpace(nameBox.Text) || string.IsNullOrWhiteSpace(teamBox.Text)) { err = "Заполните позывной и команду."; continue; }
 
-            string e = null;
+            string error = null;
             // The texts are taken before Busy starts, so the request uses what was entered at the
             // moment of sending.
-            string n = nameBox.Text, t = teamBox.Text, un = unitBox.Text;
-            await Busy("Отправляю запрос…", "Связываюсь с сервером.", (_, _) => e = RadioCore.ServerClient.RequestAccess(n, t, un), false, false);
+            string callsign = nameBox.Text, team = teamBox.Text, unit = unitBox.Text;
+            await Busy("Отправляю запрос…", "Связываюсь с сервером.", (_, _) => error = RadioCore.ServerClient.RequestAccess(callsign, team, unit), false, false);
             // Null comes back both after a successful send and when the person goes back. Only a
             // send error loops again, with the reason shown under the form.
-            if (e == null) return null;
-            err = "Не отправлено: " + e;
+            if (error == null) return null;
+            err = "Не отправлено: " + error;
         }
     }
 
@@ -66,13 +66,13 @@ public sealed partial class MainView : UserControl
         for (int tries = 0; tries < 3; tries++)
         {
             Inputs(box);
-            var d = Ask("Введите код доступа", why + (err != null ? "\n\n" + err : ""),
+            var asked = Ask("Введите код доступа", why + (err != null ? "\n\n" + err : ""),
                         offerNoCode ? new[] { "Продолжить", "Отмена", "~У меня нет кода" } : new[] { "Продолжить", "Отмена" });
             box.AttachedToVisualTree += (_, _) => box.Focus();
             // Enter resolves the pending dialog with the same answer as the "Продолжить" button.
             // TrySetResult makes a second Enter after the dialog has closed do nothing.
             box.KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Enter) pending?.TrySetResult("Продолжить"); };
-            string answer = await d;
+            string answer = await asked;
             Inputs();
             if (answer == "У меня нет кода") { noCodeChosen = true; return false; }
             if (answer != "Продолжить") return false;
@@ -287,7 +287,7 @@ public sealed partial class MainView : UserControl
     {
         kind = k; Settings.Set("radio", k);
         subtitle.Text = $"{KindTitle} · версия {ServerClient.AppVersionText}";
-        var idx = Array.FindIndex(AnalogRadio.Models, m => m.Item1 == k);
+        var idx = Array.FindIndex(AnalogRadio.Models, m => m.Kind == k);
         // FindIndex gives -1 for a key not in Models, which clears the selection. The index is set
         // only when it differs.
         if (radioBox.SelectedIndex != idx) radioBox.SelectedIndex = idx;
@@ -394,8 +394,7 @@ public sealed partial class MainView : UserControl
             return (false, fail ?? "отменено");
 
         // Кабель ответил, но своя рация – нет: может, в нём сидит другая модель.
-        var other = await OtherModel(port);
-        return other ? (true, null) : (false, fail);
+        return await OtherModel(port) ? (true, null) : (false, fail);
     }
 
     // Проверяет остальные рации кабеля, не найденные первой. Возвращает false, только
@@ -403,8 +402,7 @@ public sealed partial class MainView : UserControl
     async Task<bool> OtherModel(string port)
     {
         // Сначала TYT: он подключается по USB, и проверка по кабелю его не покажет.
-        bool tyt = !IsTyt && await Task.Run(()=>TytRadio.Detect())!=TytRadio.Usb.None;
-        if (tyt)
+        if (!IsTyt && await Task.Run(()=>TytRadio.Detect())!=TytRadio.Usb.None)
         {
             // Declining still returns true, so the caller shows no "not responding" message.
             if (await Ask("Подключена TYT, а выбрана " + KindTitle, "Программа видит на USB рацию TYT (MD-UV390 или MD-9600). Переключить программу на неё?", new[] { "Переключить", "Назад" }) != "Переключить") return true;

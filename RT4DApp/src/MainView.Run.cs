@@ -89,15 +89,15 @@ namespace RT4DApp
                 bool have = u9600
                     ? ServerClient.HaveFile("tyt9600")
                     : ServerClient.HaveFile("tyt390") || ServerClient.HaveFile("tyt390lat");
-                bool get = !string.IsNullOrEmpty(u9600 ? server?.Tyt9600Sha : server?.Tyt390Sha);
+                bool offered = !string.IsNullOrEmpty(u9600 ? server?.Tyt9600Sha : server?.Tyt390Sha);
                 if (have)
                 {
                     StatusRow(Green, "Кодплаг: «" + (ServerClient.Local?.Title ?? "игры") + "»");
                 }
                 else
                 {
-                    StatusRow(get ? Yellow : Red,
-                        get ? "Кодплаг (файл с частотами и настройками) скачается, когда подключите рацию"
+                    StatusRow(offered ? Yellow : Red,
+                        offered ? "Кодплаг (файл с частотами и настройками) скачается, когда подключите рацию"
                             : "Кодплага для этой рации пока нет – его собирает администратор из таблицы игры");
                 }
                 if (radioSeen != null)
@@ -248,10 +248,10 @@ namespace RT4DApp
         {
             ServerClient.Cleanup();
             // Null means there is no update result to report from a previous run.
-            var imported = ServerClient.TakeUpdateResult();
-            if (imported != null)
+            var updateResult = ServerClient.TakeUpdateResult();
+            if (updateResult != null)
             {
-                var (ok, note) = imported.Value;
+                var (ok, note) = updateResult.Value;
                 Journal.Write(0, "", "обновление программы", ok ? "OK" : "ОШИБКА", note);
                 if (!ok)
                     await Ask("Обновить не удалось", note
@@ -343,7 +343,7 @@ namespace RT4DApp
 
         static string MasterCodeplugPath()
         {
-            string saved = RadioCore.Settings.Get("codeplug", (string)null);
+            string saved = RadioCore.Settings.Get("codeplug", null);
             if (saved != null)
             {
                 // A relative setting is resolved against DataDir. A saved path that no longer

@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace RT4DApp;
 
-// Одно окно во всю ширину/высоту экрана. Весь поток действий — один asyncцикл;
+// Одно окно во всю ширину/высоту экрана. Весь поток действий — один async-цикл;
 // пользователь отвечает кнопкой, асинхронно, пока цикл ждёт pending.Task.
 public sealed partial class MainView : UserControl
 {
@@ -25,7 +25,7 @@ public sealed partial class MainView : UserControl
     private readonly TextBlock errorText;
     private readonly ComboBox cableBox;             // список ЭТИХ USB: «Серийный — COM»
     private readonly TextBlock cableProblem;        // что не так с выбранным кабелем
-    private readonly Button driverButton;           // ветка 2: одна кнопка сама качает/ставит драйвер
+    private readonly Button driverButton;           // одна кнопка сама качает/ставит драйвер
     private readonly Border cableBar;
     private readonly DispatcherTimer cableTimer;
     private TaskCompletionSource<string>? pending;
@@ -38,17 +38,17 @@ public sealed partial class MainView : UserControl
     private bool offline;                 // «Пропустить обновления» — ничего в сеть не ходить
     private bool updateNotificationShown; // новую версию RT4D-Flasher показали в этом запуске
     private bool autoChecked;             // уже сделали авто-проверку прошивок
-    private bool waitNext;                // экран аварии: нажали «Попробовать за этот раз снова»
-    private string? radioWarning;         // предупреждение о несовместимости рации (BK4819), баннер
+    private bool waitNext;                // нажали «Следующая рация»: ждём, пока эту рацию отключат
+    private string? radioWarning;         // предупреждение о рации в строке состояния
     private string? headerIntent;         // выбор шапки: «Массовая запись» / «сменили рацию»
     private string? tytFirmware;          // версия соединённой TYT — попадёт в отчёт о проблеме
-    private string? tytModel;             // модель соединённой TYT (RT-750/RT-750X)
+    private string? tytModel;             // модель соединённой TYT (MD-UV380/MD-UV390/MD9600)
     private string? radioSeen;            // с какой рацией аналоговый сеанс (заметка в отчёте)
     private readonly Button massButton;
     private readonly ComboBox radioBox;
     private readonly TextBlock subtitle;
-    private readonly bool kindChosen;     // радио выбрано пользователем, не сохранённое раньше
-    private string kind;                  // rt4d | uv82 | uv82plus | uv82hp | tyt | tyt9600 | ov20
+    private readonly bool kindChosen;     // рацию уже выбирали в прошлый раз (сохранена в настройках)
+    private string kind;                  // rt4d | uv82 | t6 | dm32 | tyt | tyt9600
     // Пути прошивок этого связанного запуска: выбрали по «Установить по пути» — ими и шьём.
     private string? mcuPath, dmrPath, uniPath;
     private string? bundledVersion;       // версия встроенной копии прошивки
@@ -71,11 +71,11 @@ public sealed partial class MainView : UserControl
     /// </summary>
     private void HeaderButtons(bool on) => massButton.IsEnabled = radioBox.IsEnabled = on;
 
-    // Аналоговая поверхность работает по любой из пяти: от модели зависят
+    // Аналоговая рация выбранного вида (T6 или UV-82), иначе null: от модели зависят
     // и каталог, и окна ввода, и записываемые поля, и скорости.
     private AnalogRadio Analog => AnalogRadio.ByKind(kind);
-    private string KindTitle => AnalogRadio.TitleOf(kind);   // заголовок файла настроек: UV-82 / UV-82HP / Quansheng TH-9600T / QYT KT-8900
-    private bool IsTyt => kind is "tyt" or "tyt9600";        // обе — TYT TH-UV8000D / MD-9600: эквивалентности и шаг та же, CPS разный
+    private string KindTitle => AnalogRadio.TitleOf(kind);   // название выбранной рации: Radtel RT-4D / Baofeng UV-82 / …
+    private bool IsTyt => kind is "tyt" or "tyt9600";        // обе — TYT MD-UV390 / MD-9600: шаги те же, кодплаг разный
 
     // Закрыть окно; вне окна — предусмотренный на такой случай выход процесса
     public event Action? CloseRequested;
@@ -325,8 +325,8 @@ public sealed partial class MainView : UserControl
     // work получает функцию «Отмена»; сам опрашивает её после каждого
     // блока/ответа — «Отмена» вмешается в операцию, а не после неё.
     // search: на отмена процесс поиска ещё идёт (сканирует COM-порты в фоне),
-    // библиотека держит его и на следующем Send уходит с SerialPortException
-    // «SerialPort.Open failed». Дожидаемся завершения задачи (вместе с таймаутом
+    // библиотека держит его, и следующий SerialPort.Open падает:
+    // порт занят. Дожидаемся завершения задачи (вместе с таймаутом
     // ~8 с), до данных вообще ответ не доходит. Обычные операции (прошивка,
     // считывание) отменяются сразу — на них задержки не нужно.
     private async Task Busy(string title, string text, Action<IProgress, Func<bool>> work,
