@@ -133,13 +133,13 @@ public sealed partial class MainView : UserControl
     void MassTyt(MassJob job, IProgress ui, Func<bool> cancel)
     {
         int id = job.NextId;
-        string name = job.ServerName, model = "TYT";
+        string name = job.ServerName, title = "TYT";
         try
         {
-            var (m, ver, img) = TytRadio.Read(ui, cancel);
-            model = TytRadio.Title(m);
-            if (!job.Tyt.TryGetValue(TytRadio.KindOf(m, ver), out var rdt))
-                throw new FlashException($"нет кодплага для {model} с прошивкой {ver}");
+            var (model, ver, img) = TytRadio.Read(ui, cancel);
+            title = TytRadio.Title(model);
+            if (!job.Tyt.TryGetValue(TytRadio.KindOf(model, ver), out var rdt))
+                throw new FlashException($"нет кодплага для {title} с прошивкой {ver}");
             if (id <= 0) id = TytDfu.RadioId(img);
             if (string.IsNullOrEmpty(name)) name = TytDfu.RadioName(img);
             var want = TytDfu.Apply(img, rdt);
@@ -147,14 +147,14 @@ public sealed partial class MainView : UserControl
             TytDfu.SetRadioName(want, name);
             if (TytRadio.HasRebuild(ver)) TytDfu.ApplyProfile(want, server?.TytProfile ?? 0);
             bool same = TytDfu.Diff(want, img) == null;
-            if (!same) TytRadio.WriteAndVerify(m, want, ui);
-            Journal.Write(id, name, "массовая запись TYT", "OK", $"{model}; " + (same ? "кодплаг уже был" : "кодплаг записан"));
-            job.Done(same ? 0 : 1, $"{model}, Radio ID {id}: " + (same ? "уже была актуальна" : "записана"));
+            if (!same) TytRadio.WriteAndVerify(model, want, ui);
+            Journal.Write(id, name, "массовая запись TYT", "OK", $"{title}; " + (same ? "кодплаг уже был" : "кодплаг записан"));
+            job.Done(same ? 0 : 1, $"{title}, Radio ID {id}: " + (same ? "уже была актуальна" : "записана"));
         }
         catch (Exception e) when (!cancel())
         {
             Journal.Write(id, name, "массовая запись TYT", "ОШИБКА", Explain(e));
-            job.Done(-1, model + ": " + Explain(e));
+            job.Done(-1, title + ": " + Explain(e));
         }
         ui.Status("отключите эту рацию и подключите следующую…");
         while (!cancel() && TytRadio.Detect() != TytRadio.Usb.None) Thread.Sleep(800);

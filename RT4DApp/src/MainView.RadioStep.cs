@@ -255,7 +255,7 @@ public sealed partial class MainView : UserControl
                 await Ask("Сначала прошивка", "В рации старая прошивка – кодплаг этой версии на неё не ляжет. Нажмите «Обновить прошивку».", new[] { "Назад" });
                 return;
             }
-            await UpdateRadio(cur, force: false, then: true);
+            await UpdateRadio(cur, force: false, writeCodeplug: true);
             return;
         }
         if (ans == "Обновить прошивку")

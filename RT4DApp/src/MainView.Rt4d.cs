@@ -32,7 +32,7 @@ public sealed partial class MainView : UserControl
         if (master != null && st.NewLayout && st.Fingerprint != fp)
         {
             if (await Ask("Записать кодплаг «" + MasterTitle(master) + "»", text, "Записать кодплаг", "Назад") == "Записать кодплаг")
-                await UpdateRadio(st, force: false, then: true);
+                await UpdateRadio(st, force: false, writeCodeplug: true);
             return;
         }
         string r = await Ask("Рация проверена", text + (master == null ? "\n\nКодплага в программе пока нет – о доступе сообщит администратор." : "\n\nЗаписывать ничего не нужно."),
@@ -43,8 +43,8 @@ public sealed partial class MainView : UserControl
     static string MasterTitle(string master) =>
         master == ServerClient.CodeplugFile && ServerClient.Local != null ? ServerClient.Local.Title : Path.GetFileName(master);
 
-    // Прошивка (когда нужно или просят), затем с then – кодплаг программы с Radio ID и именем
-    async Task UpdateRadio(Rt4d.RadioState cur, bool force, bool then)
+    // Прошивка (когда нужно или просят), затем с writeCodeplug – кодплаг программы с Radio ID и именем
+    async Task UpdateRadio(Rt4d.RadioState cur, bool force, bool writeCodeplug)
     {
         string port = SelectedPort, fail = null, done = "";
         var t0 = DateTime.Now;
@@ -79,7 +79,7 @@ public sealed partial class MainView : UserControl
             cur = after;
             done = $"Прошивка V{cur.Version} записана.";
         }
-        if (then)
+        if (writeCodeplug)
         {
             string master = MasterCodeplugPath();
             if (!cur.NewLayout)

@@ -105,9 +105,9 @@ public sealed partial class MainView
             }
         }
 
-        var kindFile = TytRadio.KindOf(model, ver);
-        var sha = TytRadio.ShaOf(kindFile, server);
-        var (rdt, fileSha) = ServerClient.LocalFile(kindFile);
+        var tytKind = TytRadio.KindOf(model, ver);
+        var sha = TytRadio.ShaOf(tytKind, server);
+        var (rdt, fileSha) = ServerClient.LocalFile(tytKind);
         // Downloading happens only when the server names a hash, the local copy differs and the
         // app is online. Otherwise the local file is used as is, and it may be null.
         if (!string.IsNullOrEmpty(sha) && sha != fileSha && !offline)
@@ -125,7 +125,7 @@ public sealed partial class MainView
 
             try
             {
-                await Busy("Скачиваю кодплаг TYT…", TytRadio.Title(model), (_, _) => rdt = ServerClient.DownloadFile(kindFile, sha));
+                await Busy("Скачиваю кодплаг TYT…", TytRadio.Title(model), (_, _) => rdt = ServerClient.DownloadFile(tytKind, sha));
             }
             catch (System.Exception e)
             {
@@ -148,18 +148,18 @@ public sealed partial class MainView
         byte[] keys = null;
         if (model != "MD9600")
         {
-            // Keys apply only to non-MD9600 models. A failed key download is not fatal: kd keeps
+            // Keys apply only to non-MD9600 models. A failed key download is not fatal: keysData keeps
             // the local copy, which may be null, and the codeplug is then written without keys.
-            var (kd, kdSha) = ServerClient.LocalFile("tytkeys");
-            if (!string.IsNullOrEmpty(server?.TytKeysSha) && server.TytKeysSha != kdSha && !offline)
+            var (keysData, keysSha) = ServerClient.LocalFile("tytkeys");
+            if (!string.IsNullOrEmpty(server?.TytKeysSha) && server.TytKeysSha != keysSha && !offline)
             {
                 try
                 {
-                    await Busy("Скачиваю ключи шифрования TYT…", TytRadio.Title(model), (_, _) => kd = ServerClient.DownloadFile("tytkeys", server.TytKeysSha));
+                    await Busy("Скачиваю ключи шифрования TYT…", TytRadio.Title(model), (_, _) => keysData = ServerClient.DownloadFile("tytkeys", server.TytKeysSha));
                 }
                 catch (System.Exception e) { await Ask("Ключи шифрования не скачались", e.Message + "\n\nКодплаг запишу без ключей.", "Продолжить"); }
             }
-            keys = kd;
+            keys = keysData;
         }
 
         // A positive id and a non-empty name from the server take priority over the values stored
@@ -185,9 +185,9 @@ public sealed partial class MainView
         // The codeplug counts as already present only if Diff reports nothing and the firmware was
         // not just replaced.
         var same = TytDfu.Diff(want, img) == null && !afterFw;
-        var id1 = $"Модель: {TytRadio.Title(model)}, прошивка {ver}.\nRadio ID {id}" + (string.IsNullOrEmpty(name) ? "" : ", имя «" + name + "»") + ".";
+        var summary = $"Модель: {TytRadio.Title(model)}, прошивка {ver}.\nRadio ID {id}" + (string.IsNullOrEmpty(name) ? "" : ", имя «" + name + "»") + ".";
         var confirm = await Ask(same ? (TytRadio.Title(model) + ": кодплаг «" + title + "» уже в рации") : (TytRadio.Title(model) + ": записать кодплаг «" + title + "»"),
-            id1 + (same ? "\n\nВ рации уже этот кодплаг – записывать не нужно." :
+            summary + (same ? "\n\nВ рации уже этот кодплаг – записывать не нужно." :
             "\n\nБудут записаны каналы, контакты, зоны" + (keys != null ? ", ключи шифрования" : "") + " и настройки кодплага игры. Копия прежней памяти – в папке «бэкапы». Запись около двух минут, потом проверка."),
             (same ? (keys != null ? new[] { "Готово", "Записать всё равно", "Назад", "~Записать ключи" } : new[] { "Готово", "Записать всё равно", "Назад" }) : new[] { "Записать", "Назад" })
                 .Concat(model != "MD9600" ? new[] { "~Своя картинка при загрузке", "~Заводской кодплаг (восстановление)" } : new string[0]).ToArray());
@@ -377,46 +377,46 @@ public sealed partial class MainView
     }
 
     /// <summary>Baofeng DM-32UV: калибровку рации программа не трогает.</summary>
-    async Task Dm32Flow(string fw, string date, Dictionary<byte, byte[]> img, string port)
+    async Task Dm32Flow(string fw, string date, Dictionary<byte, byte[]> blocks, string port)
     {
         radioWarning = null;
-        radioSeen = "Baofeng DM-32UV";
+        radioSeen = RadioCore.Dm32.Title;
         dm32Firmware = fw;
         dm32Date = date;
         UpdateStatus();
         // The DM-32UV backup is also taken before any download or write.
-        RadioCore.Dm32.Backup(img);
+        RadioCore.Dm32.Backup(blocks);
 
         var sha = server?.Dm32Sha;
-        var (file, fileSha) = ServerClient.LocalFile("dm32");
-        if (!string.IsNullOrEmpty(sha) && sha != fileSha && !offline)
+        var (cpsData, localSha) = ServerClient.LocalFile("dm32");
+        if (!string.IsNullOrEmpty(sha) && sha != localSha && !offline)
         {
             if (!ServerClient.CodeTypedThisRun && ServerClient.Code != null &&
                 !await ConfirmCode("Чтобы скачать кодплаг для Baofeng DM-32UV, введите ваш код доступа.", offerNoCode: false))
                 return;
             try
             {
-                await Busy("Скачиваю кодплаг DM-32UV…", ServerClient.Dm32Name, (_, _) => file = ServerClient.DownloadFile("dm32", sha));
+                await Busy("Скачиваю кодплаг DM-32UV…", ServerClient.Dm32Name, (_, _) => cpsData = ServerClient.DownloadFile("dm32", sha));
             }
             catch (System.Exception e) { await Ask("Не удалось скачать кодплаг", e.Message, "Назад"); return; }
             UpdateStatus();
         }
-        if (file == null)
+        if (cpsData == null)
         {
             await Ask("Baofeng DM-32UV", $"Рация прочитана (прошивка {fw}), но кодплага для неё в программе нет – о доступе сообщит администратор.\n\nКопия памяти рации сохранена в папке «бэкапы».", "Назад");
             return;
         }
 
-        var cps = RadioCore.Dm32.FromCpsFile(file);
+        var cps = RadioCore.Dm32.FromCpsFile(cpsData);
         var name = ServerClient.Dm32Name;
         var title = !string.IsNullOrEmpty(name) ? name : "кодплаг DM-32UV";
         // Without a server id, 0 is passed to Plan. The id shown and logged is read back from the
         // planned image.
-        int rid = server?.RadioId ?? 0;
-        var want = RadioCore.Dm32.Plan(cps, img, rid);
+        int serverId = server?.RadioId ?? 0;
+        var want = RadioCore.Dm32.Plan(cps, blocks, serverId);
         // Only the changed blocks are written. With no changes, the dialog offers just "Готово"
         // and "Назад", and both end the flow.
-        var changed = RadioCore.Dm32.Changed(want, img);
+        var changed = RadioCore.Dm32.Changed(want, blocks);
         var id = RadioCore.Dm32.RadioIdOf(want);
         var chs = RadioCore.Dm32.Channels(cps).Select(c => new AChannel { Name = c.name, Rx = c.rx }).ToList();
         Inputs(ChannelTable(chs, ServerClient.Descriptions, false));
