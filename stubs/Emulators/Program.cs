@@ -4,7 +4,6 @@
 using RadioStubs;
 
 string dir = Environment.GetEnvironmentVariable("RADIO_STUB_DIR") ?? "state";
-var radios = new List<PtyRadio>();
 foreach (string kind in args)
 {
     PtyRadio r = kind switch
@@ -15,7 +14,6 @@ foreach (string kind in args)
         "dm32" => new Dm32Radio(dir),
         _ => throw new ArgumentException("unknown radio kind: " + kind),
     };
-    radios.Add(r);
     Console.WriteLine($"{r.Kind} {r.Start()}");
 }
 Console.Out.Flush();

@@ -9,7 +9,7 @@ namespace RadioStubs;
 
 public sealed class Uv82Radio : PtyRadio
 {
-    const int Size = 0xC80, Factory = 0xC40;
+    const int Size = 0xC80, FactoryArea = 0xC40;
     static readonly byte[] Greeting = Encoding.ASCII.GetBytes("PROGUV82");
     byte[] mem = [];
     bool session;
@@ -18,7 +18,7 @@ public sealed class Uv82Radio : PtyRadio
 
     public Uv82Radio(string dir) : base(dir) { }
 
-    static byte[] New()
+    static byte[] Factory()
     {
         var m = Enumerable.Repeat((byte)0xFF, Size).ToArray();
         // канал 1: 145.500, «CALL»; заводские настройки и калибровка
@@ -28,7 +28,7 @@ public sealed class Uv82Radio : PtyRadio
         Encoding.ASCII.GetBytes("CALL").CopyTo(m, 0x800);
         for (int i = 0; i < 64; i++) m[0xC00 + i] = 0;
         m[0xC00] = 5; m[0xC03] = 1; m[0xC04] = 1;
-        for (int i = 0; i < 64; i++) m[Factory + i] = (byte)(0x40 + i);
+        for (int i = 0; i < 64; i++) m[FactoryArea + i] = (byte)(0x40 + i);
         return m;
     }
 
@@ -54,7 +54,7 @@ public sealed class Uv82Radio : PtyRadio
                 }
                 var w = Read(17, 200);
                 if (w == null) { session = false; return; }
-                if (a + 16 > Factory || Sum(w[..16]) != w[16]) { Send(0x15); return; }
+                if (a + 16 > FactoryArea || Sum(w[..16]) != w[16]) { Send(0x15); return; }
                 w[..16].CopyTo(mem, a);
                 File.WriteAllBytes(MemoryFile, mem);
                 Send(0x06);
@@ -64,7 +64,7 @@ public sealed class Uv82Radio : PtyRadio
         }
         if (Greeted(b, Greeting))
         {
-            mem = File.Exists(MemoryFile) ? File.ReadAllBytes(MemoryFile) : New();
+            mem = File.Exists(MemoryFile) ? File.ReadAllBytes(MemoryFile) : Factory();
             Send(0x06);
             session = true;
         }

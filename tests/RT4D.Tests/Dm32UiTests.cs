@@ -45,13 +45,13 @@ public class Dm32UiTests
         using var st = new Stand();
         foreach (var f in Directory.GetFiles(Path.Combine(Stubs.Dir, "files")))   // файлы сервера-заглушки
             File.Copy(f, Path.Combine(st.Files, Path.GetFileName(f)));
-        ServerClient.Code = st.S.FirstCode;   // код с прошлого запуска
+        ServerClient.Code = st.Server.FirstCode;   // код с прошлого запуска
         using var radio = new Dm32Radio(st.Box.State);
         var v = Open(radio);
         v.Answer("Какая у вас рация?", "Baofeng DM-32UV");
         v.Answer("Доступен кодплаг", "Не сейчас");   // кодплаг RT-4D
         v.Card("Введите код доступа", 60);
-        v.TypeInto(0, st.S.FirstCode);
+        v.TypeInto(0, st.Server.FirstCode);
         v.Press("Продолжить");
         Write(v, st.Box, radio, File.ReadAllText(Stubs.Served("dm32.name")).Trim());
     }

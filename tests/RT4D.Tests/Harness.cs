@@ -88,7 +88,7 @@ public static class Ui
 }
 
 /// <summary>Progress that nobody looks at.</summary>
-public sealed class NoUi : RadioCore.IProgress { public void Status(string t) { } public void Bar(int d, int t) { } }
+public sealed class NoUi : RadioCore.IProgress { public void Status(string text) { } public void Bar(int done, int total) { } }
 
 /// <summary>The repository's stubs folder, found upward from the test output.</summary>
 public static class Stubs

@@ -28,8 +28,8 @@ public class MassTests
         using var sb = new Sandbox();
         File.AppendAllText(Path.Combine(sb.Data, "settings.ini"), "codeplug=" + Stubs.Served("codeplug.bin") + "\n");
         using var r = new Rt4dRadio(sb.State);
-        string F(string n) => Path.Combine(sb.State, n);
-        File.WriteAllText(F("rt4d.unplugged"), "");
+        string StateFile(string n) => Path.Combine(sb.State, n);
+        File.WriteAllText(StateFile("rt4d.unplugged"), "");
         Environment.SetEnvironmentVariable("RADIO_PORT", r.Start());
         var v = Ui.Open();
         v.Answer("Какая у вас рация?", "Radtel RT-4D");
@@ -43,21 +43,21 @@ public class MassTests
         v.TypeInto(0, "2501001");
         v.Press("Начать");
 
-        File.Delete(F("rt4d.unplugged"));
+        File.Delete(StateFile("rt4d.unplugged"));
         Ui.WaitFor(() => Rows(v).Contains("режиме обновления"), 60);
-        File.WriteAllText(F("rt4d.boot"), "");
+        File.WriteAllText(StateFile("rt4d.boot"), "");
         Ui.WaitFor(() => v.ProgressText.Contains("Записано: 1"), 90, () => Rows(v));
         Assert.Contains("получит Radio ID 2501002", v.ProgressText);
         var st = Task.Run(() => Rt4d.Inspect(r.PortName, 3, new NoUi(), () => false)).Result;
         Assert.Equal(("3.12", 2501001), (st.Version, st.RadioId));
 
         // следующую отключили, не дождавшись прошивки – ошибка, номер остаётся за следующей
-        File.WriteAllText(F("rt4d.unplugged"), "");
+        File.WriteAllText(StateFile("rt4d.unplugged"), "");
         Ui.WaitFor(() => Rows(v).Contains("жду рацию"), 30);
-        File.Delete(F("rt4d.bin"));
-        File.Delete(F("rt4d.unplugged"));
+        File.Delete(StateFile("rt4d.bin"));
+        File.Delete(StateFile("rt4d.unplugged"));
         Ui.WaitFor(() => Rows(v).Contains("режиме обновления"), 60);
-        File.WriteAllText(F("rt4d.unplugged"), "");
+        File.WriteAllText(StateFile("rt4d.unplugged"), "");
         Ui.WaitFor(() => v.ProgressText.Contains("ошибок: 1"), 90);
         Assert.Contains("получит Radio ID 2501002", v.ProgressText);
         Stop(v, "Раций: 2. Записано: 1, уже были актуальны: 0, ошибок: 1.", "Подключите рацию");
@@ -74,24 +74,24 @@ public class MassTests
         using var sb = new Sandbox();
         File.AppendAllText(Path.Combine(sb.Data, "settings.ini"), "codeplug=" + Stubs.Served("codeplug.bin") + "\n");
         using var r = new Rt4dRadio(sb.State);
-        string F(string n) => Path.Combine(sb.State, n);
+        string StateFile(string n) => Path.Combine(sb.State, n);
         Environment.SetEnvironmentVariable("RADIO_PORT", r.Start());
-        File.WriteAllText(F("rt4d.boot"), "");   // прошивка уже новая, Radio ID нет
+        File.WriteAllText(StateFile("rt4d.boot"), "");   // прошивка уже новая, Radio ID нет
         string mcu = Directory.GetFiles(AppPaths.FirmwareDir, "RT4D_MCU*.bin").Single();
         Task.Run(() => Rt4d.UpdateFirmware(r.PortName, mcu, null, null, new NoUi(), () => false)).Wait();
-        var before = File.ReadAllBytes(F("rt4d.bin"));
-        File.WriteAllText(F("rt4d.unplugged"), "");
+        var before = File.ReadAllBytes(StateFile("rt4d.bin"));
+        File.WriteAllText(StateFile("rt4d.unplugged"), "");
         var v = Ui.Open();
         v.Answer("Какая у вас рация?", "Radtel RT-4D");
         v.Card("Подключите рацию", 90);
         v.Press("Массовая запись");
         v.Answer("Массовая запись", "Начать");
-        File.Delete(F("rt4d.unplugged"));
+        File.Delete(StateFile("rt4d.unplugged"));
         Ui.WaitFor(() => v.ProgressText.Contains("ошибок: 1"), 90, () => Rows(v));
-        File.WriteAllText(F("rt4d.unplugged"), "");
+        File.WriteAllText(StateFile("rt4d.unplugged"), "");
         Stop(v, "Раций: 1. Записано: 0, уже были актуальны: 0, ошибок: 1.", "Подключите рацию");
         Assert.Single(File.ReadAllLines(Journal.FilePath), l => l.Contains("массовая запись RT-4D;;ОШИБКА;") && l.Contains("нет Radio ID"));
-        Assert.Equal(before, File.ReadAllBytes(F("rt4d.bin")));
+        Assert.Equal(before, File.ReadAllBytes(StateFile("rt4d.bin")));
     }
 
     // Без кабеля – только TYT; та же рация второй раз уже актуальна

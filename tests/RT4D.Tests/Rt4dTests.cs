@@ -9,7 +9,7 @@ public class Rt4dTests
 {
     static string Master => Stubs.Served("codeplug.bin");
     static string Fw(string pattern) => Directory.GetFiles(AppPaths.FirmwareDir, pattern).Single();
-    static string F(Sandbox sb, string name) => Path.Combine(sb.State, name);
+    static string StateFile(Sandbox sb, string name) => Path.Combine(sb.State, name);
 
     // программа с рацией на кабеле, выбрана RT-4D; с codeplug – мастер-кодплаг из settings.ini
     static MainView Start(Sandbox sb, Rt4dRadio r, bool codeplug = true)
@@ -28,7 +28,7 @@ public class Rt4dTests
     // новая прошивка и кодплаг в рации – через сам драйвер, как их оставила бы программа
     static void Prepare(Sandbox sb, Rt4dRadio r, byte[] codeplug, int id, string name) => Off(() =>
     {
-        File.WriteAllText(F(sb, "rt4d.boot"), "");
+        File.WriteAllText(StateFile(sb, "rt4d.boot"), "");
         Rt4d.UpdateFirmware(r.PortName, Fw("RT4D_MCU*.bin"), null, null, new NoUi(), () => false);
         Rt4d.WriteCodeplug(r.PortName, codeplug, id, name, new NoUi(), () => false);
         return 0;
@@ -46,7 +46,7 @@ public class Rt4dTests
         Assert.Contains("в рации нет", v.CardText);
         v.Press("Обновить прошивку");
         v.Card("режим обновления");
-        File.WriteAllText(F(sb, "rt4d.boot"), "");
+        File.WriteAllText(StateFile(sb, "rt4d.boot"), "");
         v.Press("Дальше");
         v.Card("Нужен Radio ID");
         v.TypeInto(0, "2501001");
@@ -54,7 +54,7 @@ public class Rt4dTests
         v.Card("Готово");
         Assert.Contains("Прошивка V3.12 записана", v.CardText);
         Assert.Contains("Radio ID 2501001", v.CardText);
-        Assert.False(File.Exists(F(sb, "rt4d.boot")));
+        Assert.False(File.Exists(StateFile(sb, "rt4d.boot")));
         var st = Read(r);
         Assert.Equal(("3.12", true, 2501001), (st.Version, st.NewLayout, st.RadioId));
         Assert.Equal(Rt4d.Fingerprint(File.ReadAllBytes(Master)), st.Fingerprint);
@@ -64,10 +64,10 @@ public class Rt4dTests
 
         // следующая: эту отключили, вместо неё подключили заводскую
         v.Press("Следующая рация");
-        File.WriteAllText(F(sb, "rt4d.unplugged"), "");
+        File.WriteAllText(StateFile(sb, "rt4d.unplugged"), "");
         Ui.WaitFor(() => v.ProgressText.Contains("Жду следующую"));
-        File.Delete(F(sb, "rt4d.bin"));
-        File.Delete(F(sb, "rt4d.unplugged"));
+        File.Delete(StateFile(sb, "rt4d.bin"));
+        File.Delete(StateFile(sb, "rt4d.unplugged"));
         v.Card("Нужно обновить прошивку");
         Assert.Contains("V2.05", v.CardText);
     }
@@ -145,7 +145,7 @@ public class Rt4dTests
         v.Card("Прошивка не записана");
         Assert.Contains("не в режиме обновления", v.CardText);
         Assert.Contains("RT-4D: прошивка;;ОШИБКА", File.ReadAllText(Journal.FilePath));
-        Assert.False(File.Exists(F(sb, "rt4d.bin")));
+        Assert.False(File.Exists(StateFile(sb, "rt4d.bin")));
     }
 
     [AvaloniaFact]
@@ -154,7 +154,7 @@ public class Rt4dTests
         using var sb = new Sandbox();
         using var r = new Rt4dRadio(sb.State);
         r.Start();
-        File.WriteAllText(F(sb, "rt4d.unplugged"), "");
+        File.WriteAllText(StateFile(sb, "rt4d.unplugged"), "");
         var v = Start(sb, r, codeplug: false);
         v.Answer("Нет связи с сервером", "Без кодплага");
         v.Answer("Подключите рацию", "Проверить рацию", 60);
@@ -199,17 +199,17 @@ public class Rt4dTests
         using var sb = new Sandbox();
         using var r = new Rt4dRadio(sb.State);
         r.Start();
-        File.WriteAllText(F(sb, "rt4d.boot"), "");
+        File.WriteAllText(StateFile(sb, "rt4d.boot"), "");
         // файл DMR-модуля под видом MCU – не пишется
         var e = Assert.Throws<FlashException>(() => Rt4d.UpdateFirmware(r.PortName, Fw("FM100B*.bin"), null, null, new NoUi(), () => false));
         Assert.Contains("не прошивка RT-4D", e.Message);
-        File.Delete(F(sb, "rt4d.boot"));
+        File.Delete(StateFile(sb, "rt4d.boot"));
         e = Assert.Throws<FlashException>(() => Rt4d.WriteCodeplug(r.PortName, File.ReadAllBytes(Master), 1, "", new NoUi(), () => false));
         Assert.Contains("старая прошивка", e.Message);
         e = Assert.Throws<FlashException>(() => Rt4d.Inspect(r.PortName, 3, new NoUi(), () => true));
         Assert.Equal("отменено", e.Message);
         Assert.True(Rt4d.Ping(r.PortName, 1));
-        File.WriteAllText(F(sb, "rt4d.unplugged"), "");
+        File.WriteAllText(StateFile(sb, "rt4d.unplugged"), "");
         Assert.False(Rt4d.Ping(r.PortName, 1));
         Assert.False(Rt4d.Ping("/dev/нет-такого", 1));
     }

@@ -10,7 +10,7 @@ namespace RT4D.Tests;
 /// <summary>The server stand-in on a free loopback port and a sandbox whose settings point at it.</summary>
 public sealed class Stand : IDisposable
 {
-    public readonly ServerStub S;
+    public readonly ServerStub Server;
     public readonly Sandbox Box;
     public readonly string Files, State;
     static readonly HttpClient http = new();
@@ -25,19 +25,19 @@ public sealed class Stand : IDisposable
             File.WriteAllBytes(Path.Combine(Files, "codeplug.bin"), codeplug);
             File.WriteAllText(Path.Combine(Files, "codeplug.json"), "{\"version\":1,\"name\":\"Игра\",\"date\":\"2025-06-01\",\"format\":\"rt4d\"}");
         }
-        S = ServerStub.Start("http://127.0.0.1:0", State, Files);
-        Box = new Sandbox(S.Url);
+        Server = ServerStub.Start("http://127.0.0.1:0", State, Files);
+        Box = new Sandbox(Server.Url);
         ServerClient.CodeTypedThisRun = false;
     }
 
-    public string Get(string path) => http.GetStringAsync(S.Url + path).Result;
+    public string Get(string path) => http.GetStringAsync(Server.Url + path).Result;
 
     public void Admin(string what, params string[] kv)
     {
         var form = new MultipartFormDataContent();
         for (int i = 0; i < kv.Length; i += 2)
             form.Add(new StringContent(kv[i + 1]), kv[i]);
-        Assert.True(http.PostAsync(S.Url + "/admin/" + what, form).Result.IsSuccessStatusCode);
+        Assert.True(http.PostAsync(Server.Url + "/admin/" + what, form).Result.IsSuccessStatusCode);
     }
 
     // The program from its start: the radio card, then the server step
@@ -50,7 +50,7 @@ public sealed class Stand : IDisposable
 
     public void Dispose()
     {
-        S.Dispose();
+        Server.Dispose();
         Box.Dispose();
         try { Directory.Delete(Path.GetDirectoryName(State)!, true); } catch { }
     }
@@ -83,7 +83,7 @@ public class ServerTests
         Type(v, "Нужен код доступа", "ZZZZZ-ZZZZZ");
         Type(v, "Код не подошёл", "первый");
         v.Card("Подключите рацию");
-        Assert.Equal(t.S.FirstCode, ServerClient.Code);
+        Assert.Equal(t.Server.FirstCode, ServerClient.Code);
         Assert.Contains("Сервер: подключено (Первый), Radio ID 1000001.", Status(v));
     }
 
@@ -93,7 +93,7 @@ public class ServerTests
         using var t = new Stand();
         var v = t.Open();
         // the same code typed with Cyrillic look-alikes where it has them
-        string typed = new string(t.S.FirstCode.Select(c => "ABCEHKMPTXY".IndexOf(c) is int i and >= 0 ? "АВСЕНКМРТХУ"[i] : c).ToArray());
+        string typed = new string(t.Server.FirstCode.Select(c => "ABCEHKMPTXY".IndexOf(c) is int i and >= 0 ? "АВСЕНКМРТХУ"[i] : c).ToArray());
         Type(v, "Нужен код доступа", typed);
         v.Card("Подключите рацию");
         Assert.StartsWith("Сервер: подключено (Первый)", Status(v));
@@ -119,7 +119,7 @@ public class ServerTests
     public void ChangeCodeForgetsCodeAndCodeplugAndTheJournalReachesTheServer()
     {
         using var t = new Stand();
-        ServerClient.Code = t.S.FirstCode;
+        ServerClient.Code = t.Server.FirstCode;
         File.WriteAllBytes(ServerClient.CodeplugFile, new byte[16]);
         File.WriteAllText(Path.Combine(t.Box.Data, "codeplug.json"), "{\"Version\":1,\"Name\":\"Игра\",\"Fingerprint\":\"x\"}");
         var v = Ui.Open();
@@ -171,14 +171,14 @@ public class ServerTests
     public void RevokedOrLimitAskForAnotherCode(string what, string title)
     {
         using var t = new Stand();
-        ServerClient.Code = t.S.FirstCode;
+        ServerClient.Code = t.Server.FirstCode;
         File.WriteAllBytes(ServerClient.CodeplugFile, new byte[16]);
         if (what == "revoke")
-            t.Admin("revoke", "code", t.S.FirstCode);
+            t.Admin("revoke", "code", t.Server.FirstCode);
         else
         {
-            t.Admin("set", "code", t.S.FirstCode, "limit", "1");
-            Assert.Contains("\"ok\"", t.Get("/api/status?pc=other&code=" + t.S.FirstCode));
+            t.Admin("set", "code", t.Server.FirstCode, "limit", "1");
+            Assert.Contains("\"ok\"", t.Get("/api/status?pc=other&code=" + t.Server.FirstCode));
         }
         var v = t.Open();
         v.Card(title);
@@ -202,7 +202,7 @@ public class ServerTests
     public void MandatoryUpdateResumesRestartsAndIsReportedNextStart()
     {
         using var t = new Stand();
-        ServerClient.Code = t.S.FirstCode;
+        ServerClient.Code = t.Server.FirstCode;
         t.Admin("update", "version", "99.1.0", "notes", "Новое", "mandatory", "1");
         File.WriteAllText(Path.Combine(t.State, "update.drop"), "");   // the first download breaks half-way
         var v = t.Open();
@@ -226,7 +226,7 @@ public class ServerTests
     public void UpdateWithWrongOrBadChecksum(string sha, string title)
     {
         using var t = new Stand();
-        ServerClient.Code = t.S.FirstCode;
+        ServerClient.Code = t.Server.FirstCode;
         t.Admin("update", "version", "99.1.0", "notes", "Новое", "sha256", sha);
         var v = t.Open();
         if (title == "Обновить не удалось")
@@ -249,13 +249,13 @@ public class ServerTests
     public void CodeplugOfferedConfirmedDownloadedAndShown()
     {
         using var t = new Stand(File.ReadAllBytes(Stubs.Served("codeplug.bin")));
-        ServerClient.Code = t.S.FirstCode;
+        ServerClient.Code = t.Server.FirstCode;
         var v = t.Open();
         v.Answer("Доступен кодплаг «Игра»", "Скачать");
         Type(v, "Введите код доступа", "nope");
         v.Card("Введите код доступа");
         Assert.Contains("Код не совпал", v.CardText);
-        Type(v, "Введите код доступа", t.S.FirstCode.ToLowerInvariant());
+        Type(v, "Введите код доступа", t.Server.FirstCode.ToLowerInvariant());
         v.Card("Подключите рацию");
         Assert.Contains("Кодплаг: «Игра» от 2025-06-01", Status(v));
         Assert.False(string.IsNullOrEmpty(ServerClient.Local!.Fingerprint));
@@ -270,7 +270,7 @@ public class ServerTests
     {
         using var t = new Stand(new byte[] { 1, 2, 3 });
         File.WriteAllBytes(Path.Combine(t.Files, "dm32.bin"), new byte[] { 9, 9 });
-        ServerClient.Code = t.S.FirstCode;
+        ServerClient.Code = t.Server.FirstCode;
         var s = ServerClient.Check();
         var cp = s.Codeplug;
         Assert.Throws<FlashException>(() => ServerClient.DownloadCodeplug(cp, _ => false, _ => "fp"));

@@ -17,17 +17,17 @@ public sealed class TytBox : IDisposable
     {
         Box = new Sandbox(server);
         setenv("RADIO_STUB_DIR", Box.State, 1);
-        File.WriteAllText(F("tyt.model"), model);
+        File.WriteAllText(StateFile("tyt.model"), model);
         Boot(boot);
     }
 
-    public string F(string name) => Path.Combine(Box.State, name);
+    public string StateFile(string name) => Path.Combine(Box.State, name);
     /// <summary>Person switches the radio on in DFU mode (PTT + top side button) or normally.</summary>
-    public void Boot(bool dfu) { if (dfu) File.WriteAllText(F("tyt.boot"), ""); else File.Delete(F("tyt.boot")); }
-    public void Plug(bool on) { if (on) File.Delete(F("tyt.unplugged")); else File.WriteAllText(F("tyt.unplugged"), ""); }
+    public void Boot(bool dfu) { if (dfu) File.WriteAllText(StateFile("tyt.boot"), ""); else File.Delete(StateFile("tyt.boot")); }
+    public void Plug(bool on) { if (on) File.Delete(StateFile("tyt.unplugged")); else File.WriteAllText(StateFile("tyt.unplugged"), ""); }
 
     /// <summary>The radio's memory file, made by the stand-in on first contact.</summary>
-    public byte[] Memory() { using (LibusbPort.Open(3000)) { } return File.ReadAllBytes(F("tyt.bin")); }
+    public byte[] Memory() { using (LibusbPort.Open(3000)) { } return File.ReadAllBytes(StateFile("tyt.bin")); }
 
     /// <summary>Reads as the program does; the program's own reader.</summary>
     public static (string model, string version, byte[] img) Read() => TytRadio.Read(new NoUi(), () => false, 5000);
@@ -46,7 +46,7 @@ public sealed class TytBox : IDisposable
         change(img);
         img.AsSpan(0, 0x40000).CopyTo(m);
         img.AsSpan(0x40000).CopyTo(m.AsSpan(0x110000));
-        File.WriteAllBytes(F("tyt.bin"), m);
+        File.WriteAllBytes(StateFile("tyt.bin"), m);
     }
 
     public void Dispose() { unsetenv("RADIO_STUB_DIR"); Box.Dispose(); }
@@ -235,7 +235,7 @@ public class TytTests
         t.Have("tyt390.rdt", "tyt390lat.rdt");
         var m = t.Memory();
         new byte[] { (byte)'D', 0x21, 0x90, 0x74 }.CopyTo(m, 0x20C010);   // прошивка D219.074
-        File.WriteAllBytes(t.F("tyt.bin"), m);
+        File.WriteAllBytes(t.StateFile("tyt.bin"), m);
         var v = Start(pick: true);
         v.Answer("записать кодплаг", "Записать");
         v.Card("Готово", 60);
