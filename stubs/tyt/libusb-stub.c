@@ -161,7 +161,7 @@ static unsigned char *at(uint32_t a, uint32_t n, int write)
 
 static int fail(int st, int ret) { state = ERROR; status = st; return ret; }
 
-static uint32_t le32(const unsigned char *d) { return d[1] | d[2] << 8 | d[3] << 16 | (uint32_t)d[4] << 24; }
+static uint32_t cmd_addr(const unsigned char *d) { return d[1] | d[2] << 8 | d[3] << 16 | (uint32_t)d[4] << 24; }
 
 static void erase(uint32_t a)
 {
@@ -220,8 +220,8 @@ static int dnload(int block, unsigned char *d, int len)
     else if (len == 2 && d[0] == 0x91 && d[1] == 0x05) reboot();
     else if (len == 2 && d[0] == 0xA2 && entered && answer(d[1], &(int){0})) query = d[1];
     else if (len == 2 && d[0] == 0xDA && d[1] == 0x02 && entered) keysLeft = 20;
-    else if (len == 5 && d[0] == 0x21) { addr = le32(d); after = DN_IDLE; }
-    else if (len == 5 && d[0] == 0x41) erase(le32(d));
+    else if (len == 5 && d[0] == 0x21) { addr = cmd_addr(d); after = DN_IDLE; }
+    else if (len == 5 && d[0] == 0x41) erase(cmd_addr(d));
     else return fail(errTARGET, len);
     return len;
 }
