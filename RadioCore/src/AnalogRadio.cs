@@ -121,11 +121,11 @@ public abstract class AnalogRadio
 
     private Func<bool>? stop;   // «Отмена» текущей операции – для Enter
 
-    /// <summary>Читает образ памяти. after – рацию только что нашёл опрос (Ping), и она ещё в режиме программирования.</summary>
-    public byte[] Read(string port, IProgress ui, Func<bool> cancel, bool after)
+    /// <summary>Читает образ памяти. afterPing – рацию только что нашёл опрос (Ping), и она ещё в режиме программирования.</summary>
+    public byte[] Read(string port, IProgress ui, Func<bool> cancel, bool afterPing)
     {
         // рация выходит из режима программирования через секунду тишины
-        if (after) Thread.Sleep(1200);
+        if (afterPing) Thread.Sleep(1200);
         return Session(port, cancel, false, l => ReadAll(l, ui, cancel));
     }
 

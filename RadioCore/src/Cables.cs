@@ -160,7 +160,7 @@ public static class Cables
     /// <summary>Папка с подходящим драйвером, если он есть в поставке (Resources/drivers/&lt;имя&gt;-*)</summary>
     public static string? DriverFolder(string driversRoot, Cable c)
     {
-        var (chip, folder) = Identify(c.Vid, c.Pid);
+        var (_, folder) = Identify(c.Vid, c.Pid);
         if (folder == null || !Directory.Exists(driversRoot))
             return null;
         string prefix = folder switch   // «pl2303-3» → «pl2303-3.…», «…-5» не подходит

@@ -188,7 +188,7 @@ public static class Rt4d
                 if (data.Length < 16 || Encoding.ASCII.GetString(data, 0, 4) != "R4FW" || data[4] != part)
                     throw new FlashException($"файл {file} – не прошивка RT-4D");
                 ui.Status($"Записываю {file}…");
-                if (!Command(sp, [(byte)'F', (byte)part, .. Be(data.Length)], 5000))
+                if (!Command(sp, [(byte)'F', (byte)part, .. BigEndian(data.Length)], 5000))
                     throw new FlashException($"рация не приняла {file}");
                 int n = (data.Length + Block - 1) / Block;
                 for (int i = 0; i < n; i++)
@@ -206,7 +206,7 @@ public static class Rt4d
                 }
                 uint total = 0;
                 foreach (byte x in data) total += x;
-                if (!Command(sp, [(byte)'E', .. Be((int)total)], 10000))
+                if (!Command(sp, [(byte)'E', .. BigEndian((int)total)], 10000))
                     throw new FlashException($"рация не приняла {file}: контрольная сумма не сошлась");
             }
             if (!Command(sp, [(byte)'X'], 2000))
@@ -311,7 +311,7 @@ public static class Rt4d
         return (byte)s;
     }
 
-    static byte[] Be(int v) => [(byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v];
+    static byte[] BigEndian(int v) => [(byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v];
 
     static string Text(byte[] d, int o, int n)
     {
